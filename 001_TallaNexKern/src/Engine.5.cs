@@ -1,0 +1,135 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using System.Text.Json.Nodes;
+
+namespace TallaNex.Kern
+{
+    public static partial class Engine
+    {
+        public sealed class Tabelle
+        {
+            public string Stil = "";
+            public int Sektor;
+            public long ErsteLba;
+            public long LetzteLba;
+            public List<Eintrag> Eintraege = new();
+            public bool HatLogische;
+
+            internal byte[] Mbr = Array.Empty<byte>();
+            internal long FeldLba;
+            internal long ZweitKopfLba;
+            internal byte[] Kopf = Array.Empty<byte>();
+            internal byte[] Feld = Array.Empty<byte>();
+            internal int EintragGroesse;
+            internal int Anzahl;
+        }
+
+        public sealed class Eintrag
+        {
+            public int Platz;
+            public long Start;
+            public long Ende;
+            public string Name = "";
+            public byte MbrTyp;
+            public bool Aktiv;
+            public Guid TypGuid;
+            public Guid Id;
+            public ulong Attribute;
+            public bool Logisch;
+            public long EbrLba;
+
+            /// <summary>
+            /// Start and Ende are both inclusive, so an entry from 2048 to 4095 has Laenge 2048.
+            /// </summary>
+            public long Laenge => Ende - Start + 1;
+            /// <summary>
+            /// The types 0x05, 0x0F and 0x85 mark an extended MBR partition that holds logical
+            /// entries.
+            /// </summary>
+            public bool Erweitert => MbrTyp is 0x05 or 0x0F or 0x85;
+        }
+
+        public sealed record Ersatz(long StartByte, IGeraet Geraet);
+
+        public sealed record Fund(long Start, long Laenge, string Fs, string Seriennummer, string Name, bool AusKopie);
+
+        private sealed class Protokoll
+        {
+            public long Alt, Neu, Laenge, Erledigt;
+            public string Kennung = "", Phase = "";
+            /// <summary>
+            /// A value of -1 means no backup position has been recorded.
+            /// </summary>
+            public long Sicherung = -1;
+            public int Sektor;
+
+            private static string Datei(string k) => Path.Combine(ProtokollOrdner, "verschieben-" + k + ".json");
+
+            /// <summary>
+            /// The saved block data sits beside the journal under the same id, with a ".block"
+            /// extension.
+            /// </summary>
+            public string DatenDatei => Path.Combine(ProtokollOrdner, "verschieben-" + Kennung + ".block");
+
+            public JsonObject AlsJson() => new()
+            {
+                ["kennung"] = Kennung, ["phase"] = Phase, ["alt"] = Alt, ["neu"] = Neu,
+                ["laenge"] = Laenge, ["erledigt"] = Erledigt, ["sicherung"] = Sicherung, ["sektor"] = Sektor,
+            };
+
+            public void Speichern()
+            {
+                Directory.CreateDirectory(ProtokollOrdner);
+                var neu = Datei(Kennung) + ".neu";
+                SicherSchreiben(neu, Encoding.UTF8.GetBytes(AlsJson().ToJsonString()));
+                // Writing to a ".neu" file and then renaming it over the journal means a crash
+                // leaves either the old journal or the complete new one, never a half-written
+                // file.
+                File.Move(neu, Datei(Kennung), true);
+            }
+
+            /// <summary>
+            /// Returns null when no journal exists for this id. Missing optional fields fall back
+            /// to phase "kopieren", zero bytes done, no backup (-1) and 512-byte sectors.
+            /// </summary>
+            public static Protokoll? Laden(string k)
+            {
+                var d = Datei(k);
+                if (!File.Exists(d)) return null;
+                var j = JsonNode.Parse(File.ReadAllText(d))!.AsObject();
+                return new Protokoll
+                {
+                    Kennung = k, Phase = (string?)j["phase"] ?? "kopieren",
+                    Alt = (long)j["alt"]!, Neu = (long)j["neu"]!, Laenge = (long)j["laenge"]!,
+                    Erledigt = (long?)j["erledigt"] ?? 0, Sicherung = (long?)j["sicherung"] ?? -1,
+                    Sektor = (int?)j["sektor"] ?? 512,
+                };
+            }
+
+            /// <summary>
+            /// Errors are swallowed so that cleanup still removes the block file even when the
+            /// journal file cannot be deleted.
+            /// </summary>
+            public void Loeschen()
+            {
+                try { File.Delete(Datei(Kennung)); }
+                catch { }
+                try { File.Delete(DatenDatei); }
+                catch { }
+            }
+        }
+
+        public interface IGeraet : IDisposable
+        {
+            int Sektor { get; }
+            long Groesse { get; }
+            void Lesen(long offset, Span<byte> ziel);
+            void Schreiben(long offset, ReadOnlySpan<byte> quelle);
+            void Sichern();
+        }
+
+        public delegate void Melder(string phase, long erledigt, long gesamt);
+    }
+}
