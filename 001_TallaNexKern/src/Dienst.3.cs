@@ -41,7 +41,7 @@ public sealed partial class Dienst
             // temporary copy, not the user's file.
             iso = Path.Combine(Hilfen.NeuerArbeitsordner("bearbeiten"), "abbild.iso");
             Abbild.ArchivZuIso(q, iso, new Abbild.Melder(
-                (ph, a, g, x) => Fortschritt(ph, a, g, x)), t);
+                (ph, a, g) => Fortschritt(ph, a, g, null)), t);
             cache = true;
         }
         else if (knd.Art == "daten" && !knd.Direkt)
@@ -50,7 +50,7 @@ public sealed partial class Dienst
             // einem eigenen iso zusammengesetzt.
             iso = Path.Combine(Hilfen.NeuerArbeitsordner("bearbeiten"), "abbild.iso");
             Abbild.ZuIso(knd, iso, new Abbild.Melder(
-                (ph, a, g, x) => Fortschritt(ph, a, g, x)), t);
+                (ph, a, g) => Fortschritt(ph, a, g, null)), t);
             cache = true;
         }
         else if (knd.Art != "daten")
@@ -77,7 +77,7 @@ public sealed partial class Dienst
         }).ToList();
         var dateien = Platten.Alle(fs, "").Select(d => (JsonNode)new JsonObject
         {
-            ["pfad"] = d.pfad.Replace('\\', '/'), ["groesse"] = d.len,
+            ["pfad"] = d.pfad.Replace('\\', '/'), ["groesse"] = d.bytes,
         }).ToList();
 
         return new JsonObject
@@ -110,7 +110,7 @@ public sealed partial class Dienst
             .ToList();
 
         // The total covers only the selected files, so progress runs from 0 up to this sum.
-        long gesamt = dateien.Sum(d => d.len);
+        long gesamt = dateien.Sum(d => d.bytes);
         long geleistet = 0;
         var puffer = new byte[4 << 20];
         foreach (var d in dateien)
@@ -179,7 +179,7 @@ public sealed partial class Dienst
             throw new Exception("Es wurde kein Laufwerk gewählt.");
         string pf = (string?)p["datei"] ?? "";
         return Laufwerke.Einlegen(nr, pf,
-            new Abbild.Melder((ph, a, g, x) => Fortschritt(ph, a, g, x)), t);
+            new Abbild.Melder((ph, a, g) => Fortschritt(ph, a, g, null)), t);
     }
 
     public JsonObject Enthalten(JsonObject p, CancellationToken t)
@@ -187,12 +187,7 @@ public sealed partial class Dienst
         string id = (string?)p["id"]
             ?? throw new Exception("Es wurde nichts gewählt.");
         string name = (string?)p["name"] ?? "disc.iso";
-        var teile = new List<Brenner.Teil>();
-        if (p["stuecke"]?.AsArray() is JsonArray st)
-            foreach (var s in st)
-                teile.Add(new(s!["pfad"]!.ToString(), (int)s["spur"]!, s["daten"]?.AsArray() is JsonArray da
-                    ? da.Select(x => (int)x!).ToArray() : [],
-                    (bool?)s!["gesondert"] == true));
+        var teile = Teile(p);
         string art = (string?)p["art"] ?? "daten";
         bool offen = p["offen"]?.GetValue<bool?>() == true;
         bool anh = p["anhaengen"]?.GetValue<bool?>() == true;
@@ -223,7 +218,7 @@ public sealed partial class Dienst
                 arb = Hilfen.NeuerArbeitsordner("brennen");
                 datei = Path.Combine(arb, "abbild.iso");
                 Abbild.ArchivZuIso(q, datei, new Abbild.Melder(
-                    (ph, a2, g2, x) => Fortschritt(ph, a2, g2, x)), t);
+                    (ph, a2, g2) => Fortschritt(ph, a2, g2, null)), t);
             }
             else if (a.Art == "daten" && !a.Direkt)
             {
@@ -232,7 +227,7 @@ public sealed partial class Dienst
                 arb = Hilfen.NeuerArbeitsordner("brennen");
                 datei = Path.Combine(arb, "abbild.iso");
                 Abbild.ZuIso(a, datei, new Abbild.Melder(
-                    (ph, a2, g2, x) => Fortschritt(ph, a2, g2, x)), t);
+                    (ph, a2, g2) => Fortschritt(ph, a2, g2, null)), t);
             }
             else if (a.Art != "daten")
                 throw new Exception(a.Hinweis);

@@ -197,7 +197,7 @@ public sealed partial class Dienst
         }
     }
 
-    static JsonArray Laufwerke(bool intern) => Platten.AlsJson(intern);
+    static JsonArray Datentraeger(bool intern) => Platten.AlsJson(intern);
 
     static JsonObject PlatteRoh(uint nr, string q, bool intern, bool pr, Platten.Melder melder, CancellationToken t) =>
         Platten.Roh(nr, q, intern, pr, melder, t);

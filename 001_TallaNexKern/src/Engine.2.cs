@@ -138,7 +138,7 @@ public static partial class Engine
             var sp = neu.AsSpan(446 + i * 16, 16);
             // The file system is read from the partition's first sector to tell FAT32, FAT and the
             // rest apart for data partitions.
-            string dateisystem = SerienOrt(Lies(g, x.Start * s, s)).DateisystemN;
+            string dateisystem = SerienOrt(Lies(g, x.Start * s, s)).fs;
             sp[4] = x.TypGuid == GWieder ? (byte)0x27
                 : x.TypGuid == GEfi ? (byte)0xEF
                 : x.TypGuid == GLinux ? (byte)0x83
@@ -181,7 +181,7 @@ public static partial class Engine
 
     private static byte MbrTypAusGpt(IGeraet g, Eintrag x)
     {
-        string dateisystem = SerienOrt(Lies(g, x.Start * g.Sektor, g.Sektor)).DateisystemN;
+        string dateisystem = SerienOrt(Lies(g, x.Start * g.Sektor, g.Sektor)).fs;
         byte b = x.TypGuid == GWieder ? (byte)0x27
             : x.TypGuid == GEfi ? (byte)0xEF
             : x.TypGuid == GLinux ? (byte)0x83

@@ -528,7 +528,7 @@ public static class Packer
             // are kept.
             var nebst = new HashSet<string>(neu.Select(static x => x.Ziel), StringComparer.OrdinalIgnoreCase);
             var behalten = g.Eintraege.Where(e => !nebst.Contains(e.Pfad)).ToList();
-            return Glxb.Schreiben(archiv, g, behalten, neu, stufe, melden, ct).nicht;
+            return Glxb.Schreiben(archiv, g, behalten, neu, stufe, melden, ct).Ausgelassen;
         }
         if (fmt == "zip") return ZipSchreiben(archiv, neu, stufe, true, melden, ct).nicht;
 

@@ -1,0 +1,70 @@
+// Nur für net48: was .NET Framework fehlt und kein Paket nachliefert, als Erweiterungen,
+// damit die aufrufenden Zeilen dieselben bleiben wie unter .NET.
+using System.IO.Compression;
+using System.Net;
+
+namespace TallaNex.Kern
+{
+    internal static class Kompat
+    {
+        extension(nint)
+        {
+            /// <summary>Der Nullzeiger.</summary>
+            public static nint Zero => IntPtr.Zero;
+        }
+
+        extension(Path)
+        {
+            /// <summary>Ein Pfad, der nicht vom aktuellen Laufwerk oder Ordner abhängt:
+            /// «C:\…», «\\server\…», «\\?\…» (unter Mono auch «/…»).</summary>
+            public static bool IsPathFullyQualified(string pfad)
+            {
+                if (pfad.Length >= 3 && char.IsLetter(pfad[0]) && pfad[1] == ':' && (pfad[2] == '\\' || pfad[2] == '/'))
+                    return true;
+                if (pfad.Length >= 2 && (pfad[0] == '\\' || pfad[0] == '/') && (pfad[1] == '\\' || pfad[1] == '/'))
+                    return true;
+                return Path.DirectorySeparatorChar == '/' && pfad.StartsWith("/");
+            }
+        }
+
+        extension(DecompressionMethods)
+        {
+            /// <summary>Alle Verfahren, die .NET Framework entpackt.</summary>
+            public static DecompressionMethods All => DecompressionMethods.GZip | DecompressionMethods.Deflate;
+        }
+
+        extension(CompressionLevel)
+        {
+            /// <summary>Die stärkste Stufe, die .NET Framework kennt.</summary>
+            public static CompressionLevel SmallestSize => CompressionLevel.Optimal;
+        }
+
+        extension(FileInfo datei)
+        {
+            /// <summary>.NET Framework kennt keine Verknüpfungsziele: null, die Datei wird über
+            /// die Verknüpfung selbst gelesen.</summary>
+            public FileSystemInfo? ResolveLinkTarget(bool bisZumEnde) => null;
+        }
+    }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>Was der Compiler für «feld[a..b]» auf Arrays braucht.</summary>
+    internal static class RuntimeHelpers
+    {
+        /// <summary>Der Abstand der Zeichen im string-Objekt, von der Laufzeit selbst
+        /// (diese Klasse verdeckt die der Laufzeit für den Compiler).</summary>
+        public static int OffsetToStringData { get; } = (int)typeof(string).Assembly
+            .GetType("System.Runtime.CompilerServices.RuntimeHelpers")!
+            .GetProperty("OffsetToStringData")!.GetValue(null)!;
+
+        public static T[] GetSubArray<T>(T[] feld, Range bereich)
+        {
+            var (anfang, laenge) = bereich.GetOffsetAndLength(feld.Length);
+            var teil = new T[laenge];
+            Array.Copy(feld, anfang, teil, 0, laenge);
+            return teil;
+        }
+    }
+}
