@@ -16,7 +16,7 @@ using Microsoft.Web.WebView2.WinForms;
 
 namespace TallaNex;
 
-internal sealed class Hauptfenster : Form, IHost
+internal sealed partial class Hauptfenster : Form, IHost
 {
     private const string Adresse = "https://tallanex.example/";
     private readonly string daten;
@@ -1174,7 +1174,7 @@ internal sealed class Hauptfenster : Form, IHost
             }
             // A result of 0 with WParam set makes the whole window rectangle the client area,
             // which removes the Windows border of the Sizable style.
-            m.Result = 0;
+            m.Result = (nint)0;
             return;
         }
         // Geräte kommen und gehen: Seite benachrichtigen und Laufwerke abgleichen
@@ -1516,7 +1516,7 @@ internal sealed class Hauptfenster : Form, IHost
     {
         // The dialogs are called from the service's threads; Invoke runs them on the UI thread and
         // waits for the result.
-        return Invoke(() =>
+        return (string[]?)Invoke(() =>
         {
             using var d = new OpenFileDialog
             {
@@ -1530,7 +1530,7 @@ internal sealed class Hauptfenster : Form, IHost
 
     public string? Speichern(string filter, string vorschlag)
     {
-        return Invoke(() =>
+        return (string?)Invoke(() =>
         {
             using var d = new SaveFileDialog
             {
@@ -1554,7 +1554,7 @@ internal sealed class Hauptfenster : Form, IHost
     /// <summary>Einzelne Dateien oder einen ganzen Ordner mit einem Dialog wählen</summary>
     public string[]? InhaltWaehlen(string filter, string vorschlag)
     {
-        return Invoke(() =>
+        return (string[]?)Invoke(() =>
         {
         // Der Dateidialog nimmt auch einen Ordner: hineingehen und mit dem
         // vorgegebenen Namen bestätigen.
@@ -1589,7 +1589,7 @@ internal sealed class Hauptfenster : Form, IHost
     /// <summary>Mehrere Ordner auf einmal wählen</summary>
     public string[]? OrdnerWaehlenMehrere(string vorschlag)
     {
-        return Invoke(() =>
+        return (string[]?)Invoke(() =>
         {
             var ausgewaehlt = OrdnerMehrfach.Waehlen(Handle,
                 En ? "TallaNex – select one or more folders (Ctrl or Shift for several)"
@@ -1602,7 +1602,7 @@ internal sealed class Hauptfenster : Form, IHost
 
     public string? OrdnerWaehlen(string vorschlag)
     {
-        return Invoke(() =>
+        return (string?)Invoke(() =>
         {
             using var d = new FolderBrowserDialog
             {

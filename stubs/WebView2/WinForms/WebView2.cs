@@ -7,7 +7,10 @@ namespace Microsoft.Web.WebView2.WinForms;
 
 public class WebView2 : Control
 {
-    public CoreWebView2? CoreWebView2 { get; private set; }
+    // wie im Paket ohne Null-Angabe: null, bis EnsureCoreWebView2Async fertig ist
+#nullable disable
+    public CoreWebView2 CoreWebView2 { get; private set; }
+#nullable restore
 
     /// <summary>Der Hintergrund, bis die Seite zeichnet: im Steuerelement und in chromium.</summary>
     public Color DefaultBackgroundColor
