@@ -31,6 +31,8 @@ public static class Medien
         public double Seite;
         /// <summary>Halbbilder (interlaced).</summary>
         public bool Halbbilder;
+        /// <summary>Bilder je Sekunde des Films (0: unbekannt).</summary>
+        public double Bildrate;
         public List<Tonspur> Tonspuren = new();
         public List<Untertitelspur> Untertitel = new();
         /// <summary>Nummern der Ströme in der Datei: das Bild des Films und das Cover (-1: keins).</summary>
@@ -278,6 +280,8 @@ public static class Medien
                     var sar = Verhaeltnis(Text(s["sample_aspect_ratio"]));
                     i.Seite = i.Breite * (sar > 0 ? sar : 1) / (double)i.Hoehe;
                 }
+                i.Bildrate = Bruch(Text(s["avg_frame_rate"]));
+                if (i.Bildrate <= 0 || i.Bildrate > 200) i.Bildrate = Bruch(Text(s["r_frame_rate"]));
                 var felder = Text(s["field_order"]);
                 i.Halbbilder = felder is "tt" or "bb" or "tb" or "bt";
             }
@@ -313,6 +317,8 @@ public static class Medien
     }
 
     private static string Sprache(string s) => s is "und" or "unk" ? "" : s;
+
+    private static double Bruch(string s) => Verhaeltnis(s.Replace('/', ':'));
 
     private static double Verhaeltnis(string s)
     {
