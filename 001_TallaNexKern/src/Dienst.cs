@@ -144,6 +144,7 @@ public sealed partial class Dienst
         datenOrdner = daten;
         Einstellungen = new Einstellungen(daten,
             nurPlayer ? "player.json" : nurArchiv ? "archiv.json" : "einstellungen.json");
+        Einst.Quelle = Einstellungen;
         // Die alten Temps vom letzten Start wegräumen
         if (nurArchiv) Task.Run(ArchivTempAlt);
         Lizenz = new Lizenz(daten);
