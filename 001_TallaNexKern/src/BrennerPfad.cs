@@ -53,7 +53,7 @@ public static partial class Brenner
         var z = System.Diagnostics.Stopwatch.StartNew();
         try
         {
-            fmt.Write(rec, strom);
+            fmt.Write(strom);
         }
         catch (System.Runtime.InteropServices.COMException ex)
             when (abbruch.IsCancellationRequested || ex.HResult == unchecked((int)0xC0AA0002))
