@@ -101,8 +101,8 @@ public sealed class Aktualisierung
 				return (false, "Die Umleitung f\u00fchrt von hersteller.example weg. Abgebrochen.", "");
 			antwort.EnsureSuccessStatusCode();
 			long gesamt = antwort.Content.Headers.ContentLength ?? 0;
-			await using (var aus = await antwort.Content.ReadAsStreamAsync())
-			await using (var datenstrom = File.Create(datei))
+			using (var aus = await antwort.Content.ReadAsStreamAsync())
+			using (var datenstrom = File.Create(datei))
 			using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
 			{
 				var puffer = new byte[64 * 1024];
