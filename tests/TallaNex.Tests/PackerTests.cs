@@ -1,0 +1,135 @@
+using System.IO.Compression;
+using TallaNex.Kern;
+
+namespace TallaNex.Tests;
+
+/// <summary>Packer mit Glxb und ZIP: packen, auflisten, entpacken, hinzufügen, entfernen; Archiv.Entpacken und sein Pfadschutz.</summary>
+public sealed class PackerTests : IDisposable
+{
+    readonly string dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "tnx-packer-" + Guid.NewGuid().ToString("N"))).FullName;
+    public void Dispose() => Directory.Delete(dir, true);
+
+    static readonly byte[] Zufall = Bytes(100_000, 1);
+    static byte[] Bytes(int n, int saat) { var b = new byte[n]; new Random(saat).NextBytes(b); return b; }
+
+    string Datei(string rel, byte[] inhalt)
+    {
+        var p = Path.Combine(dir, rel);
+        Directory.CreateDirectory(Path.GetDirectoryName(p)!);
+        File.WriteAllBytes(p, inhalt);
+        return p;
+    }
+
+    /// <summary>Alle Dateien und Ordner unter einem Ordner, relativ mit '/', Dateien mit Inhalt.</summary>
+    static SortedDictionary<string, string> Baum(string ordner) => new(
+        Directory.GetFileSystemEntries(ordner, "*", SearchOption.AllDirectories).ToDictionary(
+            p => Path.GetRelativePath(ordner, p).Replace('\\', '/'),
+            p => File.Exists(p) ? Convert.ToBase64String(File.ReadAllBytes(p)) : "/"), StringComparer.Ordinal);
+
+    [Theory]
+    [InlineData("glxb")]
+    [InlineData("zip")]
+    public void Packen_Auflisten_Entpacken_Hinzu_Entfernen(string fmt)
+    {
+        Datei("q/Projekt/a.txt", "alpha"u8.ToArray());
+        Datei("q/Projekt/Unter/b.bin", Zufall);
+        Datei("q/Projekt/Unter/leer.dat", []);
+        Directory.CreateDirectory(Path.Combine(dir, "q/Projekt/LeerOrdner"));
+        string einzeln = Datei("q/einzeln.txt", "eins"u8.ToArray());
+        string archiv = Path.Combine(dir, "archiv." + fmt);
+
+        var (roh, gepackt, nicht) = Packer.Packen(archiv, fmt, 2, [Path.Combine(dir, "q/Projekt") + "/", einzeln], null, CancellationToken.None);
+        Assert.Equal((5L + Zufall.Length + 4, new FileInfo(archiv).Length), (roh, gepackt));
+        Assert.Empty(nicht);
+        Assert.False(File.Exists(archiv + ".glxneu"));
+        Assert.ThrowsAny<Exception>(() => Packer.Packen(archiv, fmt, 2, [einzeln], null, CancellationToken.None));
+
+        var (format, eintraege, aendern) = Packer.Inhalt(archiv);
+        Assert.Equal((fmt, true), (format, aendern));
+        Assert.Equal(["Projekt", "Projekt/LeerOrdner", "Projekt/Unter", "Projekt/Unter/b.bin", "Projekt/Unter/leer.dat", "Projekt/a.txt", "einzeln.txt"],
+            eintraege.Select(e => e.Pfad).Order(StringComparer.Ordinal));
+        Assert.Equal(Zufall.Length, eintraege.Single(e => e.Pfad == "Projekt/Unter/b.bin").Groesse);
+        Assert.True(eintraege.Single(e => e.Pfad == "Projekt/LeerOrdner").Ordner);
+
+        // Alles entpacken: derselbe Baum wie die Quelle
+        string ganz = Path.Combine(dir, "ganz");
+        var oben = Packer.Entpacken(archiv, ganz, null, "", null, CancellationToken.None);
+        Assert.Equal(Baum(Path.Combine(dir, "q")), Baum(ganz));
+        Assert.Equal([Path.Combine(ganz, "Projekt"), Path.Combine(ganz, "einzeln.txt")], oben.Order(StringComparer.Ordinal));
+
+        // Hinzu: eine neue Datei mitten hinein, eine gleichnamige ersetzt die alte
+        Datei("neu/c.txt", "neu"u8.ToArray());
+        Datei("neu/a.txt", "ALPHA2"u8.ToArray());
+        Assert.Empty(Packer.Hinzu(archiv, [Path.Combine(dir, "neu/c.txt")], "Projekt/Unter", 1, null, CancellationToken.None));
+        Assert.Empty(Packer.Hinzu(archiv, [Path.Combine(dir, "neu/a.txt")], "Projekt", 1, null, CancellationToken.None));
+        // Entfernen eines Ordners nimmt seinen Inhalt mit
+        Packer.Entfernen(archiv, ["Projekt/Unter"], CancellationToken.None);
+        Assert.Equal(["Projekt", "Projekt/LeerOrdner", "Projekt/a.txt", "einzeln.txt"],
+            Packer.Inhalt(archiv).eintraege.Select(e => e.Pfad).Order(StringComparer.Ordinal));
+
+        // Eine Auswahl mit Basisordner: der Basisordner fällt im Ziel weg
+        string teil = Path.Combine(dir, "teil");
+        Packer.Entpacken(archiv, teil, ["Projekt"], "Projekt", null, CancellationToken.None);
+        Assert.Equal(new SortedDictionary<string, string>(StringComparer.Ordinal)
+            { ["LeerOrdner"] = "/", ["a.txt"] = Convert.ToBase64String("ALPHA2"u8) }, Baum(teil));
+    }
+
+    [Fact]
+    public void Glxb_UeberBlockgrenzen_BleibtBeimAendernLesbar()
+    {
+        // Zufall ist nicht packbar (Block bleibt roh), die Wiederholung danach schon
+        var gross = new byte[Glxb.BlockGroesse + 1_000_000];
+        new Random(2).NextBytes(gross.AsSpan(0, Glxb.BlockGroesse - 10));
+        for (int i = Glxb.BlockGroesse - 10; i < gross.Length; i++) gross[i] = (byte)(i % 13);
+        string g = Datei("q/gross.bin", gross);
+        string archiv = Path.Combine(dir, "a.glxb");
+        long gemeldet = 0;
+        Packer.Packen(archiv, "glxb", 1, [g, Datei("q/klein.txt", "k"u8.ToArray())], (a, _) => gemeldet = a, CancellationToken.None);
+        Assert.Equal(gross.Length + 1L, gemeldet);
+        Assert.True(new FileInfo(archiv).Length < gross.Length);
+
+        // Neu Hinzugefügtes beginnt hinter den übernommenen Blöcken an einer Blockgrenze
+        Packer.Hinzu(archiv, [Datei("n/dazu.txt", "dazu"u8.ToArray())], "", 1, null, CancellationToken.None);
+        using (var a = Glxb.Oeffnen(archiv))
+            Assert.Equal(0, a.Eintraege.Single(e => e.Pfad == "dazu.txt").Start % Glxb.BlockGroesse);
+        Packer.Entfernen(archiv, ["klein.txt"], CancellationToken.None);
+
+        string aus = Path.Combine(dir, "aus");
+        Packer.Entpacken(archiv, aus, null, "", null, CancellationToken.None);
+        Assert.Equal(gross, File.ReadAllBytes(Path.Combine(aus, "gross.bin")));
+        Assert.Equal("dazu", File.ReadAllText(Path.Combine(aus, "dazu.txt")));
+        Assert.False(File.Exists(Path.Combine(aus, "klein.txt")));
+    }
+
+    [Fact]
+    public void Glxb_BeschaedigterBlockWirdErkannt()
+    {
+        string archiv = Path.Combine(dir, "b.glxb");
+        Packer.Packen(archiv, "glxb", 2, [Datei("q/text.txt", new byte[50_000])], null, CancellationToken.None);
+        var b = File.ReadAllBytes(archiv);
+        b[20] ^= 0xFF;   // im ersten (gepackten) Block, hinter dem 16-Byte-Kopf
+        File.WriteAllBytes(archiv, b);
+        var f = Assert.ThrowsAny<Exception>(() => Packer.Entpacken(archiv, Path.Combine(dir, "aus"), null, "", null, CancellationToken.None));
+        Assert.Contains("beschädigt", f.Message);
+        File.WriteAllBytes(archiv, b[..^1]);
+        Assert.Contains("beschädigt", Assert.ThrowsAny<Exception>(() => Glxb.Oeffnen(archiv)).Message);
+    }
+
+    [Fact]
+    public void Entpacken_LehntPfadAusserhalbDesZielsAb()
+    {
+        string zip = Path.Combine(dir, "boese.zip");
+        using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
+            foreach (var name in new[] { "gut.txt", "../x", "../ziel2/y" })
+                using (var s = z.CreateEntry(name).Open()) s.WriteByte(1);
+        string ziel = Path.Combine(dir, "ziel");
+        Directory.CreateDirectory(ziel);
+
+        var f = Assert.ThrowsAny<Exception>(() => Archiv.Entpacken(zip, ziel, (_, _) => { }, CancellationToken.None));
+        Assert.Contains("ungültigen Pfad", f.Message);
+        // "ziel2" beginnt wie "ziel", liegt aber daneben
+        Assert.ThrowsAny<Exception>(() => Packer.Entpacken(zip, ziel, ["../ziel2/y"], "", null, CancellationToken.None));
+        Assert.False(File.Exists(Path.Combine(dir, "x")));
+        Assert.False(Directory.Exists(Path.Combine(dir, "ziel2")));
+    }
+}
