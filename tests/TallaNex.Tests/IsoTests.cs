@@ -20,6 +20,27 @@ public sealed class IsoTests : IDisposable
         var ms = new MemoryStream(); s.CopyTo(ms); return ms.ToArray();
     }
 
+    static byte[] Sektor(Stream fs, long nr) { var b = new byte[2048]; fs.Position = nr * 2048; fs.ReadExactly(b); return b; }
+
+    /// <summary>Liest eine Pfadtabelle des Deskriptors; jeder Eintrag muss auf seinen Ordner zeigen (dessen «.»-Satz).</summary>
+    static List<(string, int)> PfadTabelle(Stream fs, int deskriptor, bool joliet)
+    {
+        var d = Sektor(fs, deskriptor);
+        int laenge = BitConverter.ToInt32(d, 132);
+        // Joliet: die Tabelle in großer Bytefolge prüfen
+        uint U32(byte[] b, int o) => joliet ? System.Buffers.Binary.BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(o)) : BitConverter.ToUInt32(b, o);
+        var t = Sektor(fs, U32(d, joliet ? 148 : 140))[..laenge];
+        var liste = new List<(string, int)>();
+        for (int i = 0; i < laenge; i += 8 + t[i] + (t[i] & 1))
+        {
+            uint lba = U32(t, i + 2);
+            int eltern = joliet ? t[i + 6] << 8 | t[i + 7] : BitConverter.ToUInt16(t, i + 6);
+            Assert.Equal(lba, BitConverter.ToUInt32(Sektor(fs, lba), 2));
+            liste.Add((liste.Count == 0 ? "" : (joliet ? System.Text.Encoding.BigEndianUnicode : System.Text.Encoding.ASCII).GetString(t, i + 8, t[i]), eltern));
+        }
+        return liste;
+    }
+
     [Fact]
     public void Schreiben_LiestSichMitJolietIsoUndUdfZurueck()
     {
@@ -65,6 +86,9 @@ public sealed class IsoTests : IDisposable
             Assert.Equal(["EIN_RECHT_LANGER_NAME__BER_.TXT", "EIN_RECHT_LANGER_NAME__BE_1.TXT", "LEER.DAT"], tief);
             Assert.Equal(Muster(2048, 2), Lesen(roh, @"\DATEN\TIEF\EIN_RECHT_LANGER_NAME__BER_.TXT"));
         }
+        // Die Pfadtabellen (ISO little endian, Joliet big endian): Ordner in Breitenfolge, Eltern vor Kindern
+        Assert.Equal([("", 1), ("DATEN", 1), ("LEERER_ORDNER", 1), ("TIEF", 2)], PfadTabelle(fs, 16, false));
+        Assert.Equal([("", 1), ("Daten", 1), ("Leerer Ordner", 1), ("Tief", 2)], PfadTabelle(fs, 17, true));
         fs.Position = 0;
         using (var udf = new UdfReader(fs))
         {
