@@ -67,6 +67,18 @@ public sealed class AbbildTests : IDisposable
     }
 
     [Fact]
+    public void FremderVorspann_WirdPerRastersucheUebersprungen()
+    {
+        var iso = File.ReadAllBytes(NeuesIso());
+        string img = Path.Combine(dir, "vorspann.img");
+        File.WriteAllBytes(img, [.. new byte[1000], .. iso]);
+        var i = Abbild.Erkennen(img);
+        Assert.Equal(("daten", false, 1000L), (i.Art, i.Direkt, i.Kopf));
+        Abbild.ZuIso(i, Path.Combine(dir, "ohne.iso"), null, CancellationToken.None);
+        Assert.Equal(iso, File.ReadAllBytes(Path.Combine(dir, "ohne.iso")));
+    }
+
+    [Fact]
     public void Cue_MitDaten_UndMusikspur()
     {
         var iso = File.ReadAllBytes(NeuesIso());
