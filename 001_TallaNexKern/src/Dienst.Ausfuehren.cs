@@ -93,8 +93,8 @@ public sealed partial class Dienst
     //   coverEinbetten {dateien, ueber} → {eingebettet, schonDa, keins, nicht, fehler}   (lang)
     //   coverVorlauf {dateien: [{pfad, kuenstler, album, titel}]} → {} (Ereignis «cover» je Treffer)
     // Lizenz und Aktualisierung
-    //   lizenz {} → Stand der Lizenz und Testzeit
-    //   lizenzAktivieren {schluessel} → Stand
+    //   lizenz {} → {aktiv, lizenz, test, testTage, darf}
+    //   lizenzAktivieren {schluessel} → Stand (abgelehnt: die Meldung als Fehler)
     //   lizenzFreigeben {} → Stand
     //   updatePruefen {} → {ok, grund, version, neuer}
     //   updateHolen {} → {datei}                                                       (lang)
@@ -520,8 +520,18 @@ public sealed partial class Dienst
 
             // ---------- Lizenz und Aktualisierung ----------
             case "lizenz": return Lizenz.Status();
-            case "lizenzAktivieren": return await Lizenz.Aktivieren((string?)p["schluessel"] ?? "");
-            case "lizenzFreigeben": return await Lizenz.Freigeben();
+            case "lizenzAktivieren":
+            {
+                var (ok, meldung) = await Lizenz.Aktivieren((string?)p["schluessel"] ?? "");
+                if (!ok) throw new Exception(meldung);
+                return Lizenz.Status();
+            }
+            case "lizenzFreigeben":
+            {
+                var (ok, meldung) = await Lizenz.Freigeben();
+                if (!ok) throw new Exception(meldung);
+                return Lizenz.Status();
+            }
             case "updatePruefen":
             {
                 try { await Lizenz.VersionHolen(); } catch { }
