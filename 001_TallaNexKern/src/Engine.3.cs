@@ -162,7 +162,7 @@ namespace TallaNex.Kern
                 // The CRC covers only Anzahl * EintragGroesse bytes, not the sector padding of the
                 // array.
                 UInt32 neueSumme = Crc32(feld.AsSpan(0, fg));
-                Guid kg = kennungenBehalten ? new Guid(tq.Kopf.AsSpan(56, 16)) : Guid.NewGuid();
+                Guid kg = kennungenBehalten ? new Guid(tq.Kopf.AsSpan(56, 16).ToArray()) : Guid.NewGuid();
                 // The backup array and header are written before the primary ones, so the disk is
                 // readable only once a valid primary header exists.
                 Schreib(z, (gesamtZ - 1 - fpBloecke) * s, feld);
@@ -200,7 +200,7 @@ namespace TallaNex.Kern
             else
             {
                 // An all-zero type GUID marks an unused GPT entry.
-                platz = Enumerable.Range(0, t.Anzahl).FirstOrDefault(i => new Guid(t.Feld.AsSpan(i * t.EintragGroesse, 16)) == Guid.Empty, -1);
+                platz = Enumerable.Range(0, t.Anzahl).FirstOrDefault(i => new Guid(t.Feld.AsSpan(i * t.EintragGroesse, 16).ToArray()) == Guid.Empty, -1);
                 Pruefe(platz >= 0, "Das GPT-Eintragsfeld der Zielplatte ist voll.");
             }
             return platz;

@@ -88,7 +88,7 @@ public static partial class Engine
 			foreach(var v in kopf)
 			{
 				// An entry with an all-empty type GUID counts as unused.
-				int i=Enumerable.Range(0,t.Anzahl).First(i=>new Guid(t.Feld.AsSpan(i*t.EintragGroesse,16))==Guid.Empty);
+				int i=Enumerable.Range(0,t.Anzahl).First(i=>new Guid(t.Feld.AsSpan(i*t.EintragGroesse,16).ToArray())==Guid.Empty);
 				var e=t.Feld.AsSpan(i*t.EintragGroesse,t.EintragGroesse);
 				e.Clear();
 				GDaten.TryWriteBytes(e[..16]);

@@ -49,6 +49,36 @@ namespace TallaNex.Kern
             /// entries.
             /// </summary>
             public bool Erweitert => MbrTyp is 0x05 or 0x0F or 0x85;
+
+            /// <summary>
+            /// Die Nummer, unter der eine Auswahl (PlatteKopieren) die Partition nennt: ihr
+            /// Startsektor, der sie auf der Platte eindeutig bestimmt – auch ein logisches
+            /// Laufwerk, das keinen Platz in der Tabelle hat.
+            /// </summary>
+            public long Nummer => Start;
+
+            /// <summary>
+            /// Darf beim Kopieren auf eine größere Platte wachsen: eine Basisdaten-Partition
+            /// (GPT) oder eine NTFS/exFAT-Partition (MBR 0x07), deren Dateisystem Windows
+            /// danach erweitern kann.
+            /// </summary>
+            public bool Wachsen => TypGuid == GDaten || (TypGuid == Guid.Empty && MbrTyp == 0x07);
+
+            /// <summary>Kurzname für die Anzeige: der GPT-Name, sonst die Art der Partition.</summary>
+            public string Code()
+            {
+                if (Name != "") return Name;
+                if (TypGuid != Guid.Empty)
+                    return TypGuid == GEfi ? "EFI" : TypGuid == GMsr ? "MSR" : TypGuid == GWieder ? "Wiederherstellung"
+                        : TypGuid == GDaten ? "Daten" : TypGuid == GLinux ? "Linux" : TypGuid == GSwap ? "Linux-Swap"
+                        : TypGuid == GLdmMeta || TypGuid == GLdmDaten ? "Dynamisch" : TypGuid.ToString();
+                return MbrTyp switch
+                {
+                    0x07 => "NTFS/exFAT", 0x0B or 0x0C => "FAT32", 0x01 or 0x04 or 0x06 or 0x0E => "FAT",
+                    0x27 => "Wiederherstellung", 0xEF => "EFI", 0x83 => "Linux", 0x82 => "Linux-Swap",
+                    0x42 => "Dynamisch", 0x05 or 0x0F or 0x85 => "Erweitert", _ => "Typ " + MbrTyp.ToString("X2"),
+                } + (Logisch ? " (logisch)" : "");
+            }
         }
 
         public sealed record Ersatz(long StartByte, IGeraet Geraet);

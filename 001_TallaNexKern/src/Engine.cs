@@ -63,11 +63,11 @@ public static partial class Engine
             for (int i = 0; i < t.Anzahl; i++)
             {
                 var e = t.Feld.AsSpan(i * t.EintragGroesse, t.EintragGroesse);
-                var typ = new Guid(e[..16]);
+                var typ = new Guid(e[..16].ToArray());
                 if (typ == Guid.Empty) continue;
                 t.Eintraege.Add(new Eintrag
                 {
-                    Platz = i, TypGuid = typ, Id = new Guid(e.Slice(16, 16)),
+                    Platz = i, TypGuid = typ, Id = new Guid(e.Slice(16, 16).ToArray()),
                     Start = (long)BinaryPrimitives.ReadUInt64LittleEndian(e[32..]),
                     Ende = (long)BinaryPrimitives.ReadUInt64LittleEndian(e[40..]),
                     Attribute = BinaryPrimitives.ReadUInt64LittleEndian(e[48..]),
@@ -212,7 +212,7 @@ public static partial class Engine
         var t = Lesen(g);
         // The GPT disk GUID or the MBR disk signature makes the log name stable for the same disk
         // even when device paths change.
-        return t.Stil == "GPT" ? "gpt-" + new Guid(t.Kopf.AsSpan(56, 16)).ToString("N")
+        return t.Stil == "GPT" ? "gpt-" + new Guid(t.Kopf.AsSpan(56, 16).ToArray()).ToString("N")
                                : "mbr-" + BinaryPrimitives.ReadUInt32LittleEndian(t.Mbr.AsSpan(440)).ToString("x8");
     }
 

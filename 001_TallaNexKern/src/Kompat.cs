@@ -45,6 +45,34 @@ namespace TallaNex.Kern
             /// die Verknüpfung selbst gelesen.</summary>
             public FileSystemInfo? ResolveLinkTarget(bool bisZumEnde) => null;
         }
+
+        extension(Guid kennung)
+        {
+            /// <summary>Die 16 Bytes der Kennung in der Reihenfolge von ToByteArray.</summary>
+            public bool TryWriteBytes(Span<byte> ziel)
+            {
+                if (ziel.Length < 16) return false;
+                kennung.ToByteArray().CopyTo(ziel);
+                return true;
+            }
+        }
+
+        extension(System.Numerics.BitOperations)
+        {
+            /// <summary>Die Zweierpotenz des höchsten gesetzten Bits (0 für 0).</summary>
+            public static int Log2(uint wert)
+            {
+                int n = 0;
+                while ((wert >>= 1) != 0) n++;
+                return n;
+            }
+        }
+
+        extension(System.Security.Cryptography.IncrementalHash hash)
+        {
+            /// <summary>Daten aus einem Span in die Prüfsumme geben.</summary>
+            public void AppendData(ReadOnlySpan<byte> daten) => hash.AppendData(daten.ToArray());
+        }
     }
 }
 
@@ -65,6 +93,20 @@ namespace System.Runtime.CompilerServices
             var teil = new T[laenge];
             Array.Copy(feld, anfang, teil, 0, laenge);
             return teil;
+        }
+    }
+}
+
+namespace System.IO
+{
+    /// <summary>Was Engine von RandomAccess braucht: die Länge hinter einem Handle.</summary>
+    internal static class RandomAccess
+    {
+        public static long GetLength(Microsoft.Win32.SafeHandles.SafeFileHandle h)
+        {
+            // Ein zweites Handle auf dasselbe Objekt, das es beim Schließen nicht mitschließt.
+            using var f = new FileStream(new Microsoft.Win32.SafeHandles.SafeFileHandle(h.DangerousGetHandle(), false), FileAccess.Read, 1);
+            return f.Length;
         }
     }
 }
