@@ -45,6 +45,19 @@ namespace TallaNex.Kern
             /// die Verknüpfung selbst gelesen.</summary>
             public FileSystemInfo? ResolveLinkTarget(bool bisZumEnde) => null;
         }
+
+        extension(System.Net.Sockets.TcpListener l)
+        {
+            /// <summary>Annehmen mit Abbruch: .NET Framework kennt nur die Form ohne Token; beim Abbruch
+            /// endet das Warten mit OperationCanceledException (wie unter .NET).</summary>
+            public async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken t)
+            {
+                var annahme = l.AcceptTcpClientAsync();
+                if (await Task.WhenAny(annahme, Task.Delay(Timeout.Infinite, t)).ConfigureAwait(false) != annahme)
+                    throw new OperationCanceledException(t);
+                return await annahme.ConfigureAwait(false);
+            }
+        }
     }
 }
 
