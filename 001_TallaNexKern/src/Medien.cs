@@ -198,10 +198,12 @@ public static class Medien
     /// (oder bis sich die Datei ändert).</summary>
     public static Info Lesen(string datei)
     {
-        var voll = Path.GetFullPath(datei);
-        var stand = File.GetLastWriteTimeUtc(voll);
+        // Eine Adresse oder ein concat: von Disc.Datei (Titel einer Film-Disc) ist keine Datei.
+        bool strom = datei.Contains("://") || datei.StartsWith("concat:", StringComparison.OrdinalIgnoreCase);
+        var voll = strom ? datei : Path.GetFullPath(datei);
+        var stand = strom ? default : File.GetLastWriteTimeUtc(voll);
         if (Gemerkt.TryGetValue(voll, out var alt) && alt.Stand == stand) return alt.Kopie();
-        if (!File.Exists(voll) && !Directory.Exists(voll)) throw new Exception("Die Datei gibt es nicht: " + datei);
+        if (!strom && !File.Exists(voll) && !Directory.Exists(voll)) throw new Exception("Die Datei gibt es nicht: " + datei);
         var (code, aus, fehler) = Roh("ffprobe", new[] { "-v", "error", "-print_format", "json", "-show_format", "-show_streams", voll },
             60000, default);
         JsonObject? j = null;
