@@ -577,13 +577,15 @@ public static class Disc
     private static readonly ConcurrentDictionary<string, (string pfad, List<Stueck> stuecke)> virtuell = new();
     private static MedienServer? eigenerServer;
 
-    /// <summary>Was ffmpeg für Titel nr liest: die VOBs oder Clips des Titels in Folge (mehrere über "concat:"),
+    /// <summary>Was ffmpeg für Titel nr (0: den Haupttitel) liest: die VOBs oder Clips des Titels in Folge (mehrere über "concat:"),
     /// im Abbild und bei Titeln, die nur einen Teil der VOBs belegen, die Adresse des virtuellen Auftritts
     /// auf dem Medienserver.</summary>
     public static string Datei(string pfad, int nr)
     {
         using var a = Ablage.Fuer(pfad) ?? throw new Exception("Hier ist keine Video-DVD, Blu-ray oder Video-CD.");
         var info = Lesen(a);
+        // Ohne Nummer (0) der Haupttitel – so spielt der Player eine Disc aus der Liste.
+        if (nr <= 0) nr = info.Haupt;
         var t = info.Titel.FirstOrDefault(x => x.Nr == nr)
             ?? throw new Exception($"Titel {nr} gibt es auf dieser Disc nicht.");
         if (t.Stuecke.Count == 0) throw new Exception($"Titel {nr} hat keine Daten.");
