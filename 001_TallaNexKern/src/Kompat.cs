@@ -73,6 +73,19 @@ namespace TallaNex.Kern
             /// <summary>Daten aus einem Span in die Prüfsumme geben.</summary>
             public void AppendData(ReadOnlySpan<byte> daten) => hash.AppendData(daten.ToArray());
         }
+
+        extension(System.Net.Sockets.TcpListener l)
+        {
+            /// <summary>Annehmen mit Abbruch: .NET Framework kennt nur die Form ohne Token; beim Abbruch
+            /// endet das Warten mit OperationCanceledException (wie unter .NET).</summary>
+            public async Task<System.Net.Sockets.TcpClient> AcceptTcpClientAsync(CancellationToken t)
+            {
+                var annahme = l.AcceptTcpClientAsync();
+                if (await Task.WhenAny(annahme, Task.Delay(Timeout.Infinite, t)).ConfigureAwait(false) != annahme)
+                    throw new OperationCanceledException(t);
+                return await annahme.ConfigureAwait(false);
+            }
+        }
     }
 }
 
