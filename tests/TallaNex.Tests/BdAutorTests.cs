@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using TallaNex.Kern;
 
 namespace TallaNex.Tests;
@@ -9,13 +8,6 @@ public sealed class BdAutorTests : IDisposable
 
     public BdAutorTests() => Directory.CreateDirectory(ordner);
     public void Dispose() { try { Directory.Delete(ordner, true); } catch { } }
-
-    /// <summary>Dauer des ersten PlayItems einer Playlist: (OUT − IN) in 45-kHz-Takten.</summary>
-    private static double Dauer(byte[] mpls)
-    {
-        int item = (int)BinaryPrimitives.ReadUInt32BigEndian(mpls.AsSpan(8)) + 12;
-        return (BinaryPrimitives.ReadUInt32BigEndian(mpls.AsSpan(item + 16)) - BinaryPrimitives.ReadUInt32BigEndian(mpls.AsSpan(item + 12))) / 45000.0;
-    }
 
     [Fact]
     public void Erstellen_ZweiVideosWerdenZweiTitelImBdmvOrdner()
@@ -40,7 +32,10 @@ public sealed class BdAutorTests : IDisposable
         Assert.True(Directory.Exists(Path.Combine(ziel, "CERTIFICATE")));
         Assert.Equal("INDX0200", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(bdmv, "index.bdmv")), 0, 8));
 
-        var dauern = new[] { 1, 2 }.Select(t => Dauer(File.ReadAllBytes(Path.Combine(bdmv, "PLAYLIST", $"0000{t}.mpls")))).ToArray();
+        // Disc reads the folder back as a Blu-ray: two titles in order, with their lengths.
+        var disc = Disc.Lesen(ziel);
+        var dauern = disc.Titel.OrderBy(t => t.Nr).Select(t => t.Sekunden).ToArray();
+        Assert.Equal(2, dauern.Length);
         Assert.InRange(dauern[0], 1.9, 2.1);
         Assert.InRange(dauern[1], 2.9, 3.1);
         Assert.Equal(2, (int)j["titel"]!);
