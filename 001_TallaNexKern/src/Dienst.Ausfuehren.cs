@@ -25,7 +25,7 @@ public sealed partial class Dienst
     //   abgleichen {} → {geaendert}
     // Abbilder und ISO
     //   abbildErkennen {pfad} → {art, format, …} (Abbild.Info)
-    //   abbildOeffnen {pfad} → {ordner: […], dateien: [{pfad, groesse}], …}   (lang)
+    //   abbildOeffnen {pfad} → {name, format, dateisystem, eintraege: [{pfad, ordner: true} | {pfad, groesse}]}   (lang)
     //   abbildEntpacken {nur?: [pfade], ziel} → {dateien, bytes, ziel}         (lang)
     //   abbildZuIso {quelle, ziel} → {datei, bytes}                           (lang)
     //   isoSchreiben {teile: [{ziel, quelle}], start, ziel, name} → {datei, bytes, startfaehig}  (lang)

@@ -86,6 +86,12 @@ namespace TallaNex.Kern
                 return await annahme.ConfigureAwait(false);
             }
         }
+
+        extension(Volatile)
+        {
+            /// <summary>Lesen über einen Nur-lesen-Verweis: .NET Framework kennt nur die Form mit ref.</summary>
+            public static int Read(in int ort) => Volatile.Read(ref System.Runtime.CompilerServices.Unsafe.AsRef(in ort));
+        }
     }
 }
 

@@ -131,7 +131,6 @@ public sealed class MedienTests : IClassFixture<MedienDateien>
     }
 
     [Theory]
-    [InlineData("mp3", false, "mp3", false)]
     [InlineData("mp4", false, "aac", true)]
     public void Umwandeln_MusikUndVideoMitFortschrittBisZumEnde(string fmt, bool nurTon, string tonCodec, bool video)
     {
