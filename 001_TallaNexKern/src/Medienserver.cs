@@ -290,6 +290,8 @@ public sealed class MedienServer : IDisposable
         // Cancelling first ends the accept loop and pending reads and writes before the listener
         // stops.
         ende.Cancel();
+        // A stopped server must not stay the one that others hand out addresses for.
+        if (Aktiv == this) Aktiv = null;
         try { l.Stop(); } catch { }
         // Conversions still running would otherwise outlive the server.
         foreach (var p in laufend.Values) { try { p.Kill(entireProcessTree: true); } catch { } }
