@@ -36,14 +36,14 @@ function aufbauArchiv(bereit) {
   if (a.modus === 'packen') kleinPacken(a);
   else if (a.modus === 'entpacken') kleinEntpacken(a);
   else if (a.modus === 'konfig' || a.modus === 'neu') packDialogZeigen(a.dateien, a.modus);
-  else { groesse('archiv'); zeige('archiv'); if (a.dateien[0]) oeffnen(a.dateien[0]); }
+  else { fensterGroesse('archiv'); zeige('archiv'); if (a.dateien[0]) archivOeffnen(a.dateien[0]); }
 }
 
 /** Fenstergröße je Ansicht; danach passt das Fenster sich an, wenn der Seite Platz fehlt. */
-function groesse(art) {
-  rpc('fenster.archivGroesse', { art }).then(() => setTimeout(passen, 150)).catch(() => {});
+function fensterGroesse(art) {
+  rpc('fenster.archivGroesse', { art }).then(() => setTimeout(archivPassen, 150)).catch(() => {});
 }
-function passen() {
+function archivPassen() {
   const d = document.documentElement;
   const dw = Math.max(0, d.scrollWidth - window.innerWidth), dh = Math.max(0, d.scrollHeight - window.innerHeight)
     + Math.max(0, $('inhalt').scrollHeight - $('inhalt').clientHeight);
@@ -54,7 +54,7 @@ function passen() {
 function archivDialog() {
   const s = new Abschnitt('archiv', 'Archiv');
   const pfad = s.pfad('datei', 'Archiv', 'datei', ARCHIV_FILTER);
-  pfad.knoten.addEventListener('change', () => oeffnen(pfad.wert()));
+  pfad.knoten.addEventListener('change', () => archivOeffnen(pfad.wert()));
   const tab = el('table', { id: 'arBaum' });
   const auswahl = () => [...tab.querySelectorAll('tr.gewaehlt')].map(r => r.dataset.pfad);
   s.zeile(
@@ -68,7 +68,7 @@ function archivDialog() {
       const l = await rpc('dateienWaehlen', { filter: '', mehrere: true }).catch(e => { s.zeigen(e); return null; });
       if (l) hinzu(l);
     } }),
-    s.knopf('Entfernen', 'entfernen', () => ({ pfad: ar.pfad, auswahl: muss(auswahl(), 'Es wurde nichts gewählt.') }), { lang: true, frage: 'Die gewählten Einträge aus dem Archiv entfernen?', danach: () => { oeffnen(ar.pfad); } }),
+    s.knopf('Entfernen', 'entfernen', () => ({ pfad: ar.pfad, auswahl: muss(auswahl(), 'Es wurde nichts gewählt.') }), { lang: true, frage: 'Die gewählten Einträge aus dem Archiv entfernen?', danach: () => { archivOeffnen(ar.pfad); } }),
     el('button', { type: 'button', text: T('Eintrag öffnen'), onclick: () => { const x = auswahl()[0]; if (x) eintragOeffnen(x); } }),
     el('button', { type: 'button', text: T('Neues Archiv'), onclick: () => packDialogZeigen([], 'neu') }));
   s.stufe = s.wahl('stufe', 'Stufe', [['1', 'schnell'], ['2', 'normal'], ['3', 'stark'], ['4', 'maximal']]);
@@ -76,11 +76,11 @@ function archivDialog() {
   s.knoten.append(tab);
   s.ende();
   ar.tab = tab; ar.s = s;
-  s.gezogen = dateien => { if (!ar.pfad || /\.(glxb|zip|7z|rar)$/i.test(dateien[0]) && dateien.length === 1) oeffnen(dateien[0]); else hinzu(dateien); };
+  s.gezogen = dateien => { if (!ar.pfad || /\.(glxb|zip|7z|rar)$/i.test(dateien[0]) && dateien.length === 1) archivOeffnen(dateien[0]); else hinzu(dateien); };
 
   async function hinzu(dateien) {
     const d = await s.ausfuehren('hinzufuegen', { pfad: muss(ar.pfad, 'Keine Datei gewählt.'), dateien, ordner: ar.ordner || '', stufe: Number(s.stufe.wert()) }, { lang: true });
-    if (d) oeffnen(ar.pfad);
+    if (d) archivOeffnen(ar.pfad);
   }
   // Einträge herausziehen: erst still in einen Ordner neben dem Archiv entpacken, dann zieht Windows
   // die Dateien, solange die Maustaste unten ist.
@@ -124,12 +124,12 @@ function baumZeichnen() {
     tab.append(el('tr', { 'data-pfad': e.pfad.replace(/\/$/, ''),
       onclick: ev => { if (!ev.ctrlKey) tab.querySelectorAll('tr.gewaehlt').forEach(r => r.classList.remove('gewaehlt')); ev.currentTarget.classList.toggle('gewaehlt'); ar.ordner = e.ordner ? e.pfad.replace(/\/$/, '') : teile.slice(0, -1).join('/'); },
       ondblclick: () => { if (!e.ordner) eintragOeffnen(e.pfad); } },
-    el('td', { text: '  '.repeat(teile.length - 1) + (e.ordner ? '📁 ' : '') + teile[teile.length - 1] }),
+    el('td', { text: '  '.repeat(teile.length - 1) + teile[teile.length - 1] + (e.ordner ? '/' : '') }),
     el('td', { text: e.ordner ? '' : groesse(e.groesse) }), el('td', { text: e.ordner ? '' : groesse(e.gepackt) }), el('td', { text: e.zeit || '' })));
   }
 }
 
-async function oeffnen(pfad) {
+async function archivOeffnen(pfad) {
   const s = ar.s;
   if (!pfad) return;
   try {
@@ -165,9 +165,9 @@ function packDialog() {
   s.wahl('stufe', 'Stufe', [['1', 'schnell'], ['2', 'normal'], ['3', 'stark'], ['4', 'maximal']]).setzen('2');
   s.liste('dateien', 'Inhalt');
   s.zeile(el('button', { type: 'button', class: 'start', text: T('Packen'), onclick: () => packen(s) }),
-    el('button', { type: 'button', text: T('Archiv öffnen'), onclick: () => { groesse('archiv'); zeige('archiv'); } }));
+    el('button', { type: 'button', text: T('Archiv öffnen'), onclick: () => { fensterGroesse('archiv'); zeige('archiv'); } }));
   s.ende();
-  s.fertig = d => { if (d && d.datei) { groesse('archiv'); zeige('archiv'); oeffnen(d.datei); } };
+  s.fertig = d => { if (d && d.datei) { fensterGroesse('archiv'); zeige('archiv'); archivOeffnen(d.datei); } };
 }
 async function packen(s, danach) {
   const w = s.w();
@@ -182,7 +182,7 @@ async function packen(s, danach) {
 }
 function packDialogZeigen(dateien, modus) {
   const s = abschnitte.packen;
-  groesse('konfig');
+  fensterGroesse('konfig');
   zeige('packen');
   s.f.dateien.setzen(dateien);
   if (dateien[0]) {
@@ -194,12 +194,11 @@ function packDialogZeigen(dateien, modus) {
 // ---------- Die kleine Ansicht: packen oder entpacken mit Fortschritt ----------
 function kleineAnsicht() {
   const s = new Abschnitt('klein', 'Archiv');
-  s.zeile(el('button', { type: 'button', text: T('Abbrechen'), onclick: () => rpc('abbrechen').catch(() => {}) }),
-    el('button', { type: 'button', text: T('Fenster schließen'), onclick: () => rpc('fenster.zu') }));
-  s.ende();
+  s.knoten.append(s.antwortBox);
+  s.zeile(el('button', { type: 'button', text: T('Fenster schließen'), onclick: () => rpc('fenster.zu') }));
 }
 async function kleinPacken(a) {
-  groesse('klein');
+  fensterGroesse('klein');
   const s = zeige('klein');
   const fmt = ar.formate.includes(a.art) || ENDUNG[a.art] ? a.art : 'zip';
   s.knoten.querySelector('h2').textContent = T('Packe') + ' ' + a.dateien.map(dateiname).join(', ') + ' (' + fmt + ')';
@@ -213,7 +212,7 @@ async function kleinPacken(a) {
   await packen(p, () => {});
 }
 async function kleinEntpacken(a) {
-  groesse('klein');
+  fensterGroesse('klein');
   const s = zeige('klein');
   const pfad = a.dateien[0] || '';
   s.knoten.querySelector('h2').textContent = T('Entpacke') + ' ' + dateiname(pfad);
@@ -222,7 +221,7 @@ async function kleinEntpacken(a) {
   // «waehlen»: einen Ordner wählen, sonst der große Dialog
   const z = await rpc('ordnerWaehlen', { vorschlag: ordnerVon(pfad) }).catch(e => { s.zeigen(e); return null; });
   if (z) return s.ausfuehren('entpacken', { pfad, ziel: z }, { lang: true });
-  groesse('archiv'); zeige('archiv'); oeffnen(pfad);
+  fensterGroesse('archiv'); zeige('archiv'); archivOeffnen(pfad);
 }
 
 aufbau.archiv = aufbauArchiv;

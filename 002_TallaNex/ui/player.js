@@ -35,9 +35,9 @@ function aufbauPlayer(bereit) {
   const oben = el('input', { type: 'checkbox', checked: einst.miniOben !== false });
   s.knoten.append(el('div', { class: 'nichtMini' }, cover), v, titel,
     el('div', { class: 'zeile' },
-      el('button', { type: 'button', text: '⏮', title: T('Zurück'), onclick: () => schritt(-1) }), spielKnopf,
-      el('button', { type: 'button', text: '⏭', title: T('Weiter'), onclick: () => schritt(1) }),
-      el('button', { type: 'button', text: '⏹', title: T('Stopp'), onclick: stopp }), lauf, zeit),
+      el('button', { type: 'button', text: '|◀', title: T('Zurück'), onclick: () => schritt(-1) }), spielKnopf,
+      el('button', { type: 'button', text: '▶|', title: T('Weiter'), onclick: () => schritt(1) }),
+      el('button', { type: 'button', text: '■', title: T('Stopp'), onclick: stopp }), lauf, zeit),
     el('div', { class: 'zeile' }, wied, ton, ut,
       el('button', { type: 'button', text: T('Mini-Player'), onclick: () => rpc('fenster.mini').then(miniZeigen) }),
       el('label', {}, oben, ' ' + T('Immer oben'))));
@@ -240,7 +240,7 @@ function aufbauPlayer(bereit) {
     $('kopfText').textContent = '';
     zeichnen(); status();
   }
-  v.addEventListener('play', () => { spielKnopf.textContent = '⏸'; status(); });
+  v.addEventListener('play', () => { spielKnopf.textContent = '❚❚'; status(); });
   v.addEventListener('pause', () => { spielKnopf.textContent = '▶'; status(); });
   v.addEventListener('ended', () => { if (pl.wiederholen === 'einer') spielen(pl.nr); else schritt(1); });
   v.addEventListener('error', () => { if (pl.info) titel.textContent += ' – ' + T('Fehler'); });
