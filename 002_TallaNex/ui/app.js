@@ -66,6 +66,24 @@ const EN = {
   'Nach Updates suchen': 'Check for updates', 'Update laden': 'Download update', 'Update starten': 'Start update',
   'Was ist neu': 'What is new', 'Hilfe': 'Help', 'Neuer Ordner': 'New folder', 'Zur Liste': 'To the list',
   'Gewählte': 'Selected', 'Alle': 'All', 'Keine Datei gewählt.': 'No file chosen.',
+  'Einträge': 'entries', 'Treffer': 'hits', 'Cover gefunden': 'Cover found', 'Tage': 'days', 'Neue Version': 'New version',
+  'Die Testzeit ist abgelaufen.': 'The trial has ended.', 'Aktuell': 'Up to date', 'nicht beschreibbar': 'not writable',
+  'Unterbrochen': 'Interrupted', 'Standard': 'default', 'Größe': 'Size', 'gepackt': 'packed', 'Datum': 'Date',
+  'Es wurden keine Dateien gewählt.': 'No files were chosen.', 'Es wurde kein Ziel genannt.': 'No target was given.',
+  'Es wurde nichts gewählt.': 'Nothing was chosen.', 'Es wurde noch kein Laufwerk gewählt.': 'No drive was chosen yet.',
+  'Es wurde kein Abbild gewählt.': 'No image was chosen.', 'Es wurde keine Platte gewählt.': 'No disk was chosen.',
+  'Bitte einen gültigen Pfad angeben.': 'Please give a valid path.', 'Es wurden keine Videos gewählt.': 'No videos were chosen.',
+  'Es wurde nichts angegeben.': 'Nothing was given.', 'Es wurde keine Einstellung genannt.': 'No setting was named.',
+  'Die Disc wirklich löschen?': 'Really erase the disc?', 'Alles auf der Platte wird überschrieben. Weiter?': 'Everything on the disk will be overwritten. Continue?',
+  'Die Partitionstabelle wird umgeschrieben. Weiter?': 'The partition table will be rewritten. Continue?',
+  'Die Partition wird verschoben. Weiter?': 'The partition will be moved. Continue?', 'Das Ziel wird überschrieben. Weiter?': 'The target will be overwritten. Continue?',
+  'Die Zielplatte wird überschrieben. Weiter?': 'The target disk will be overwritten. Continue?',
+  'Die Daten werden unwiederbringlich überschrieben. Weiter?': 'The data will be overwritten for good. Continue?',
+  'Die Platte wird umgeschrieben. Weiter?': 'The disk will be rewritten. Continue?', 'Die Partition wird formatiert. Weiter?': 'The partition will be formatted. Continue?',
+  'Die Lizenz auf diesem Rechner freigeben?': 'Release the licence on this computer?',
+  'TallaNex wird beendet und das Update gestartet. Weiter?': 'TallaNex will quit and start the update. Continue?',
+  'TallaNex: virtuelle Laufwerke, Brennen, ISO, Rippen, Umwandeln, Video-DVD, Blu-ray, USB-Sticks, Partitionen, Tags und Cover. Links ein Abschnitt je Aufgabe; Dateien lassen sich auf die Liste des offenen Abschnitts ziehen.':
+    'TallaNex: virtual drives, burning, ISO, ripping, converting, video DVD, Blu-ray, USB sticks, partitions, tags and covers. On the left one section per task; files can be dropped onto the list of the open section.',
 };
 function T(s) { return sprache === 'en' && EN[s] || s; }
 

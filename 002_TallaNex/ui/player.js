@@ -23,7 +23,7 @@ function aufbauPlayer(bereit) {
   $('menue').style.display = 'none';
   const s = new Abschnitt('player', 'Playlist');
   s.knoten.querySelector('h2').classList.add('nichtMini');
-  const v = el('video', { id: 'pVideo', preload: 'auto', playsinline: true });
+  const v = el('video', { id: 'pVideo', preload: 'auto', playsinline: true, crossorigin: 'anonymous' });
   const cover = el('img', { id: 'cover', alt: '', style: 'display:none' });
   const titel = el('div', { id: 'pTitel', text: T('Es spielt gerade nichts.') });
   const zeit = el('span', { id: 'pZeit', text: '0:00 / 0:00' });
