@@ -59,14 +59,14 @@ const EN = {
   'Volumes (start:länge, …)': 'Volumes (start:length, …)', 'Dynamisch zu Basis': 'Dynamic to basic',
   'Dateisystem': 'File system', 'Formatieren': 'Format', 'Startsektor': 'Boot sector', 'Seriennummer': 'Serial number',
   'Seriennummer setzen': 'Set serial number', 'Startsektor anpassen': 'Fit boot sector',
-  'Info lesen': 'Read info', 'Tags schreiben': 'Write tags', 'Bild (Datei)': 'Picture (file)', 'Nur Text': 'Text only',
+  'Info lesen': 'Read info', 'Tags schreiben': 'Write tags', 'Bild (Datei)': 'Picture (file)', 'Titel, Künstler, Album und Jahr schreiben': 'Write title, artist, album and year',
   'Cover-Daten': 'Cover data', 'Cover suchen': 'Search covers', 'Cover einbetten': 'Embed covers',
   'Vorhandene ersetzen': 'Replace existing', 'Cover im Hintergrund holen': 'Fetch covers in the background',
   'Stand': 'Status', 'Schlüssel': 'Key', 'Aktivieren': 'Activate', 'Freigeben': 'Release',
   'Nach Updates suchen': 'Check for updates', 'Update laden': 'Download update', 'Update starten': 'Start update',
   'Was ist neu': 'What is new', 'Hilfe': 'Help', 'Neuer Ordner': 'New folder', 'Zur Liste': 'To the list',
   'Gewählte': 'Selected', 'Alle': 'All', 'Keine Datei gewählt.': 'No file chosen.',
-  'Einträge': 'entries', 'Treffer': 'hits', 'Cover gefunden': 'Cover found', 'Tage': 'days', 'Neue Version': 'New version',
+  'Kennung': 'Id', 'Nr.': 'No.', 'Einträge': 'entries', 'Treffer': 'hits', 'Cover gefunden': 'Cover found', 'Tage': 'days', 'Neue Version': 'New version',
   'Die Testzeit ist abgelaufen.': 'The trial has ended.', 'Aktuell': 'Up to date', 'nicht beschreibbar': 'not writable',
   'Unterbrochen': 'Interrupted', 'Standard': 'default', 'Größe': 'Size', 'gepackt': 'packed', 'Datum': 'Date',
   'Es wurden keine Dateien gewählt.': 'No files were chosen.', 'Es wurde kein Ziel genannt.': 'No target was given.',
@@ -301,7 +301,11 @@ class Abschnitt {
       catch (e) { this.zeigen(e); }
     };
     f.laden = laden;
-    f.knoten.parentNode.append(
+    // ohne Liste (oder für einen anderen Brenner) die Kennung von Hand
+    const hand = el('input', { type: 'text', size: 8, placeholder: T('Kennung') });
+    const wahl = f.wert;
+    f.wert = () => hand.value.trim() || wahl();
+    f.knoten.parentNode.append(hand,
       el('button', { type: 'button', text: T('Aktualisieren'), onclick: laden }),
       el('button', { type: 'button', text: T('Auswerfen'), onclick: () => this.senden('auswerfen', { id: f.wert() }) }),
       el('button', { type: 'button', text: T('Einfahren'), onclick: () => this.senden('schliessen', { id: f.wert() }) }));
@@ -319,7 +323,10 @@ class Abschnitt {
     };
     intern.addEventListener('change', laden);
     f.intern = () => intern.checked;
-    f.knoten.parentNode.append(el('button', { type: 'button', text: T('Aktualisieren'), onclick: laden }), intern, el('span', { text: T('Interne Platten zeigen') }));
+    const hand = el('input', { type: 'number', min: 0, style: 'width:70px', placeholder: T('Nr.') });
+    const wahl = f.wert;
+    f.wert = () => hand.value.trim() || wahl();
+    f.knoten.parentNode.append(hand,el('button', { type: 'button', text: T('Aktualisieren'), onclick: laden }), intern, el('span', { text: T('Interne Platten zeigen') }));
     this.beimZeigen(laden);
     an('geraete', () => { if (offenerAbschnitt === this) laden(); });
     return f;
@@ -661,20 +668,19 @@ function abschnittUmwandeln() {
 function abschnittDvd(bd) {
   const s = new Abschnitt(bd ? 'bluray' : 'dvd', bd ? 'Blu-ray' : 'Video-DVD');
   s.liste('dateien', 'Dateien', MEDIEN_FILTER);
-  const z = s.wahl('ziel', bd ? 'Ziel der Blu-ray' : 'Ziel der DVD', bd ? [['ordner', 'Ordner']] : [['ordner', 'Ordner'], ['iso', 'ISO-Datei']]);
+  s.wahl('ziel', bd ? 'Ziel der Blu-ray' : 'Ziel der DVD', (bd ? [['ordner', 'Ordner']] : [['ordner', 'Ordner'], ['iso', 'ISO-Datei']]).concat([['brenner', 'Brenner']]));
   s.pfad('pfad', 'Ziel', 'ordner');
   s.text('name', 'Name der Disc', bd ? 'BLURAY' : 'DVD');
   if (!bd) s.haken('pal', 'PAL (sonst NTSC)', true);
   s.zahl('platz', 'Platz (Bytes)', bd ? 25000000000 : 4700000000);
   s.gruppe('Brenner');
-  const br = s.brenner('brenner');
+  s.brenner('brenner');
   s.zahl('tempo', 'Tempo (0 = höchstes)', 0);
   s.haken('auswerfen', 'Danach auswerfen', true);
-  // die Brenner stehen neben «Ordner» und «ISO» als Ziel zur Wahl
-  const alt = br.laden;
-  br.laden = async () => { await alt(); z.optionen((bd ? [['ordner', 'Ordner']] : [['ordner', 'Ordner'], ['iso', 'ISO-Datei']]).concat([...br.knoten.options].map(o => [o.value, o.textContent]))); };
+  // Ziel: ein Ordner, eine ISO-Datei (DVD) oder die Kennung des gewählten Brenners
   s.zeile(s.knopf(bd ? 'Blu-ray erstellen' : 'DVD erstellen', bd ? 'bdErstellen' : 'dvdErstellen', w => {
-    const p = { ziel: w.ziel, pfad: w.ziel === 'ordner' || w.ziel === 'iso' ? muss(w.pfad, 'Bitte einen gültigen Pfad angeben.') : '', dateien: muss(w.dateien, 'Es wurden keine Videos gewählt.'), platz: w.platz || undefined, name: w.name, tempo: w.tempo || 0, auswerfen: w.auswerfen };
+    const ziel = w.ziel === 'brenner' ? muss(w.brenner, 'Es wurde noch kein Laufwerk gewählt.') : w.ziel;
+    const p = { ziel, pfad: ziel === 'ordner' || ziel === 'iso' ? muss(w.pfad, 'Bitte einen gültigen Pfad angeben.') : '', dateien: muss(w.dateien, 'Es wurden keine Videos gewählt.'), platz: w.platz || undefined, name: w.name, tempo: w.tempo || 0, auswerfen: w.auswerfen };
     if (!bd) p.pal = w.pal;
     return p;
   }, { lang: true }));
@@ -794,7 +800,7 @@ function abschnittTags() {
   s.text('album', 'Album', '');
   s.text('jahr', 'Jahr', '');
   s.pfad('bild', 'Bild (Datei)', 'datei', 'Bilder|*.jpg;*.jpeg;*.png|Alle Dateien|*.*');
-  s.haken('text', 'Nur Text', false);
+  s.haken('text', 'Titel, Künstler, Album und Jahr schreiben', true);
   s.zeile(s.knopf('Tags schreiben', 'tagsSchreiben', w => ({ pfad: muss(w.pfad, 'Keine Datei gewählt.'), text: w.text, titel: w.titel, kuenstler: w.kuenstler, album: w.album, jahr: w.jahr, bild: w.bild })));
   s.gruppe('Cover suchen');
   const treffer = el('div');
