@@ -66,7 +66,7 @@ const EN = {
   'Nach Updates suchen': 'Check for updates', 'Update laden': 'Download update', 'Update starten': 'Start update',
   'Was ist neu': 'What is new', 'Hilfe': 'Help', 'Neuer Ordner': 'New folder', 'Zur Liste': 'To the list',
   'Gewählte': 'Selected', 'Alle': 'All', 'Keine Datei gewählt.': 'No file chosen.',
-  'Kennung': 'Id', 'Nr.': 'No.', 'Einträge': 'entries', 'Treffer': 'hits', 'Cover gefunden': 'Cover found', 'Tage': 'days', 'Neue Version': 'New version',
+  'Dauer': 'Length', 'Kennung': 'Id', 'Nr.': 'No.', 'Einträge': 'entries', 'Treffer': 'hits', 'Cover gefunden': 'Cover found', 'Tage': 'days', 'Neue Version': 'New version',
   'Die Testzeit ist abgelaufen.': 'The trial has ended.', 'Aktuell': 'Up to date', 'nicht beschreibbar': 'not writable',
   'Unterbrochen': 'Interrupted', 'Standard': 'default', 'Größe': 'Size', 'gepackt': 'packed', 'Datum': 'Date',
   'Es wurden keine Dateien gewählt.': 'No files were chosen.', 'Es wurde kein Ziel genannt.': 'No target was given.',
@@ -302,7 +302,7 @@ class Abschnitt {
     };
     f.laden = laden;
     // ohne Liste (oder für einen anderen Brenner) die Kennung von Hand
-    const hand = el('input', { type: 'text', size: 8, placeholder: T('Kennung') });
+    const hand = el('input', { type: 'text', style: 'flex:none;min-width:0;width:90px', placeholder: T('Kennung') });
     const wahl = f.wert;
     f.wert = () => hand.value.trim() || wahl();
     f.knoten.parentNode.append(hand,
@@ -362,8 +362,9 @@ class Abschnitt {
     box.textContent = '';
     box.classList.toggle('fehler', x instanceof Error);
     box.append(x instanceof Error ? x.message : String(x));
-    const ziel = d && typeof d === 'object' && !Array.isArray(d) && [d.ordner, d.ziel, d.datei].find(v => typeof v === 'string' && /^([A-Za-z]:|\/|\\\\)/.test(v));
+    const ziel = d && typeof d === 'object' && !Array.isArray(d) && [d.ziel, d.datei, d.ordner].find(v => typeof v === 'string' && /^([A-Za-z]:|\/|\\\\)/.test(v));
     if (ziel) box.append(' ', el('button', { type: 'button', text: T('Öffnen'), onclick: () => rpc('oeffnen', { pfad: ziel }).catch(e => this.zeigen(e)) }));
+    if (box.scrollIntoView && box.textContent) box.scrollIntoView({ block: 'nearest' });
   }
 }
 

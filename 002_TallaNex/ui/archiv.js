@@ -145,7 +145,9 @@ async function archivOeffnen(pfad) {
 }
 
 async function eintragOeffnen(eintrag) {
-  try { await rpc('eintragOeffnen', { pfad: ar.pfad, eintrag }); } catch (e) { ar.s.zeigen(e); }
+  // mit dem Elternordner als Basis, damit die Datei selbst (nicht ihr oberster Ordner) herauskommt
+  const basis = eintrag.includes('/') ? eintrag.slice(0, eintrag.lastIndexOf('/')) : '';
+  try { await rpc('eintragOeffnen', { pfad: ar.pfad, eintrag, basis }); } catch (e) { ar.s.zeigen(e); }
 }
 
 async function inArchivOrdner(s, pfad, auswahl) {

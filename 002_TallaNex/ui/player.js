@@ -136,7 +136,7 @@ function aufbauPlayer(bereit) {
     zeichnen();
     try {
       const d = await rpc('titel', { dateien });
-      (d && d.titel || []).forEach((t, i) => Object.assign(pl.liste[anfang + i] || {}, t));
+      (d && d.titel || []).forEach((t, i) => { const x = pl.liste[anfang + i]; if (x) Object.assign(x, t, { titel: t.titel || x.titel }); });
       zeichnen();
       // Cover der Musik im Hintergrund holen; das Ereignis «cover» meldet jeden Treffer.
       const musik = (d && d.titel || []).filter(t => !t.video && !t.fehler);
@@ -201,8 +201,8 @@ function aufbauPlayer(bereit) {
       pl.info = x.discNr ? await rpc('discTitel', { pfad: x.pfad, nr: x.discNr }) : await rpc('abspielen', { pfad: x.pfad });
     } catch (e) { titel.textContent = e.message; x.fehler = e.message; zeichnen(); return; }
     const i2 = pl.info;
-    titel.textContent = (i2.kuenstler ? i2.kuenstler + ' – ' : '') + (i2.titel || x.titel) + (i2.album ? ' · ' + i2.album : '') + (i2.info ? '  (' + i2.info + ')' : '');
-    $('kopfText').textContent = i2.titel || x.titel || '';
+    titel.textContent = (i2.kuenstler ? i2.kuenstler + ' – ' : '') + (i2.titel || x.titel || dateiname(x.pfad)) + (i2.album ? ' · ' + i2.album : '') + (i2.info ? '  (' + i2.info + ')' : '');
+    $('kopfText').textContent = i2.titel || x.titel || dateiname(x.pfad);
     ton.textContent = ''; ton.append(el('option', { value: '', text: T('Tonspur') + ': ' + T('Standard') }));
     for (const t of i2.tonspuren || []) ton.append(el('option', { value: t.nr, text: [t.nr, t.sprache, t.titel, t.codec, t.kanaele ? t.kanaele + 'ch' : ''].filter(y => y).join(' ') }));
     ut.textContent = ''; ut.append(el('option', { value: '', text: T('Untertitel') + ': ' + T('aus') }));
