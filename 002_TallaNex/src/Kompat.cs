@@ -43,7 +43,9 @@ internal static class Kompat
         protected override void InsertItem(int index, string item)
         {
             base.InsertItem(index, item);
-            info.Arguments = string.Join(" ", this.Select(Zitat));
+            // Ein Auflister «ArgumentList = { … }» holt die Liste für jedes Element neu: anhängen,
+            // nicht ersetzen.
+            info.Arguments = string.IsNullOrEmpty(info.Arguments) ? Zitat(item) : info.Arguments + " " + Zitat(item);
         }
 
         private static string Zitat(string a) =>
