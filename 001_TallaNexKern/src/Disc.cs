@@ -849,15 +849,7 @@ public static class Disc
         public AbbildAblage(string pfad)
         {
             datei = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16);
-            try
-            {
-                // UDF mit ISO-9660-Rückfall, wie Platten.Lesen
-                DiscUtils.DiscFileSystem? gefunden = null;
-                try { if (DiscUtils.Udf.UdfReader.Detect(datei)) { datei.Position = 0; gefunden = new DiscUtils.Udf.UdfReader(datei); } }
-                catch { }
-                if (gefunden == null) { datei.Position = 0; gefunden = new DiscUtils.Iso9660.CDReader(datei, true); }
-                fs = gefunden;
-            }
+            try { fs = Platten.Lesen(datei); }
             catch { datei.Dispose(); throw; }
             string bez = "";
             try { bez = fs.VolumeLabel?.Trim() ?? ""; } catch { }

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json.Nodes;
 using TallaNex.Kern;
 
@@ -62,27 +61,18 @@ public sealed class DienstTests : IDisposable
         return a["d"];
     }
 
-    private static void Ffmpeg(string args)
-    {
-        using var p = Process.Start(new ProcessStartInfo("ffmpeg", "-hide_banner -loglevel error -y " + args)
-            { RedirectStandardError = true, UseShellExecute = false })!;
-        p.StandardError.ReadToEnd();
-        p.WaitForExit();
-        Assert.Equal(0, p.ExitCode);
-    }
-
     private string Ton(string name, int sekunden = 2)
     {
         var f = Pfad(name);
-        Ffmpeg($"-f lavfi -i sine=frequency=440:duration={sekunden} -metadata title=Ton -metadata artist=Test \"{f}\"");
+        MedienDateien.Ff("-f", "lavfi", "-i", $"sine=frequency=440:duration={sekunden}", "-metadata", "title=Ton", "-metadata", "artist=Test", f);
         return f;
     }
 
     private string Video(string name, int sekunden = 2)
     {
         var f = Pfad(name);
-        Ffmpeg($"-f lavfi -i testsrc=size=320x240:rate=25:duration={sekunden} -f lavfi -i sine=duration={sekunden} " +
-               $"-c:v libx264 -pix_fmt yuv420p -c:a aac -shortest \"{f}\"");
+        MedienDateien.Ff("-f", "lavfi", "-i", $"testsrc=size=320x240:rate=25:duration={sekunden}", "-f", "lavfi", "-i", $"sine=duration={sekunden}",
+            "-c:v", "libx264", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", f);
         return f;
     }
 
