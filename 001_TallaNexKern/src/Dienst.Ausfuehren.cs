@@ -337,7 +337,8 @@ public sealed partial class Dienst
                 return await Lauf("ueberschreiben", t =>
                 {
                     using var g = Geraet(p, "nr");
-                    return Engine.Ueberschreiben(g, (long?)p["start"] ?? 0, (long?)p["laenge"] ?? g.Groesse / g.Sektor,
+                    // Die Seite zählt in Sektoren, Engine.Ueberschreiben in Bytes.
+                    return Engine.Ueberschreiben(g, ((long?)p["start"] ?? 0) * g.Sektor, ((long?)p["laenge"] ?? g.Groesse / g.Sektor) * g.Sektor,
                         (string?)p["verfahren"] ?? "null", (ph, a, b) => Fortschritt(ph, a, b, null), t);
                 });
             case "dynamischZuBasis":

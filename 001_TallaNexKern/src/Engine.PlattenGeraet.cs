@@ -109,7 +109,7 @@ public static partial class Engine
         }
 
         [DllImport("kernel32.dll", SetLastError = true)]
-        static extern bool ReadFile(SafeFileHandle h, byte* puffer, int anzahl, out int gelesen, NativeOverlapped* ov);
+        internal static extern bool ReadFile(SafeFileHandle h, byte* puffer, int anzahl, out int gelesen, NativeOverlapped* ov);
 
         [DllImport("kernel32.dll", SetLastError = true)]
         static extern bool WriteFile(SafeFileHandle h, byte* puffer, int anzahl, out int geschrieben, NativeOverlapped* ov);

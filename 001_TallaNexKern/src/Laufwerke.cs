@@ -53,7 +53,7 @@ public sealed class Laufwerke
             // keeps concurrent read-modify-write cycles on the shared array from losing updates.
             var d = einst.Alle()["laufwerke"] as JsonArray ?? new JsonArray();
             while (d.Count < 4) d.Add(new JsonObject());
-            d[nr - 1] = o;
+            d[nr - 1] = o.DeepClone();
             einst.Setzen("laufwerke", d);
         }
     }

@@ -40,7 +40,9 @@ public static class Platten
                 liste.Add((vol, Hilfen.Buchstaben(vol)));
             }
         }
-        var windowsPlatte = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows))?[..1].ToUpperInvariant() ?? "C";
+        // Mono nennt außerhalb von Windows keinen Windows-Ordner; dann gilt C wie ohne Wurzel.
+        var windowsOrdner = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        var windowsPlatte = windowsOrdner == "" ? "C" : Path.GetPathRoot(windowsOrdner)?[..1].ToUpperInvariant() ?? "C";
 
         var ergebnis = new List<Platte>();
         // PhysicalDrive numbers up to 63 are tried. Numbers that cannot be opened, or report no

@@ -138,7 +138,6 @@ public static class Rippen
             throw new Exception($"Im Laufwerk liegt keine lesbare Disc ({Fehlertext()}).");
         laenge = laenge / DatenSektor * DatenSektor;
 
-        using var quelle = new FileStream(h, FileAccess.Read, 1);
         var aus = new FileStream(ziel, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
         var puffer = new byte[Block];
         long pos = 0, fehler = 0, amStueck = 0;
@@ -150,7 +149,7 @@ public static class Rippen
             {
                 t.ThrowIfCancellationRequested();
                 int n = (int)Math.Min(Block, laenge - pos);
-                if (Lesen(quelle, pos, puffer, 0, n))
+                if (Lesen(h, pos, puffer, 0, n))
                     amStueck = 0;
                 else
                 {
@@ -158,7 +157,7 @@ public static class Rippen
                     for (int o = 0; o < n; o += DatenSektor)
                     {
                         t.ThrowIfCancellationRequested();
-                        if (Lesen(quelle, pos + o, puffer, o, DatenSektor) || Lesen(quelle, pos + o, puffer, o, DatenSektor))
+                        if (Lesen(h, pos + o, puffer, o, DatenSektor) || Lesen(h, pos + o, puffer, o, DatenSektor))
                         {
                             amStueck = 0;
                             continue;
@@ -251,24 +250,20 @@ public static class Rippen
         return aus[4] == 1;
     }
 
-    private static bool Lesen(FileStream quelle, long pos, byte[] puffer, int ab, int anzahl)
+    /// <summary>Liest mit ReadFile an der Stelle im OVERLAPPED, wie Engine.PlattenGeraet.</summary>
+    private static unsafe bool Lesen(SafeFileHandle h, long pos, byte[] puffer, int ab, int anzahl)
     {
-        try
+        fixed (byte* p = puffer)
         {
-            quelle.Position = pos;
             int n = 0;
             while (n < anzahl)
             {
-                int k = quelle.Read(puffer, ab + n, anzahl - n);
-                if (k <= 0)
+                var ov = new NativeOverlapped { OffsetLow = (int)(pos + n), OffsetHigh = (int)((pos + n) >> 32) };
+                if (!Engine.PlattenGeraet.ReadFile(h, p + ab + n, anzahl - n, out int k, &ov) || k <= 0)
                     return false;
                 n += k;
             }
             return true;
-        }
-        catch (IOException)
-        {
-            return false;
         }
     }
 }
