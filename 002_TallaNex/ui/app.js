@@ -537,7 +537,7 @@ function abschnittAbbild() {
   s.pfad('pfad', 'Abbild', 'datei', ABBILD_FILTER);
   const tab = el('table');
   s.zeile(s.knopf('Erkennen', 'abbildErkennen', w => ({ pfad: muss(w.pfad, 'Keine Datei gewählt.') })),
-    s.knopf('Öffnen', 'abbildOeffnen', w => ({ pfad: muss(w.pfad, 'Keine Datei gewählt.') }), { lang: true, danach: d => {
+    s.oeffnenKnopf = s.knopf('Öffnen', 'abbildOeffnen', w => ({ pfad: muss(w.pfad, 'Keine Datei gewählt.') }), { lang: true, danach: d => {
       tab.textContent = '';
       s.inhalt = (d && d.eintraege) || [];
       for (const e of s.inhalt) tab.append(el('tr', {}, el('td', {}, el('input', { type: 'checkbox', value: e.pfad })),
@@ -881,7 +881,7 @@ async function aufrufHaupt(a) {
   if (!s) return;
   if (s.fuellen && datei) s.fuellen(datei);
   // Ein Abbild zum Bearbeiten wird gleich geöffnet, eines zum Umwandeln bekommt sein Ziel.
-  if (a.aktion === 'bearbeiten') s.ausfuehren('abbildOeffnen', { pfad: datei }, { lang: true });
+  if (a.aktion === 'bearbeiten') s.oeffnenKnopf.click();
   if (a.aktion === 'umwandeln') s.f.iso.setzen(ohneEndung(datei) + '.iso');
   if (a.aktion === 'isoOrdner') s.f.ziel.setzen(datei.replace(/[\\/]+$/, '') + '.iso');
   if (a.aktion === 'rippen') s.titelKnopf.click();

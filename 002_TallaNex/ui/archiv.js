@@ -28,7 +28,7 @@ function aufbauArchiv(bereit) {
   $('menue').style.display = 'none';
   $('lBeenden').style.display = 'none';
   const a = aufrufFelder((bereit && bereit.auftrag) || {});
-  rpc('archivFormate').then(l => { ar.formate = l || ar.formate; (ar.formatWahl || []).forEach(f => f.optionen(ar.formate.map(x => [x, x]))); }).catch(() => {});
+  ar.formateDa = rpc('archivFormate').then(l => { ar.formate = l || ar.formate; (ar.formatWahl || []).forEach(f => f.optionen(ar.formate.map(x => [x, x]))); }).catch(() => {});
   ar.formatWahl = [];
   archivDialog();
   packDialog();
@@ -209,6 +209,8 @@ async function kleinPacken(a) {
   p.f.dateien.setzen(a.dateien);
   p.f.name.setzen(a.dateien.length === 1 ? ohneEndung(dateiname(a.dateien[0])) : dateiname(ordnerVon(a.dateien[0])));
   p.f.ort.setzen(ordnerVon(a.dateien[0]));
+  // die Formatwahl kennt 7z und rar erst mit der Antwort auf archivFormate
+  await ar.formateDa;
   p.f.format.setzen(fmt);
   p.antwortBox = s.antwortBox;
   await packen(p, () => {});
