@@ -538,7 +538,7 @@ public static class Abbild
             // Found boot files are passed on so the built ISO can be bootable; the lists are
             // searched in order and the first match wins.
             Iso.Schreiben(ziel, Bezeichnung(name), liste, vorab.Boot, vorab.Efi, (a, g) => melden?.Invoke("iso", a, g), abbruch);
-            return name;
+            return Bezeichnung(name);
         }
         finally { Hilfen.Weg(arbeit); }
     }

@@ -31,15 +31,19 @@ public static class Archiv
 		}
 
 		string typ = Path.GetFileName(archiv).ToLowerInvariant();
-		// Einzeln komprimierte Dateien (.gz, .bz2, .xz, .lz ohne tar) gleich mit dem Leser öffnen.
-		bool einzeln = typ.EndsWith(".gz") && !typ.EndsWith(".tar.gz") || typ.EndsWith(".bz2") && !typ.EndsWith(".tar.bz2")
+		// Einzeln komprimierte Dateien (.gz, .bz2, .xz, .lz ohne tar) gleich mit dem Leser öffnen, ebenso jedes tar.gz:
+		// ArchiveFactory sieht darin nur einen Eintrag ohne Namen.
+		bool einzeln = typ.EndsWith(".gz") || typ.EndsWith(".tgz") || typ.EndsWith(".bz2") && !typ.EndsWith(".tar.bz2")
 				|| typ.EndsWith(".xz") && !typ.EndsWith(".tar.xz") || typ.EndsWith(".lz") && !typ.EndsWith(".tar.lz");
 		if (!einzeln)
 		{
+			// Erst nach dem Öffnen ist ein Fehler einer des Inhalts und kein unbekanntes Archiv.
+			bool offen = false;
 			try
 			{
 				using var archiv1 = ArchiveFactory.Open(archiv);
 				var eintraege = archiv1.Entries.ToList();
+				offen = true;
 				long gesamt1 = eintraege.Where(e => !e.IsDirectory).Sum(e => e.Size);
 				long fertig = 0;
 				// Encrypted entries are rejected before anything is written, so no partial output
@@ -82,7 +86,7 @@ public static class Archiv
 				}
 				return;
 			}
-			catch (InvalidOperationException) { /* kein bekanntes Archiv, mit dem Leser weiter versuchen */ }
+			catch (InvalidOperationException) when (!offen) { /* kein bekanntes Archiv, mit dem Leser weiter versuchen */ }
 		}
 		// Fortlaufend mit dem Leser entpacken; der Fortschritt folgt der Position in der Quelldatei.
 		using var quelle = File.OpenRead(archiv);

@@ -63,7 +63,9 @@ public static partial class Brenner
                     abbruch.ThrowIfCancellationRequested();
                     titel++;
                     aktuellLaenge = new FileInfo(datei).Length / 2352;
-                    taa.AddAudioTrack(Strom(datei));
+                    var strom = Strom(datei);
+                    // Der Strom hält die Datei offen: gleich nach dem Titel freigeben.
+                    try { taa.AddAudioTrack(strom); } finally { Marshal.ReleaseComObject(strom); }
                     fertigVorher += aktuellLaenge;
                 }
             }

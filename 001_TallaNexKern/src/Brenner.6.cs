@@ -47,8 +47,8 @@ public static partial class Brenner
     /// <summary>Ein IMAPI2-Strom über einer Datei.</summary>
     public static IStream Strom(string datei)
     {
-        // The returned HRESULT is ignored, so on failure the caller gets whatever stream the out
-        // parameter holds.
+        // PreserveSig = false turns a failing HRESULT into an exception, so the caller never gets
+        // an empty stream.
         SHCreateStreamOnFileEx(datei, 0x40, 0, false, System.IntPtr.Zero, out IStream strom);
         return strom;
     }

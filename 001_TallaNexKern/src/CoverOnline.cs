@@ -401,7 +401,9 @@ public static class CoverOnline
         if (File.Exists(ziel)) return ziel;
         var bytes = await Bild(url, abbruch);
         if (bytes == null) return null;
-        await File.WriteAllBytesAsync(ziel, bytes, abbruch);
+        // Erst ganz geschrieben kommt das Bild unter seinen Namen, sonst gälte ein halbes als Vorschau.
+        await File.WriteAllBytesAsync(ziel + ".neu", bytes, abbruch);
+        File.Move(ziel + ".neu", ziel, true);
         return ziel;
     }
 

@@ -59,8 +59,8 @@ public sealed partial class Dienst
         bool pls = pf.EndsWith(".pls", StringComparison.OrdinalIgnoreCase);
         string txt = pf.EndsWith(".m3u", StringComparison.OrdinalIgnoreCase)
             ? File.ReadAllText(pf, Encoding.Latin1) : File.ReadAllText(pf);
-        // M3U8 und PLS (und alles mit Ersatzzeichen) werden als UTF-8 gelesen
-        if ((txt.Contains('�') || pf.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase)) || pls)
+        // M3U8 und PLS (und jede M3U, die als UTF-8 ohne Ersatzzeichen lesbar ist) werden als UTF-8 gelesen
+        if ((!File.ReadAllText(pf).Contains('�') || pf.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase)) || pls)
             txt = File.ReadAllText(pf);
         foreach (var zeile in txt.Split('\n'))
         {

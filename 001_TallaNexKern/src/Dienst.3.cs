@@ -40,18 +40,19 @@ public sealed partial class Dienst
             // A converted archive goes into a fresh work folder. cache marks that this iso is a
             // temporary copy, not the user's file.
             iso = Path.Combine(Hilfen.NeuerArbeitsordner("bearbeiten"), "abbild.iso");
+            // Gleich vermerkt, so räumt AbbildSchliessen den Ordner auch nach Fehler oder Abbruch weg.
+            aIso = iso; aCache = cache = true;
             Abbild.ArchivZuIso(q, iso, new Abbild.Melder(
                 (ph, a, g) => Fortschritt(ph, a, g, null)), t);
-            cache = true;
         }
         else if (knd.Art == "daten" && !knd.Direkt)
         {
             // Ein Abbild, das sich nicht direkt lesen lässt, wird erst zu
             // einem eigenen iso zusammengesetzt.
             iso = Path.Combine(Hilfen.NeuerArbeitsordner("bearbeiten"), "abbild.iso");
+            aIso = iso; aCache = cache = true;
             Abbild.ZuIso(knd, iso, new Abbild.Melder(
                 (ph, a, g) => Fortschritt(ph, a, g, null)), t);
-            cache = true;
         }
         else if (knd.Art != "daten")
         {
@@ -64,8 +65,10 @@ public sealed partial class Dienst
         var strom = new FileStream(iso, FileMode.Open, FileAccess.Read,
             FileShare.Read, 1 << 20);
         aStrom = strom;
-        var fs = Platten.Lesen(strom);
-        // All fields are set together, after the conversion and opening have succeeded. A failure
+        DiscUtils.DiscFileSystem fs;
+        // Lässt sich das Dateisystem nicht lesen, gehen Strom und umgesetztes iso gleich wieder weg.
+        try { fs = Platten.Lesen(strom); } catch { AbbildSchliessen(); throw; }
+        // The remaining fields are set after the conversion and opening have succeeded. A failure
         // before this point leaves no image open.
         aFs = fs; aPfad = q; aIso = iso; aCache = cache;
 

@@ -626,8 +626,8 @@ public sealed partial class Dienst
 
         internal double alj(System.Text.Json.Nodes.JsonObject a)
         {
-            // A title number that is missing or not on the disc gets a weight of 1.0 second.
-            return (this.info.Titel.FirstOrDefault((Disc.Titel x) => x.Nr == (((int?)a["nr"]).GetValueOrDefault()))?.Sekunden).GetValueOrDefault(1.0);
+            // A missing title number means the main title; a number not on the disc gets a weight of 1.0 second.
+            return (this.info.Titel.FirstOrDefault((Disc.Titel x) => x.Nr == ((int?)a["nr"] ?? this.info.Haupt))?.Sekunden).GetValueOrDefault(1.0);
         }
     }
 

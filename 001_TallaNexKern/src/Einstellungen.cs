@@ -37,7 +37,12 @@ public sealed class Einstellungen
             }
             catch { }
         try { daten = File.Exists(datei) ? JsonNode.Parse(File.ReadAllText(datei)) as JsonObject ?? new JsonObject() : new JsonObject(); }
-        catch { daten = new JsonObject(); }
+        catch
+        {
+            // Eine unlesbare Datei überschriebe das nächste Setzen: sie bleibt daneben als .defekt erhalten.
+            daten = new JsonObject();
+            try { File.Copy(datei, datei + ".defekt", true); } catch { }
+        }
     }
 
     public string Ordner { get; }

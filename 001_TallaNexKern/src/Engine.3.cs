@@ -109,8 +109,8 @@ namespace TallaNex.Kern
             foreach (Eintrag e in zuK)
                 Bereich(q, ersatz, e.Start * s, z, plan[e.Start].Item1 * s, e.Laenge * s, melden, abbruch, ref kop, gesamt);
             z.Sichern();
-            // Start sectors are only adjusted when a subset is copied.
-            foreach (Eintrag e in zuK.Where(e => nur != null))
+            // Start sectors are only adjusted for partitions that moved.
+            foreach (Eintrag e in zuK.Where(e => plan[e.Start].Item1 != e.Start))
                 StartsektorAnpassen(z, plan[e.Start].Item1, e.Laenge, s);
             byte[] syslinux = tq.Mbr.ToArray();
             if (!kennungenBehalten)

@@ -106,7 +106,7 @@ public static partial class Engine
                     {
                         Platz = -1, Logisch = true, EbrLba = ebr, MbrTyp = a[4],
                         Start = ebr + BinaryPrimitives.ReadUInt32LittleEndian(a[8..]),
-                        Ende = ebr + BinaryPrimitives.ReadUInt32LittleEndian(a[12..]) - 1,
+                        Ende = ebr + BinaryPrimitives.ReadUInt32LittleEndian(a[8..]) + BinaryPrimitives.ReadUInt32LittleEndian(a[12..]) - 1,
                     });
                     if (w[4] == 0) break;
                     ebr = erw.Start + BinaryPrimitives.ReadUInt32LittleEndian(w[8..]);
@@ -254,6 +254,7 @@ public static partial class Engine
         var e = t.Eintraege.FirstOrDefault(x => x.Start == alterStart)
             ?? throw new Exception("Die Partition steht nicht mehr an dieser Stelle. Bitte neu einlesen.");
         if (e.Erweitert) throw new Exception("Eine erweiterte Partition lässt sich noch nicht verschieben.");
+        if (e.Logisch) throw new Exception("Logische Laufwerke lassen sich noch nicht verschieben.");
         if (neuerStart == alterStart) return new JsonObject { ["verschoben"] = 0 };
 
         long neues = neuerStart + e.Laenge - 1;
@@ -345,12 +346,13 @@ public static partial class Engine
                 }
                 g.Schreiben(p.Neu * s + lesen, span);
                 p.Erledigt += n;
-                // Only reset in memory; without overlap the log is saved every fourth block, so
-                // after a crash up to four blocks are simply copied again, which is harmless
-                // because their source is still intact.
+                // Only reset in memory; with a move distance of four blocks or more the log is
+                // saved every fourth block, so after a crash up to four blocks are simply copied
+                // again, which is harmless because their source is still intact.
                 p.Sicherung = -1;
-                // Den Fortschritt bei Überlappung nach jedem Block, sonst alle vier Blöcke und am Ende sichern.
-                if (ueberlappt || p.Erledigt == gesamt || p.Erledigt / block % 4 == 0)
+                // Den Fortschritt bei weniger als vier Blöcken Abstand nach jedem Block, sonst alle vier Blöcke und am Ende sichern:
+                // sonst läse ein erneutes Kopieren Quellblöcke, die spätere Blöcke schon überschrieben haben.
+                if (versatz < 4L * block || p.Erledigt == gesamt || p.Erledigt / block % 4 == 0)
                 { g.Sichern(); p.Speichern(); }
                 melden("kopieren", p.Erledigt, gesamt);
             }

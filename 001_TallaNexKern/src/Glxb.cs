@@ -109,10 +109,11 @@ public static class Glxb
             var p = roh.TrimEnd('\\', '/');
             if (Directory.Exists(p))
             {
-                var ord = new DirectoryInfo(p);
-                // A drive root has an empty Name, so the path itself, with the colon removed,
+                // "C:" allein wäre der aktuelle Ordner des Laufwerks, daher die Wurzel "C:\".
+                var ord = new DirectoryInfo(p.EndsWith(':') ? p + "\\" : p);
+                // A drive root has no parent, so the path itself, with the colon removed,
                 // becomes the folder name.
-                Ordner(ord, Z(ord.Name == "" ? p.Replace(":", "") : ord.Name));
+                Ordner(ord, Z(ord.Parent == null ? p.Replace(":", "") : ord.Name));
             }
             else if (File.Exists(p))
             {

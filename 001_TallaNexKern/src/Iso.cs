@@ -362,7 +362,7 @@ public static class Iso
             }
             // Pads each file to whole sectors; a zero-length file gets a full 2048-byte sector, as
             // planned.
-            long rest = Math.Max(1, Sektoren(f.Laenge)) * S - f.Laenge;
+            long rest = Math.Max(1L, Sektoren(f.Laenge)) * S - f.Laenge;
             if (rest > 0) fs.Write(new byte[rest]);
         }
         if (fs.Position != anhBeginn * S) throw new InvalidOperationException("Lage Endanker");
@@ -833,7 +833,8 @@ public static class Iso
             BitConverter.GetBytes((ushort)0).CopyTo(b, 34);
             BitConverter.GetBytes(0xFFFFFFFFu).CopyTo(b, 36);
             BitConverter.GetBytes(0xFFFFFFFFu).CopyTo(b, 40);
-            BitConverter.GetBytes(9513u).CopyTo(b, 44);
+            // Rechte je 5 Bit für alle, Gruppe und Besitzer: Ausführen, Lesen, Attribute ändern.
+            BitConverter.GetBytes(13741u).CopyTo(b, 44);
             BitConverter.GetBytes((ushort)links).CopyTo(b, 48);
             BitConverter.GetBytes((ulong)laenge).CopyTo(b, 56);
             BitConverter.GetBytes((ulong)((laenge + S - 1) / S)).CopyTo(b, 64);

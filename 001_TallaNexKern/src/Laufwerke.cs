@@ -302,13 +302,15 @@ public sealed class Laufwerke
 
     public void Entladen(int nr)
     {
-        lock (beschaeftigt) beschaeftigt.Add(nr);
+        // Hat schon Einlegen das Laufwerk markiert, bleibt die Markierung bis zu dessen Ende.
+        bool selbst;
+        lock (beschaeftigt) selbst = beschaeftigt.Add(nr);
         try
         {
             EntladenIntern(nr);
             if (nr <= Anzahl) try { LeerEinlegen(nr); } catch { }
         }
-        finally { lock (beschaeftigt) beschaeftigt.Remove(nr); }
+        finally { if (selbst) lock (beschaeftigt) beschaeftigt.Remove(nr); }
         Geaendert?.Invoke();
     }
 

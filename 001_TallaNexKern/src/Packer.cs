@@ -132,7 +132,8 @@ public static class Packer
 
         try
         {
-            using var ar = ArchiveFactory.Open(archiv);
+            // Gz (auch tar.gz) geht an den Leser: ArchiveFactory sähe darin nur einen Eintrag ohne Namen.
+            using var ar = Fmt(archiv) is "gz" or "tgz" ? throw new InvalidOperationException() : ArchiveFactory.Open(archiv);
             // Every entry is checked before listing, so a partly encrypted archive is refused as a
             // whole.
             if (ar.Entries.Any(static e => e.IsEncrypted))
@@ -229,8 +230,9 @@ public static class Packer
                 if (ziel2 is null) continue;
                 if (e.Ordner) { Directory.CreateDirectory(ziel2); continue; }
                 Directory.CreateDirectory(Path.GetDirectoryName(ziel2)!);
-                using var aus = new FileStream(ziel2, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
-                g.Lesen(e, aus, n => { fertig += n; melden?.Invoke(fertig, gesamt); }, ct);
+                // Erst geschlossen (alles geschrieben), dann die Zeit setzen.
+                using (var aus = new FileStream(ziel2, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
+                    g.Lesen(e, aus, n => { fertig += n; melden?.Invoke(fertig, gesamt); }, ct);
                 try { File.SetLastWriteTimeUtc(ziel2, new DateTime(e.Zeit, DateTimeKind.Utc)); } catch { }
             }
             // Folder times are set only after all files are written, because writing a file into a
@@ -252,7 +254,7 @@ public static class Packer
         IArchive ar;
         try
         {
-            ar = ArchiveFactory.Open(archiv);
+            ar = Fmt(archiv) is "gz" or "tgz" ? throw new InvalidOperationException() : ArchiveFactory.Open(archiv);
         }
         catch (InvalidOperationException)
         {
@@ -457,6 +459,8 @@ public static class Packer
         var liste = Path.Combine(Path.GetTempPath(), "tallanex-liste-" + Guid.NewGuid().ToString("N") + ".txt");
         long gesamt = 0;
         foreach (var p in pfade) gesamt += Directory.Exists(p) ? Groesse(p) : File.Exists(p) ? new FileInfo(p).Length : 0;
+        // Ein schon vorhandenes Archiv (Hinzufügen) bleibt bei einem Abbruch stehen.
+        bool neuesZiel = !File.Exists(ziel);
         try
         {
             // The list file is written as UTF-8 without BOM, one path per line, with trailing
@@ -501,8 +505,8 @@ public static class Packer
         }
         catch (OperationCanceledException)
         {
-            // On cancel, the target file is deleted if it exists.
-            try { if (File.Exists(ziel)) File.Delete(ziel); } catch { }
+            // On cancel, the target file is deleted if this call created it.
+            try { if (neuesZiel && File.Exists(ziel)) File.Delete(ziel); } catch { }
             throw;
         }
         finally { try { File.Delete(liste); } catch { } }
@@ -574,7 +578,7 @@ public static class Packer
             string exe = fmt == "7z" ? SiebenZip ?? throw new Exception("Zum Ändern von 7z-Archiven muss 7-Zip installiert sein.")
                                      : WinRar ?? throw new Exception("Zum Ändern von RAR-Archiven muss WinRAR installiert sein.");
             var si = new ProcessStartInfo(exe) { CreateNoWindow = true, UseShellExecute = false };
-            foreach (var teil in fmt == "7z" ? new[] { "d", "-bso0", "-bse1", "-y", "-r", archiv } : new[] { "d", "-y", "-idcd", archiv })
+            foreach (var teil in fmt == "7z" ? new[] { "d", "-bso0", "-bse1", "-y", archiv } : new[] { "d", "-y", "-idcd", archiv })
                 si.ArgumentList.Add(teil);
             // Archive paths use "/" internally, but both tools are given backslashes.
             foreach (var a in auswahl) si.ArgumentList.Add(a.Replace('/', '\\'));

@@ -244,10 +244,8 @@ public static class Platten
             Archiv.Entpacken(quelle, weg, (a, g) => melden("entpacken", a, g, null), abbruch);
             var funde = Directory.GetFiles(weg, "*", SearchOption.AllDirectories);
             if (funde.Length != 1) throw new Exception("Im Archiv steckt nicht genau ein Abbild. Bitte erst entpacken.");
+            // weg stays the work folder, so the finally block deletes it with all folders below.
             zuSchreiben = funde[0];
-            // After unpacking, weg points to the folder of the single file found, and the finally
-            // block deletes that folder.
-            weg = Path.GetDirectoryName(zuSchreiben);
         }
         using var abbild = new FileStream(zuSchreiben, FileMode.Open, FileAccess.Read, FileShare.Read,
             1024 * 1024, FileOptions.SequentialScan);

@@ -271,7 +271,7 @@ public static class Tags
     private static int Bildart(ReadOnlySpan<byte> d, int ver)
     {
         if (d.Length < 4) return -1;
-        if (ver == 2) return d[4];
+        if (ver == 2) return d.Length > 4 ? d[4] : -1;
         // mt is relative to d[1..], so the terminator sits at 1+mt and the type at 2+mt.
         int mt = d[1..].IndexOf((byte)0);
         return mt >= 0 && 2 + mt < d.Length ? d[2 + mt] : -1;

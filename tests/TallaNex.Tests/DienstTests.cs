@@ -1,3 +1,4 @@
+using System.Text;
 using System.Text.Json.Nodes;
 using TallaNex.Kern;
 
@@ -241,6 +242,14 @@ public sealed class DienstTests : IDisposable
         var m3u = Pfad("liste.m3u8");
         await Ok("m3uSpeichern", new() { ["ziel"] = m3u, ["eintraege"] = new JsonArray(new JsonObject { ["pfad"] = mp4, ["sekunden"] = 2, ["titel"] = "Clip" }) });
         Assert.Equal(mp4, (string)(await Ok("m3uLesen", new() { ["pfad"] = m3u }))!.AsArray()[0]!);
+        // Eine .m3u in UTF-8 ohne BOM mit Umlauten im Weg, und eine in Latin-1
+        var umlaut = Path.Combine(Path.GetDirectoryName(mp4)!, "Lieder ä ö.mp4");
+        File.Copy(mp4, umlaut);
+        foreach (var kodierung in new[] { new UTF8Encoding(false), Encoding.Latin1 })
+        {
+            File.WriteAllText(Pfad("liste.m3u"), "#EXTM3U\r\n" + umlaut + "\r\n", kodierung);
+            Assert.Equal(umlaut, (string)(await Ok("m3uLesen", new() { ["pfad"] = Pfad("liste.m3u") }))!.AsArray()[0]!);
+        }
     }
 
     [Fact]

@@ -59,6 +59,10 @@ public sealed class EinstellungenTests : IDisposable
 
         // Eine kaputte Datei gibt leere Einstellungen statt eines Fehlers
         File.WriteAllText(Path.Combine(dir, "einstellungen.json"), "{kaputt");
-        Assert.Empty(new Einstellungen(dir).Alle());
+        var kaputt = new Einstellungen(dir);
+        Assert.Empty(kaputt.Alle());
+        // und das nächste Setzen überschreibt sie, ohne dass ihr Inhalt verloren ist
+        kaputt.Setzen("sprache", "de");
+        Assert.Equal("{kaputt", File.ReadAllText(Path.Combine(dir, "einstellungen.json.defekt")));
     }
 }

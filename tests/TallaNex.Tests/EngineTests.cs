@@ -239,11 +239,70 @@ public sealed class EngineTests : IDisposable
             foreach (int sek in new[] { 0, 6 }) BinaryPrimitives.WriteUInt32LittleEndian(vorher.AsSpan(sek * S + 28), (uint)neu);
             Assert.True(vorher.AsSpan().SequenceEqual(Sektoren(g, neu, (int)laenge)));
             Assert.Contains("außerhalb", Assert.ThrowsAny<Exception>(() => Engine.Verschieben(g, neu, g.Groesse / S - 100, kennung, Nichts, default)).Message);
+
+            // Zwei Blöcke Abstand: ohne Überlappung, doch spätere Blöcke überschreiben die Quelle früherer.
+            // Reißt der vierte Block ab, kopiert das Fortsetzen keinen schon überschriebenen Quellblock neu.
+            const long weiter = neu + 32768;
+            g.Stoerung = (1 << 20, [4]);
+            Assert.Throws<IOException>(() => Engine.Verschieben(g, neu, weiter, kennung, Nichts, default));
+            g.Stoerung = null;
+            Engine.Fortsetzen(g, kennung, Nichts, default);
+            foreach (int sek in new[] { 0, 6 }) BinaryPrimitives.WriteUInt32LittleEndian(vorher.AsSpan(sek * S + 28), (uint)weiter);
+            Assert.True(vorher.AsSpan().SequenceEqual(Sektoren(g, weiter, (int)laenge)));
         }
         finally
         {
             foreach (var d in Directory.Exists(Engine.ProtokollOrdner) ? Directory.GetFiles(Engine.ProtokollOrdner, "verschieben-" + kennung + "*") : [])
                 File.Delete(d);
         }
+    }
+
+    [Fact]
+    public void LogischesLaufwerk_EndeUndKeinVerschieben()
+    {
+        using var g = Platte(64);
+        // Eine erweiterte Partition ab 4096, darin ein logisches Laufwerk 2048 Sektoren hinter seinem EBR.
+        Engine.StickMbr(g, 4096, 32768, 0x0F);
+        var ebr = new byte[S];
+        ebr[446 + 4] = 0x07;
+        BinaryPrimitives.WriteUInt32LittleEndian(ebr.AsSpan(446 + 8), 2048);
+        BinaryPrimitives.WriteUInt32LittleEndian(ebr.AsSpan(446 + 12), 8192);
+        (ebr[510], ebr[511]) = (0x55, 0xAA);
+        g.Schreiben(4096 * S, ebr);
+        var l = Engine.Lesen(g).Eintraege.Single(e => e.Logisch);
+        Assert.Equal((6144L, 14335L), (l.Start, l.Ende));
+        // Logische Laufwerke verschiebt die Engine nicht: abgelehnt, bevor kopiert wird.
+        string kennung = Engine.Kennung(g);
+        try
+        {
+            Assert.Contains("Logische", Assert.ThrowsAny<Exception>(() => Engine.Verschieben(g, 6144, 40960, kennung, Nichts, default)).Message);
+            Assert.Null(Engine.Unterbrochen(kennung));
+        }
+        finally
+        {
+            foreach (var d in Directory.Exists(Engine.ProtokollOrdner) ? Directory.GetFiles(Engine.ProtokollOrdner, "verschieben-" + kennung + "*") : [])
+                File.Delete(d);
+        }
+    }
+
+    [Fact]
+    public void PlatteKopieren_Wachsen_VerschobenePartitionBekommtIhrenStart()
+    {
+        using var q = Platte(64);
+        using var z = Platte(128);
+        // Zwei Partitionen vom Typ 7, die beim Anpassen wachsen; die zweite trägt exFAT.
+        Engine.StickMbr(q, 10240, 40960, 0x07);
+        Engine.ExFatFormatieren(q, 10240, 0, "ZWEI");
+        var mbr = Sektoren(q, 0);
+        mbr[462 + 4] = 0x07;
+        BinaryPrimitives.WriteUInt32LittleEndian(mbr.AsSpan(462 + 8), 2048);
+        BinaryPrimitives.WriteUInt32LittleEndian(mbr.AsSpan(462 + 12), 8192);
+        q.Schreiben(0, mbr);
+        Engine.PlatteKopieren(q, z, null, true, null, Nichts, default, anpassen: true);
+        var zweite = Engine.Lesen(z).Eintraege[1];
+        Assert.NotEqual(10240, zweite.Start);
+        // Der Startsektor im exFAT-Bootbereich und in seiner Sicherung ist der neue.
+        foreach (long rel in new long[] { 0, 12 })
+            Assert.Equal((ulong)zweite.Start, BinaryPrimitives.ReadUInt64LittleEndian(Sektoren(z, zweite.Start + rel).AsSpan(64)));
     }
 }

@@ -96,6 +96,10 @@ public sealed class IsoTests : IDisposable
             foreach (var (pfad, inhalt) in dateien)
                 Assert.Equal(inhalt, Lesen(udf, @"\" + pfad.Replace('/', '\\')));
         }
+        // Jeder UDF File Entry (Tag 261) erlaubt allen, der Gruppe und dem Besitzer das Lesen.
+        var fes = Enumerable.Range(0, (int)(fs.Length / 2048)).Select(n => Sektor(fs, n)).Where(b => BitConverter.ToUInt16(b, 0) == 261).ToList();
+        Assert.NotEmpty(fes);
+        Assert.All(fes, b => Assert.Equal(0x1084u, BitConverter.ToUInt32(b, 44) & 0x1084u));
     }
 
     [Fact]

@@ -36,6 +36,8 @@ public sealed class PackerTests : IDisposable
         Datei("q/Projekt/Unter/leer.dat", []);
         Directory.CreateDirectory(Path.Combine(dir, "q/Projekt/LeerOrdner"));
         string einzeln = Datei("q/einzeln.txt", "eins"u8.ToArray());
+        var zeit = new DateTime(2001, 2, 3, 4, 5, 6, DateTimeKind.Utc);
+        File.SetLastWriteTimeUtc(einzeln, zeit);
         string archiv = Path.Combine(dir, "archiv." + fmt);
 
         var (roh, gepackt, nicht) = Packer.Packen(archiv, fmt, 2, [Path.Combine(dir, "q/Projekt") + "/", einzeln], null, CancellationToken.None);
@@ -56,6 +58,8 @@ public sealed class PackerTests : IDisposable
         var oben = Packer.Entpacken(archiv, ganz, null, "", null, CancellationToken.None);
         Assert.Equal(Baum(Path.Combine(dir, "q")), Baum(ganz));
         Assert.Equal([Path.Combine(ganz, "Projekt"), Path.Combine(ganz, "einzeln.txt")], oben.Order(StringComparer.Ordinal));
+        // Glxb gibt jeder Datei ihre Zeit zurück
+        if (fmt == "glxb") Assert.Equal(zeit, File.GetLastWriteTimeUtc(Path.Combine(ganz, "einzeln.txt")));
 
         // Hinzu: eine neue Datei mitten hinein, eine gleichnamige ersetzt die alte
         Datei("neu/c.txt", "neu"u8.ToArray());
@@ -113,6 +117,25 @@ public sealed class PackerTests : IDisposable
         Assert.Contains("beschädigt", f.Message);
         File.WriteAllBytes(archiv, b[..^1]);
         Assert.Contains("beschädigt", Assert.ThrowsAny<Exception>(() => Glxb.Oeffnen(archiv)).Message);
+    }
+
+    [Fact]
+    public void TarGz_AuflistenUndEntpacken()
+    {
+        Datei("q/Projekt/a.txt", "alpha"u8.ToArray());
+        Datei("q/Projekt/Unter/b.bin", Zufall);
+        string tgz = Path.Combine(dir, "p.tar.gz");
+        using (var gz = new GZipStream(File.Create(tgz), CompressionLevel.Fastest))
+        using (var tar = new System.Formats.Tar.TarWriter(gz, System.Formats.Tar.TarEntryFormat.Ustar))
+            foreach (var rel in new[] { "Projekt/a.txt", "Projekt/Unter/b.bin" })
+                tar.WriteEntry(Path.Combine(dir, "q", rel), rel);
+        Assert.Contains("Projekt/Unter/b.bin", Packer.Inhalt(tgz).eintraege.Select(e => e.Pfad));
+        string ganz = Path.Combine(dir, "ganz");
+        Archiv.Entpacken(tgz, ganz, (_, _) => { }, CancellationToken.None);
+        Assert.Equal(Baum(Path.Combine(dir, "q")), Baum(ganz));
+        string teil = Path.Combine(dir, "teil");
+        Packer.Entpacken(tgz, teil, ["Projekt/Unter"], "", null, CancellationToken.None);
+        Assert.True(File.Exists(Path.Combine(teil, "Projekt", "Unter", "b.bin")));
     }
 
     [Fact]
