@@ -188,7 +188,8 @@ internal sealed partial class Hauptfenster : Form, IHost
             try
             {
                 // The context menu is rebuilt with the restored drives, and then the command runs
-                // on the UI thread.
+                // on the UI thread, once the window has its handle (before that BeginInvoke throws).
+                System.Threading.SpinWait.SpinUntil(() => IsHandleCreated || IsDisposed);
                 BeginInvoke(() =>
                 {
                     Kontextmenue();
@@ -1268,6 +1269,12 @@ internal sealed partial class Hauptfenster : Form, IHost
             var en = this.En;
             menueFarben.Hg = BackColor;
             menueFarben.Akzent = akzent;
+            // Die alten Einträge samt ihren Untermenüs freigeben, sonst sammeln sie sich mit jedem Rechtsklick an.
+            foreach (var alt in menue.Items.OfType<ToolStripItem>().ToList())
+            {
+                if (alt is ToolStripDropDownItem { HasDropDownItems: true } mitUnter) mitUnter.DropDown.Dispose();
+                alt.Dispose();
+            }
             menue.Items.Clear();
             if (Start.Player)
             {

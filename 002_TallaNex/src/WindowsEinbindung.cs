@@ -616,7 +616,7 @@ internal static class WindowsEinbindung
                 pflegen.DeleteValue("", false);
             // CreateSubKey recreates OpenWithProgids if it is missing so the delete cannot hit
             // null. As a side effect the key may be left behind empty.
-            pflegen?.CreateSubKey("OpenWithProgids").DeleteValue("TallaNex.glxb", false);
+            using (RegistryKey? mit = pflegen?.CreateSubKey("OpenWithProgids")) mit?.DeleteValue("TallaNex.glxb", false);
         }
         catch { }
         try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\LANVEDOR Tools\TallaNex", false); }
