@@ -139,6 +139,28 @@ public sealed class PackerTests : IDisposable
     }
 
     [Fact]
+    public void SiebenZip_EntfernenNurGewaehltes_AbbruchBeimHinzufuegenBehaeltArchiv()
+    {
+        // 7-Zip, wie unter Windows in %ProgramFiles%\7-Zip\7z.exe gesucht: hier Debians 7z
+        File.CreateSymbolicLink(Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "pf", "7-Zip")).FullName, "7z.exe"), "/usr/bin/7z");
+        string? vorher = Environment.GetEnvironmentVariable("ProgramFiles");
+        Environment.SetEnvironmentVariable("ProgramFiles", Path.Combine(dir, "pf"));
+        try
+        {
+            string archiv = Path.Combine(dir, "a.7z");
+            Datei("q/sub/a.txt", "unten"u8.ToArray());
+            Packer.Packen(archiv, "7z", 1, [Datei("q/a.txt", "oben"u8.ToArray()), Path.Combine(dir, "q/sub")], null, CancellationToken.None);
+            // Die oberste a.txt geht, die gleichnamige im Unterordner bleibt
+            Packer.Entfernen(archiv, ["a.txt"], CancellationToken.None);
+            Assert.Equal(["sub", "sub/a.txt"], Packer.Inhalt(archiv).eintraege.Select(e => e.Pfad).Order(StringComparer.Ordinal));
+            // Ein Abbruch beim Hinzufügen lässt das vorhandene Archiv stehen
+            Assert.ThrowsAny<OperationCanceledException>(() => Packer.Hinzu(archiv, [Datei("neu.txt", Zufall)], "", 1, null, new CancellationToken(true)));
+            Assert.Equal(["sub", "sub/a.txt"], Packer.Inhalt(archiv).eintraege.Select(e => e.Pfad).Order(StringComparer.Ordinal));
+        }
+        finally { Environment.SetEnvironmentVariable("ProgramFiles", vorher); }
+    }
+
+    [Fact]
     public void Entpacken_LehntPfadAusserhalbDesZielsAb()
     {
         string zip = Path.Combine(dir, "boese.zip");
