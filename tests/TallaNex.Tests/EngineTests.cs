@@ -53,6 +53,13 @@ public sealed class EngineTests : IDisposable
 
     static void Nichts(string phase, long a, long g) { }
 
+    /// Was ein Verschieben dieser Platte an Protokoll und Sicherung hinterlassen hat, wegräumen.
+    static void ProtokolleWeg(string kennung)
+    {
+        foreach (var d in Directory.Exists(Engine.ProtokollOrdner) ? Directory.GetFiles(Engine.ProtokollOrdner, "verschieben-" + kennung + "*") : [])
+            File.Delete(d);
+    }
+
     [Fact]
     public void Setupstick_MbrMitStartcodeUndFat32()
     {
@@ -250,11 +257,7 @@ public sealed class EngineTests : IDisposable
             foreach (int sek in new[] { 0, 6 }) BinaryPrimitives.WriteUInt32LittleEndian(vorher.AsSpan(sek * S + 28), (uint)weiter);
             Assert.True(vorher.AsSpan().SequenceEqual(Sektoren(g, weiter, (int)laenge)));
         }
-        finally
-        {
-            foreach (var d in Directory.Exists(Engine.ProtokollOrdner) ? Directory.GetFiles(Engine.ProtokollOrdner, "verschieben-" + kennung + "*") : [])
-                File.Delete(d);
-        }
+        finally { ProtokolleWeg(kennung); }
     }
 
     [Fact]
@@ -278,11 +281,7 @@ public sealed class EngineTests : IDisposable
             Assert.Contains("Logische", Assert.ThrowsAny<Exception>(() => Engine.Verschieben(g, 6144, 40960, kennung, Nichts, default)).Message);
             Assert.Null(Engine.Unterbrochen(kennung));
         }
-        finally
-        {
-            foreach (var d in Directory.Exists(Engine.ProtokollOrdner) ? Directory.GetFiles(Engine.ProtokollOrdner, "verschieben-" + kennung + "*") : [])
-                File.Delete(d);
-        }
+        finally { ProtokolleWeg(kennung); }
     }
 
     [Fact]
