@@ -11,77 +11,74 @@ namespace TallaNex.Kern;
 public sealed partial class Dienst
 {
     /// <summary>Datei-Info für den Browser.</summary>
-    private sealed partial class du
+    private sealed partial class AbspielenAuftrag
     {
-        internal System.Text.Json.Nodes.JsonObject akm()
+        internal JsonObject Info()
         {
-            string a = this.akk.ahc.Server.Freigeben(this.pf);
-            Tags.Info b = (Tags.Kennt(this.pf) ? Tags.Lesen(this.pf) : null);
-            Medien.Info info;
-            bool flag;
+            string id = anfrage.dienst.Server.Freigeben(pf);
+            Tags.Info tags = (Tags.Kennt(pf) ? Tags.Lesen(pf) : null);
             // Files with the .mp3 or .flac extension, with readable tags and a positive duration,
             // return early from their tags alone. They skip the media probe and are always served
             // directly through "d/". Any other file, or one with a duration of 0, goes through
             // Medien.Lesen below.
-            bool flag2 = b != null && b.Sekunden > 0.0 && Path.GetExtension(this.pf).ToLowerInvariant() is ".mp3" or ".flac";
-            if (flag2)
+            if (tags != null && tags.Sekunden > 0.0 && Path.GetExtension(pf).ToLowerInvariant() is ".mp3" or ".flac")
             {
                 return new JsonObject
                 {
-                    { "url", this.akk.ahc.Server.Basis + "d/" + a },
+                    { "url", anfrage.dienst.Server.Basis + "d/" + id },
                     { "direkt", true },
-                    { "sekunden", b.Sekunden },
+                    { "sekunden", tags.Sekunden },
                     { "video", false },
-                    { "titel", (b.Titel != "") ? b.Titel : Path.GetFileNameWithoutExtension(this.pf) },
-                    { "kuenstler", b.Kuenstler },
-                    { "album", b.Album },
-                    { "jahr", b.Jahr },
-                    { "cover", b.Cover ? (this.akk.ahc.Server.Basis + "b/" + a) : null },
+                    { "titel", (tags.Titel != "") ? tags.Titel : Path.GetFileNameWithoutExtension(pf) },
+                    { "kuenstler", tags.Kuenstler },
+                    { "album", tags.Album },
+                    { "jahr", tags.Jahr },
+                    { "cover", tags.Cover ? (anfrage.dienst.Server.Basis + "b/" + id) : null },
                     { "breite", 0 },
                     { "hoehe", 0 },
-                    { "info", Path.GetExtension(this.pf).TrimStart('.').ToUpperInvariant() }
+                    { "info", Path.GetExtension(pf).TrimStart('.').ToUpperInvariant() }
                 };
             }
-            info = Medien.Lesen(this.pf);
+            Medien.Info info = Medien.Lesen(pf);
             // Non-empty tag values override what the media probe found. An empty tag title, artist
             // or album keeps the probed value. A cover in the tags only switches the picture on
             // and never switches it off.
-            if (b != null)
+            if (tags != null)
             {
-                if (b.Titel != "")
+                if (tags.Titel != "")
                 {
-                    info.Titel = b.Titel;
+                    info.Titel = tags.Titel;
                 }
-                if (b.Kuenstler != "")
+                if (tags.Kuenstler != "")
                 {
-                    info.Kuenstler = b.Kuenstler;
+                    info.Kuenstler = tags.Kuenstler;
                 }
-                if (b.Album != "")
+                if (tags.Album != "")
                 {
-                    info.Album = b.Album;
+                    info.Album = tags.Album;
                 }
-                if (b.Cover)
+                if (tags.Cover)
                 {
                     info.Bild = true;
                 }
             }
             // Direkt picks the address. "d/" serves the file as it is, and "s/" is the other
             // playback route. The same flag is reported to the browser as "direkt".
-            flag = Medien.Direkt(this.pf, info);
+            bool direkt = Medien.Direkt(pf, info);
             return new JsonObject
             {
-                { "url", this.akk.ahc.Server.Basis + (flag ? "d/" : "s/") + a },
-                { "direkt", flag },
+                { "url", anfrage.dienst.Server.Basis + (direkt ? "d/" : "s/") + id },
+                { "direkt", direkt },
                 { "sekunden", info.Sekunden },
                 { "video", info.Video },
                 { "titel", info.Titel },
                 { "kuenstler", info.Kuenstler },
                 { "album", info.Album },
                 { "jahr", info.Jahr },
-                { "cover", info.Bild ? (this.akk.ahc.Server.Basis + "b/" + a) : null },
+                { "cover", info.Bild ? (anfrage.dienst.Server.Basis + "b/" + id) : null },
                 { "breite", info.Breite },
                 { "hoehe", info.Hoehe },
-                { "info", (info.Video ? $"{info.VCodec} {info.Breite}x{info.Hoehe}" : "") + (info.Audio ? ((info.Video ? ", " : "") + $"{info.ACodec} {(double)info.Rate / 1000.0:0.#} kHz") : "") },
+                { "info", (info.Video ? $"{info.VCodec} {info.Breite}x{info.Hoehe}" : "") + (info.Audio ? ((info.Video ? ", " : "") + $"{info.ACodec} {info.Rate / 1000.0:0.#} kHz") : "") },
                 { "tonspuren", new JsonArray(info.Tonspuren.Select((x) => new JsonObject
                 {
                     { "nr", x.Nr },
@@ -101,79 +98,63 @@ public sealed partial class Dienst
                     { "standard", x.Standard },
                     { "erzwungen", x.Erzwungen }
                 } ).ToArray()) },
-                { "ut", this.akk.ahc.Server.Basis + "u/" + a }
+                { "ut", anfrage.dienst.Server.Basis + "u/" + id }
             };
         }
     }
 
-    private sealed class dv
+    private sealed class DiscTitelAuftrag
     {
-        public int dt;
-        public Dienst.du akn;
+        public int nr;
+        public AbspielenAuftrag abspielen;
 
-        public dv()
+        internal string Datei()
         {
-        }
-
-        internal string ako()
-        {
-            return Disc.Datei(this.akn.pf, this.dt);
+            return Disc.Datei(abspielen.pf, nr);
         }
     }
 
     /// <summary>Cover-Daten aus den Angaben der Anfrage.</summary>
-    private sealed class dw
+    private sealed class CoverDatenAuftrag
     {
         public string pf;
-        public Dienst.cx akp;
+        public Anfrage anfrage;
 
-        public dw()
+        internal (bool, string, string, string) Lesen()
         {
-        }
-
-        internal (bool, string, string, string) akq()
-        {
-            return Dienst.CoverDaten(this.pf, (string)this.akp.p["kuenstler"] ?? "", (string)this.akp.p["album"] ?? "", (string)this.akp.p["titel"] ?? "", false);
+            return CoverDaten(pf, (string)anfrage.p["kuenstler"] ?? "", (string)anfrage.p["album"] ?? "", (string)anfrage.p["titel"] ?? "", false);
         }
     }
 
     /// <summary>Abbild erkennen.</summary>
-    private sealed class dx
+    private sealed class AbbildErkennenAuftrag
     {
         public string pf;
 
-        public dx()
+        internal JsonObject Erkennen()
         {
-        }
-
-        internal System.Text.Json.Nodes.JsonObject akr()
-        {
-            return Abbild.Erkennen(this.pf).AlsJson();
+            return Abbild.Erkennen(pf).AlsJson();
         }
     }
 
     /// <summary>Cover für mehrere Dateien im Hintergrund holen, drei zugleich.</summary>
-    private sealed class dy
+    private sealed class CoverVorlaufAuftrag
     {
         public List<(string, string, string, string)> l;
         public CancellationTokenSource cts;
-        public Dienst.cx aks;
+        public Anfrage anfrage;
 
-        public dy()
+        internal async Task Holen()
         {
-        }
-
-        internal async Task aku()
-        {
-            Dienst.dz dz = new Dienst.dz();
-            dz.akv = this;
-            dz.fertig = new HashSet<string>();
+            CoverVorlaufStand stand = new CoverVorlaufStand();
+            stand.vorlauf = this;
+            stand.fertig = new HashSet<string>();
             try
             {
                 // At most three lookups run at once. The empty catch also swallows cancellation
                 // through the token, so stopping the batch ends the task quietly. Covers fetched
                 // before the stop remain.
-                await Parallel.ForEachAsync(this.l, new ParallelOptions { MaxDegreeOfParallelism = 3, CancellationToken = this.cts.Token }, dz.akw);
+                await Parallel.ForEachAsync(l, new ParallelOptions { MaxDegreeOfParallelism = 3, CancellationToken = cts.Token }, stand.DateiHolen);
             }
             catch
             {
@@ -181,61 +162,53 @@ public sealed partial class Dienst
         }
     }
 
-    private sealed class dz
+    private sealed class CoverVorlaufStand
     {
         public HashSet<string> fertig;
-        public Dienst.dy akv;
+        public CoverVorlaufAuftrag vorlauf;
 
-        public dz()
+        internal async ValueTask DateiHolen((string, string, string, string) x, CancellationToken t)
         {
-        }
-
-        internal async ValueTask akw((string, string, string, string) x, CancellationToken t)
-        {
-            (bool da, string item, string item2, string item3) = Dienst.CoverDaten(x.Item1, x.Item2, x.Item3, x.Item4, false);
+            (bool da, string kuenstler, string album, string titel) = CoverDaten(x.Item1, x.Item2, x.Item3, x.Item4, false);
             // This returns when the file already has a cover or one is already cached. Such files
             // never claim a key in the set, so they cannot block others of the same album.
-            if (da || CoverOnline.Gemerkt(item, item2, item3) != null)
+            if (da || CoverOnline.Gemerkt(kuenstler, album, titel) != null)
             {
                 return;
             }
             // The key is the normalised main artist plus the cleaned album, or the title when the
             // album is empty. Several files of one album therefore share a key, and the online
             // lookup runs once for them.
-            string schluessel = CoverOnline.Norm(CoverOnline.Haupt(item)) + "|" + CoverOnline.Norm(CoverOnline.Sauber((item2 != "") ? item2 : item3));
+            string schluessel = CoverOnline.Norm(CoverOnline.Haupt(kuenstler)) + "|" + CoverOnline.Norm(CoverOnline.Sauber((album != "") ? album : titel));
             // The lock is needed because up to three calls run in parallel and share this set. Add
             // returns false for a key that has already been taken, so only the first file with
             // that key fetches.
-            lock (this.fertig)
+            lock (fertig)
             {
-                if (!this.fertig.Add(schluessel))
+                if (!fertig.Add(schluessel))
                 {
                     return;
                 }
             }
-            if (await CoverOnline.Holen(item, item2, item3, t, false) != null)
+            if (await CoverOnline.Holen(kuenstler, album, titel, t, false) != null)
             {
-                this.akv.aks.ahc.Melden("cover", new aj<string>(x.Item1));
+                vorlauf.anfrage.dienst.Melden("cover", new CoverTreffer<string>(x.Item1));
             }
         }
     }
 
     /// <summary>Vorschau eines Cover-Kandidaten laden.</summary>
-    private sealed class ea
+    private sealed class CoverSuchenAuftrag
     {
         public CancellationTokenSource cts;
 
-        public ea()
-        {
-        }
-
-        internal async Task<string> akx(CoverOnline.Kandidat x)
+        internal async Task<string> Vorschau(CoverOnline.Kandidat x)
         {
             try
             {
                 // Any failure, including cancellation, yields null instead of an exception, so one
                 // failed preview does not break the others.
-                return await CoverOnline.Vorschau(x.Url, this.cts.Token);
+                return await CoverOnline.Vorschau(x.Url, cts.Token);
             }
             catch
             {
@@ -245,93 +218,89 @@ public sealed partial class Dienst
     }
 
     /// <summary>Datei-Info</summary>
-    private sealed class eb
+    private sealed class DateiInfoAuftrag
     {
         public string pf;
-        public Dienst.cx aky;
+        public Anfrage anfrage;
 
-        public eb()
+        internal JsonObject Lesen()
         {
-        }
-
-        internal System.Text.Json.Nodes.JsonObject akz()
-        {
-            FileInfo datei = new FileInfo(this.pf);
-            Tags.Info info = Tags.Kennt(this.pf) ? Tags.Lesen(this.pf) : null;
-            string text = info?.Titel ?? "";
-            string text2 = info?.Kuenstler ?? "";
-            string text3 = info?.Album ?? "";
-            string text4 = info?.Jahr ?? "";
-            double num = (info != null) ? info.Sekunden : 0.0;
-            bool flag2 = info != null && info.Cover;
-            string text5 = "";
+            FileInfo datei = new FileInfo(pf);
+            Tags.Info tags = Tags.Kennt(pf) ? Tags.Lesen(pf) : null;
+            string titel = tags?.Titel ?? "";
+            string kuenstler = tags?.Kuenstler ?? "";
+            string album = tags?.Album ?? "";
+            string jahr = tags?.Jahr ?? "";
+            double sekunden = (tags != null) ? tags.Sekunden : 0.0;
+            bool bild = tags != null && tags.Cover;
+            string infoText = "";
             if (Medien.Da)
             {
                 // Probe failures are ignored, and the tag values and an empty info text remain.
                 try
                 {
-                    Medien.Info info3 = Medien.Lesen(this.pf);
+                    Medien.Info medien = Medien.Lesen(pf);
                     // Tag values take priority. The probe fills title, artist, album, duration and
                     // picture only when the file has no readable tags. The year always comes from
                     // the tags.
-                    if (info == null)
+                    if (tags == null)
                     {
-                        text = info3.Titel;
-                        text2 = info3.Kuenstler;
-                        text3 = info3.Album;
-                        num = info3.Sekunden;
-                        flag2 = info3.Bild;
+                        titel = medien.Titel;
+                        kuenstler = medien.Kuenstler;
+                        album = medien.Album;
+                        sekunden = medien.Sekunden;
+                        bild = medien.Bild;
                     }
                     // The info text joins the parts that are not empty with " · ", for example
                     // "FLAC · 44.1 kHz · Stereo". A rate of 0 or less and a channel count of 0 or
                     // less are left out.
-                    text5 = string.Join(" · ", new string[] { info3.ACodec.ToUpperInvariant(), (info3.Rate <= 0) ? "" : ((double)info3.Rate / 1000.0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " kHz", (info3.Kanaele == 1) ? "Mono" : ((info3.Kanaele == 2) ? "Stereo" : ((info3.Kanaele > 2) ? (info3.Kanaele + " Kanäle") : "")), info3.Video ? $"{info3.Breite} × {info3.Hoehe}" : "" }.Where((string x) => x != ""));
+                    infoText = string.Join(" · ", new string[] { medien.ACodec.ToUpperInvariant(), (medien.Rate <= 0) ? "" : (medien.Rate / 1000.0).ToString("0.#", System.Globalization.CultureInfo.InvariantCulture) + " kHz", (medien.Kanaele == 1) ? "Mono" : ((medien.Kanaele == 2) ? "Stereo" : ((medien.Kanaele > 2) ? (medien.Kanaele + " Kanäle") : "")), medien.Video ? $"{medien.Breite} × {medien.Hoehe}" : "" }.Where((string x) => x != ""));
                     // A tag duration of 0 is replaced by the probed one.
-                    if (num <= 0.0)
+                    if (sekunden <= 0.0)
                     {
-                        num = info3.Sekunden;
+                        sekunden = medien.Sekunden;
                     }
                 }
                 catch
                 {
                 }
             }
-            string text6 = null;
+            string online = null;
             // The online cache is only consulted when the file has no cover of its own.
-            if (!flag2)
+            if (!bild)
             {
-                (bool _, string item, string item2, string item3) = Dienst.CoverDaten(this.pf, text2, text3, text, true);
-                string text7 = CoverOnline.Gemerkt(item, item2, item3);
-                if (!string.IsNullOrEmpty(text7))
+                (bool _, string coverKuenstler, string coverAlbum, string coverTitel) = CoverDaten(pf, kuenstler, album, titel, true);
+                string gemerkt = CoverOnline.Gemerkt(coverKuenstler, coverAlbum, coverTitel);
+                if (!string.IsNullOrEmpty(gemerkt))
                 {
                     // The file's change time is added as "?v=" so that the browser loads a
                     // replaced image anew.
-                    text6 = this.aky.ahc.Server.Basis + "c/" + this.aky.ahc.Server.Freigeben(text7) + "?v=" + File.GetLastWriteTimeUtc(text7).Ticks.ToString();
+                    online = anfrage.dienst.Server.Basis + "c/" + anfrage.dienst.Server.Freigeben(gemerkt) + "?v=" + File.GetLastWriteTimeUtc(gemerkt).Ticks.ToString();
                 }
             }
             return new JsonObject
             {
-                { "pfad", this.pf },
+                { "pfad", pf },
                 { "name", datei.Name },
                 { "ordner", datei.DirectoryName },
                 { "groesse", datei.Length },
                 { "datum", datei.LastWriteTime.ToString("dd.MM.yyyy HH:mm") },
-                { "titel", text },
-                { "kuenstler", text2 },
-                { "album", text3 },
-                { "jahr", text4 },
-                { "sekunden", num },
-                { "info", text5 },
-                { "cover", flag2 ? (this.aky.ahc.Server.Basis + "b/" + this.aky.ahc.Server.Freigeben(this.pf) + "?v=" + datei.LastWriteTimeUtc.Ticks.ToString()) : null },
-                { "online", text6 },
-                { "beschreibbar", Tags.Beschreibbar(this.pf) && Medien.Da },
-                { "coverMoeglich", Tags.CoverMoeglich(this.pf) }
+                { "titel", titel },
+                { "kuenstler", kuenstler },
+                { "album", album },
+                { "jahr", jahr },
+                { "sekunden", sekunden },
+                { "info", infoText },
+                { "cover", bild ? (anfrage.dienst.Server.Basis + "b/" + anfrage.dienst.Server.Freigeben(pf) + "?v=" + datei.LastWriteTimeUtc.Ticks.ToString()) : null },
+                { "online", online },
+                { "beschreibbar", Tags.Beschreibbar(pf) && Medien.Da },
+                { "coverMoeglich", Tags.CoverMoeglich(pf) }
             };
         }
     }
 
     /// <summary>Infos setzen.</summary>
-    private sealed class ec
+    private sealed class TagsSchreibenAuftrag
     {
         public string pf;
         public string ti;
@@ -339,55 +308,48 @@ public sealed partial class Dienst
         public string al;
         public string j;
         public string bild;
-        public Dienst.cx ala;
+        public Anfrage anfrage;
 
-        public ec()
-        {
-        }
-
-        internal void alb()
+        internal void Schreiben()
         {
             // Text tags are written only when the request sets "text" to true. A missing or null
             // value counts as false.
-            if (((bool?)this.ala.p["text"]).GetValueOrDefault())
+            if ((bool?)anfrage.p["text"] ?? false)
             {
-                Tags.TextSchreiben(this.pf, this.ti, this.k, this.al, this.j);
+                Tags.TextSchreiben(pf, ti, k, al, j);
             }
             // Cached media details for the file are dropped after any tag write, so the next read
             // sees the new values.
-            Medien.Vergessen(this.pf);
-            if (this.bild != "")
+            Medien.Vergessen(pf);
+            if (bild != "")
             {
-                if (!File.Exists(this.bild))
+                if (!File.Exists(bild))
                 {
-                    throw new Exception(this.ala.ahc.En ? "The picture no longer exists." : "Das Bild gibt es nicht mehr.");
+                    throw new Exception(anfrage.dienst.En ? "The picture no longer exists." : "Das Bild gibt es nicht mehr.");
                 }
-                byte[] array = File.ReadAllBytes(this.bild);
+                byte[] daten = File.ReadAllBytes(bild);
                 // The limit is 8388608 bytes, which is 8 × 1024 × 1024, the 8 MB named in the
                 // message.
-                if (array.Length > 8388608)
+                if (daten.Length > 8388608)
                 {
-                    throw new Exception(this.ala.ahc.En ? "The picture is too large (at most 8 MB)." : "Das Bild ist zu groß (höchstens 8 MB).");
+                    throw new Exception(anfrage.dienst.En ? "The picture is too large (at most 8 MB)." : "Das Bild ist zu groß (höchstens 8 MB).");
                 }
                 // This rejects data that the type check calls JPEG but that does not start with
                 // the JPEG start-of-image marker bytes 0xFF 0xD8.
-                if (Tags.Typ(array) == "image/jpeg" && (array[0] != 255 || array[1] != 216))
+                if (Tags.Typ(daten) == "image/jpeg" && (daten[0] != 255 || daten[1] != 216))
                 {
-                    throw new Exception(this.ala.ahc.En ? "Please choose a JPG or PNG picture." : "Bitte ein JPG- oder PNG-Bild wählen.");
+                    throw new Exception(anfrage.dienst.En ? "Please choose a JPG or PNG picture." : "Bitte ein JPG- oder PNG-Bild wählen.");
                 }
-                if (!Tags.CoverSchreiben(this.pf, array))
+                if (!Tags.CoverSchreiben(pf, daten))
                 {
-                    throw new Exception(this.ala.ahc.En ? "The cover could not be written into this file." : "Das Cover ließ sich nicht in diese Datei schreiben.");
+                    throw new Exception(anfrage.dienst.En ? "The cover could not be written into this file." : "Das Cover ließ sich nicht in diese Datei schreiben.");
                 }
                 // The cover is already in the file at this point. A failure to also cache it for
                 // the online lookup is ignored and does not fail the request.
                 try
                 {
-                    (bool _, string item, string item2, string item3) = Dienst.CoverDaten(this.pf, this.k, this.al, this.ti, true);
-                    string item4 = item;
-                    string item5 = item2;
-                    string item6 = item3;
-                    CoverOnline.Merken(item4, item5, item6, array);
+                    (bool _, string kuenstler, string album, string titel) = CoverDaten(pf, k, al, ti, true);
+                    CoverOnline.Merken(kuenstler, album, titel, daten);
                 }
                 catch
                 {
@@ -397,70 +359,63 @@ public sealed partial class Dienst
     }
 
     /// <summary>Cover in die Dateien schreiben.</summary>
-    private sealed class ed
+    private sealed class CoverEinbettenAuftrag
     {
         public string[] l;
         public bool ueber;
-        public Dienst.cx alc;
+        public Anfrage anfrage;
 
-        public ed()
+        internal JsonObject Einbetten(CancellationToken t)
         {
-        }
-
-        internal System.Text.Json.Nodes.JsonObject ald(System.Threading.CancellationToken t)
-        {
-            int num = 0;
-            int num2 = 0;
-            JsonArray jsonArray = new JsonArray();
-            JsonArray jsonArray2 = new JsonArray();
-            JsonArray jsonArray3 = new JsonArray();
-            for (int i = 0; i < this.l.Length; i++)
+            int eingebettet = 0;
+            int schonDa = 0;
+            JsonArray keins = new JsonArray();
+            JsonArray fehler = new JsonArray();
+            JsonArray nicht = new JsonArray();
+            for (int i = 0; i < l.Length; i++)
             {
                 t.ThrowIfCancellationRequested();
-                string fileName = Path.GetFileName(this.l[i]);
-                this.alc.ahc.Fortschritt("cover", i, this.l.Length, new JsonObject { { "datei", fileName } });
+                string name = Path.GetFileName(l[i]);
+                anfrage.dienst.Fortschritt("cover", i, l.Length, new JsonObject { { "datei", name } });
                 try
                 {
-                    if (!Tags.Kennt(this.l[i]))
+                    if (!Tags.Kennt(l[i]))
                     {
-                        jsonArray3.Add(fileName);
+                        nicht.Add(name);
                     }
                     else
                     {
-                        Tags.Info info = Tags.Lesen(this.l[i]);
-                        if (info == null)
+                        Tags.Info tags = Tags.Lesen(l[i]);
+                        if (tags == null)
                         {
-                            jsonArray2.Add(fileName + ": " + (this.alc.ahc.En ? "tags not readable" : "Tags nicht lesbar"));
+                            fehler.Add(name + ": " + (anfrage.dienst.En ? "tags not readable" : "Tags nicht lesbar"));
                         }
-                        else if (info.Cover && !this.ueber)
+                        else if (tags.Cover && !ueber)
                         {
                             // An existing cover is kept unless overwriting was requested. Such
                             // files are counted, not listed.
-                            num2++;
+                            schonDa++;
                         }
                         else
                         {
-                            (bool _, string item, string item2, string item3) = Dienst.CoverDaten(this.l[i], info.Kuenstler, info.Album, info.Titel, true);
-                            string item4 = item;
-                            string item5 = item2;
-                            string item6 = item3;
+                            (bool _, string kuenstler, string album, string titel) = CoverDaten(l[i], tags.Kuenstler, tags.Album, tags.Titel, true);
                             // This blocks on the async lookup because the loop runs synchronously.
                             // Passing t lets cancellation end the wait.
-                            string text2 = CoverOnline.Holen(item4, item5, item6, t, true).GetAwaiter().GetResult();
-                            if (text2 == null)
+                            string cover = CoverOnline.Holen(kuenstler, album, titel, t, true).GetAwaiter().GetResult();
+                            if (cover == null)
                             {
-                                jsonArray.Add(fileName);
+                                keins.Add(name);
                             }
                             else
                             {
-                                byte[] array = File.ReadAllBytes(text2);
-                                if (Tags.CoverSchreiben(this.l[i], array))
+                                byte[] daten = File.ReadAllBytes(cover);
+                                if (Tags.CoverSchreiben(l[i], daten))
                                 {
-                                    num++;
+                                    eingebettet++;
                                 }
                                 else
                                 {
-                                    jsonArray2.Add(fileName);
+                                    fehler.Add(name);
                                 }
                             }
                         }
@@ -472,172 +427,135 @@ public sealed partial class Dienst
                 }
                 catch (Exception ex)
                 {
-                    jsonArray2.Add(fileName + ": " + ex.Message);
+                    fehler.Add(name + ": " + ex.Message);
                 }
             }
             // This reports completion as count of count. The loop itself only reports the index
             // before each file, so it never reaches the total.
-            this.alc.ahc.Fortschritt("cover", this.l.Length, this.l.Length, null);
+            anfrage.dienst.Fortschritt("cover", l.Length, l.Length, null);
             return new JsonObject
             {
-                { "eingebettet", num },
-                { "schonDa", num2 },
-                { "keins", jsonArray },
-                { "nicht", jsonArray3 },
-                { "fehler", jsonArray2 }
+                { "eingebettet", eingebettet },
+                { "schonDa", schonDa },
+                { "keins", keins },
+                { "nicht", nicht },
+                { "fehler", fehler }
             };
         }
     }
 
     /// <summary>Inhalt einer DVD oder Blu-ray.</summary>
-    private sealed class ee
+    private sealed class DiscLesenAuftrag
     {
         public string pf;
-        public Dienst.cx ale;
+        public Anfrage anfrage;
 
-        public ee()
+        internal JsonObject Lesen()
         {
-        }
-
-        internal System.Text.Json.Nodes.JsonObject alf()
-        {
-            if (!Disc.Ist(this.pf))
+            if (!Disc.Ist(pf))
             {
-                throw new Exception(this.ale.ahc.En ? "There is no video DVD or Blu-ray here." : "Hier ist keine Video-DVD und keine Blu-ray.");
+                throw new Exception(anfrage.dienst.En ? "There is no video DVD or Blu-ray here." : "Hier ist keine Video-DVD und keine Blu-ray.");
             }
-            JsonObject jsonObject = Disc.Lesen(this.pf).Json();
+            JsonObject info = Disc.Lesen(pf).Json();
             // A missing "geschuetzt" counts as unprotected. A missing "schutz" text is passed on
             // as an empty string.
-            if (((bool?)jsonObject["geschuetzt"]).GetValueOrDefault())
+            if ((bool?)info["geschuetzt"] ?? false)
             {
-                jsonObject["meldung"] = Disc.Schutzmeldung((string)jsonObject["schutz"] ?? "");
+                info["meldung"] = Disc.Schutzmeldung((string)info["schutz"] ?? "");
             }
-            return jsonObject;
+            return info;
         }
     }
 
     /// <summary>Disc rippen.</summary>
-    private sealed class ef
+    private sealed class DiscRippenAuftrag
     {
         public string pf;
         public string ordner;
         public List<JsonObject> auftraege;
         public string fmt;
         public string qual;
-        public Dienst.cx alg;
+        public Anfrage anfrage;
 
-        public ef()
+        internal JsonObject Rippen(CancellationToken t)
         {
-        }
-
-        internal System.Text.Json.Nodes.JsonObject alh(System.Threading.CancellationToken t)
-        {
-            Dienst.eg eg = new Dienst.eg();
-            eg.ali = this;
-            eg.info = Disc.Lesen(this.pf);
+            DiscRippenStand stand = new DiscRippenStand();
+            stand.auftrag = this;
+            stand.info = Disc.Lesen(pf);
             // A protected disc is refused before the output folder is created.
-            if (eg.info.Geschuetzt)
+            if (stand.info.Geschuetzt)
             {
-                throw new Exception(Disc.Schutzmeldung(eg.info.Schutz));
+                throw new Exception(Disc.Schutzmeldung(stand.info.Schutz));
             }
-            Directory.CreateDirectory(this.ordner);
-            double[] source = (from a in this.auftraege
-                select eg.alj(a)).ToArray();
+            Directory.CreateDirectory(ordner);
+            double[] gewichte = (from a in auftraege
+                select stand.Sekunden(a)).ToArray();
             // Each job is weighted by the length of its title in seconds. The sum is at least 1,
             // so progress can always be divided by it. For example, jobs of 3600 s and 1800 s give
             // a sum of 5400.
-            eg.summe = Math.Max(1.0, source.Sum());
-            double num = 0.0;
-            JsonArray jsonArray = new JsonArray();
-            for (int i = 0; i < this.auftraege.Count; i++)
+            stand.summe = Math.Max(1.0, gewichte.Sum());
+            double vorher = 0.0;
+            JsonArray dateien = new JsonArray();
+            for (int i = 0; i < auftraege.Count; i++)
             {
-                Dienst.ej ej = new Dienst.ej();
-                ej.alm = eg;
-                JsonObject jsonObject = this.auftraege[i];
-                int? num3 = (int?)jsonObject["nr"];
+                DiscRippenTitel titel = new DiscRippenTitel();
+                titel.stand = stand;
+                JsonObject auftrag = auftraege[i];
                 // A job without "nr" rips the disc's main title.
-                int num2 = num3 ?? ej.alm.info.Haupt;
-                string text = Dienst.Sicher(((string)jsonObject["name"] ?? "").Trim());
-                if (text == "")
+                int nr = (int?)auftrag["nr"] ?? stand.info.Haupt;
+                string name = Sicher(((string)auftrag["name"] ?? "").Trim());
+                if (name == "")
                 {
                     // Without a given name, the disc name is used. A title other than the main one
                     // gets " - Titel N" added.
-                    text = Dienst.Sicher(ej.alm.info.Name) + ((num2 == ej.alm.info.Haupt) ? "" : $" - Titel {num2}");
+                    name = Sicher(stand.info.Name) + ((nr == stand.info.Haupt) ? "" : $" - Titel {nr}");
                 }
-                ej.z = Path.Combine(this.ordner, text + "." + this.fmt);
-                int num4 = 2;
+                titel.ziel = Path.Combine(ordner, name + "." + fmt);
+                int n = 2;
                 // An existing file is never overwritten. If "Film.mkv" exists, the name becomes
                 // "Film (2).mkv", then "Film (3).mkv", and so on.
-                while (File.Exists(ej.z))
+                while (File.Exists(titel.ziel))
                 {
-                    ej.z = Path.Combine(this.ordner, text + $" ({num4}).{this.fmt}");
-                    num4++;
+                    titel.ziel = Path.Combine(ordner, name + $" ({n}).{fmt}");
+                    n++;
                 }
-                JsonArray jsonArray2 = jsonObject["ton"] as JsonArray;
-                List<string> obj;
-                if (jsonArray2 == null)
-                {
-                    obj = null;
-                }
-                else
-                {
-                    obj = jsonArray2.Select((JsonNode x) => (string)x ?? "").ToList();
-                }
-                List<string> list = obj ?? new List<string>();
-                JsonArray jsonArray3 = jsonObject["ut"] as JsonArray;
-                List<string> obj2;
-                if (jsonArray3 == null)
-                {
-                    obj2 = null;
-                }
-                else
-                {
-                    obj2 = jsonArray3.Select((JsonNode x) => (string)x ?? "").ToList();
-                }
-                List<string> list2 = obj2 ?? new List<string>();
-                ej.kk = i;
-                // vv holds the seconds of all earlier jobs. Progress from the ripper is placed
+                List<string> ton = (auftrag["ton"] as JsonArray)?.Select((JsonNode x) => (string)x ?? "").ToList() ?? new List<string>();
+                List<string> ut = (auftrag["ut"] as JsonArray)?.Select((JsonNode x) => (string)x ?? "").ToList() ?? new List<string>();
+                titel.index = i;
+                // vorher holds the seconds of all earlier jobs. Progress from the ripper is placed
                 // after them, measured against summe.
-                ej.vv = num;
-                Disc.Rippen(Disc.Datei(this.pf, num2), ej.z, this.fmt, this.qual, list, list2, new Action<double, double>(ej.aln), t);
+                titel.vorher = vorher;
+                Disc.Rippen(Disc.Datei(pf, nr), titel.ziel, fmt, qual, ton, ut, titel.Fortschritt, t);
                 // The offset grows only after the rip returns. A failed or cancelled rip throws
                 // before this point, so the list holds finished files only.
-                num += source[i];
-                jsonArray.Add(ej.z);
+                vorher += gewichte[i];
+                dateien.Add(titel.ziel);
             }
             return new JsonObject
             {
-                { "dateien", jsonArray },
-                { "ordner", this.ordner }
+                { "dateien", dateien },
+                { "ordner", ordner }
             };
         }
     }
 
     /// <summary>Disc rippen</summary>
-    private sealed class eg
+    private sealed class DiscRippenStand
     {
         public Disc.Info info;
         public double summe;
-        public Dienst.ef ali;
+        public DiscRippenAuftrag auftrag;
 
-        public eg()
-        {
-        }
-
-        internal double alj(System.Text.Json.Nodes.JsonObject a)
+        internal double Sekunden(JsonObject a)
         {
             // A missing title number means the main title; a number not on the disc gets a weight of 1.0 second.
-            return (this.info.Titel.FirstOrDefault((Disc.Titel x) => x.Nr == ((int?)a["nr"] ?? this.info.Haupt))?.Sekunden).GetValueOrDefault(1.0);
+            return info.Titel.FirstOrDefault((Disc.Titel x) => x.Nr == ((int?)a["nr"] ?? info.Haupt))?.Sekunden ?? 1.0;
         }
     }
 
-    private sealed partial class ei
+    private sealed partial class EinlesenAuftrag
     {
         public string[] l;
-
-        public ei()
-        {
-        }
     }
 
 }

@@ -111,7 +111,7 @@ public sealed partial class Dienst
     //   abbrechen {} → {} (bricht den laufenden Vorgang ab)
     private async Task<object?> Ausfuehren(string m, JsonObject p)
     {
-        var cx = new cx { p = p, ahc = this };
+        var anfrage = new Anfrage { p = p, dienst = this };
         switch (m)
         {
             // ---------- Einstellungen ----------
@@ -156,7 +156,7 @@ public sealed partial class Dienst
             case "abgleichen": return new JsonObject { ["geaendert"] = await Sta(Laufwerke.Abgleichen) };
 
             // ---------- Abbilder und ISO ----------
-            case "abbildErkennen": return await Sta(new dx { pf = Pfad(p, "pfad") }.akr);
+            case "abbildErkennen": return await Sta(new AbbildErkennenAuftrag { pf = Pfad(p, "pfad") }.Erkennen);
             case "abbildOeffnen": return await Lauf("oeffnen", t => AbbildOeffnen(p, t));
             case "abbildEntpacken": return await Lauf("entpacken", t => AbbildEntpacken(p, t));
             case "abbildZuIso":
@@ -181,7 +181,7 @@ public sealed partial class Dienst
                 string z = Pfad(p, "ziel");
                 return await Lauf("kopieren", t => Kopieren(teile, z, t));
             }
-            case "einlesen": return await Sta(new ei { l = Liste(p, "dateien"), alk = cx }.all);
+            case "einlesen": return await Sta(new EinlesenAuftrag { l = Liste(p, "dateien"), anfrage = anfrage }.Lesen);
             case "auflisten":
             {
                 string pf = Pfad(p, "pfad");
@@ -249,19 +249,19 @@ public sealed partial class Dienst
                 return await Lauf("bluray", t => BdErstellen(ziel, pfad, l, platz, name, tempo, aus,
                     (ph, a, g, x) => Fortschritt(ph, a, g, x), (ph, a, g, x) => Fortschritt(ph, a, g, x), t));
             }
-            case "discLesen": return await Sta(new ee { pf = OhneEnde(Pfad(p, "pfad")), ale = cx }.alf);
+            case "discLesen": return await Sta(new DiscLesenAuftrag { pf = OhneEnde(Pfad(p, "pfad")), anfrage = anfrage }.Lesen);
             case "discRippen":
             {
                 SperreVoll();
-                var ef = new ef
+                var rippen = new DiscRippenAuftrag
                 {
                     pf = OhneEnde(Pfad(p, "pfad")), ordner = Pfad(p, "ordner"),
                     auftraege = (p["auftraege"] as JsonArray)?.OfType<JsonObject>().ToList() ?? new List<JsonObject>(),
-                    fmt = (string?)p["format"] ?? "mkv", qual = (string?)p["qual"] ?? "hoch", alg = cx,
+                    fmt = (string?)p["format"] ?? "mkv", qual = (string?)p["qual"] ?? "hoch", anfrage = anfrage,
                 };
                 // Ohne Auftrag der Haupttitel.
-                if (ef.auftraege.Count == 0) ef.auftraege.Add(new JsonObject());
-                return await Lauf("film", ef.alh);
+                if (rippen.auftraege.Count == 0) rippen.auftraege.Add(new JsonObject());
+                return await Lauf("film", rippen.Rippen);
             }
 
             // ---------- USB-Sticks und Platten ----------
@@ -447,13 +447,13 @@ public sealed partial class Dienst
             case "freierName": return new JsonObject { ["pfad"] = Packer.FreierName(Pfad(p, "pfad")) };
 
             // ---------- Player ----------
-            case "abspielen": return await Sta(new du { pf = Pfad(p, "pfad"), akk = cx }.akm);
+            case "abspielen": return await Sta(new AbspielenAuftrag { pf = Pfad(p, "pfad"), anfrage = anfrage }.Info);
             case "discTitel":
             {
-                var dv = new dv { dt = (int?)p["nr"] ?? 0, akn = new du { pf = OhneEnde(Pfad(p, "pfad")), akk = cx } };
+                var titel = new DiscTitelAuftrag { nr = (int?)p["nr"] ?? 0, abspielen = new AbspielenAuftrag { pf = OhneEnde(Pfad(p, "pfad")), anfrage = anfrage } };
                 // Der Titel der Disc wird gespielt wie eine Datei.
-                dv.akn.pf = await Sta(dv.ako);
-                return await Sta(dv.akn.akm);
+                titel.abspielen.pf = await Sta(titel.Datei);
+                return await Sta(titel.abspielen.Info);
             }
             case "playlisten": return await Sta(() => PlDateien().ToList());
             case "m3uSpeichern":
@@ -465,30 +465,30 @@ public sealed partial class Dienst
             case "m3uLesen": return await Sta(() => M3uLesen(Pfad(p, "pfad")));
 
             // ---------- Tags und Cover ----------
-            case "dateiInfo": return await Sta(new eb { pf = Pfad(p, "pfad"), aky = cx }.akz);
+            case "dateiInfo": return await Sta(new DateiInfoAuftrag { pf = Pfad(p, "pfad"), anfrage = anfrage }.Lesen);
             case "tagsSchreiben":
             {
-                var ec = new ec
+                var tags = new TagsSchreibenAuftrag
                 {
                     pf = Pfad(p, "pfad"), ti = (string?)p["titel"] ?? "", k = (string?)p["kuenstler"] ?? "",
-                    al = (string?)p["album"] ?? "", j = (string?)p["jahr"] ?? "", bild = (string?)p["bild"] ?? "", ala = cx,
+                    al = (string?)p["album"] ?? "", j = (string?)p["jahr"] ?? "", bild = (string?)p["bild"] ?? "", anfrage = anfrage,
                 };
-                await Sta(() => { ec.alb(); return true; });
+                await Sta(() => { tags.Schreiben(); return true; });
                 return new JsonObject();
             }
             case "coverDaten":
             {
-                var (da, k, al, ti) = await Sta(new dw { pf = (string?)p["pfad"] ?? "", akp = cx }.akq);
+                var (da, k, al, ti) = await Sta(new CoverDatenAuftrag { pf = (string?)p["pfad"] ?? "", anfrage = anfrage }.Lesen);
                 return new JsonObject { ["da"] = da, ["kuenstler"] = k, ["album"] = al, ["titel"] = ti };
             }
             case "coverSuchen":
             {
                 // Eine neue Suche beendet die Vorschauen der vorigen.
                 coverAnzeige?.Cancel();
-                var ea = new ea { cts = coverAnzeige = new CancellationTokenSource() };
+                var suche = new CoverSuchenAuftrag { cts = coverAnzeige = new CancellationTokenSource() };
                 var (treffer, netz) = await CoverOnline.Suchen((string?)p["kuenstler"] ?? "", (string?)p["album"] ?? "",
-                    (string?)p["titel"] ?? "", true, ea.cts.Token);
-                var vorschau = await Task.WhenAll(treffer.Select(ea.akx));
+                    (string?)p["titel"] ?? "", true, suche.cts.Token);
+                var vorschau = await Task.WhenAll(treffer.Select(suche.Vorschau));
                 return new JsonObject
                 {
                     ["netzfehler"] = netz,
@@ -502,20 +502,20 @@ public sealed partial class Dienst
             }
             case "coverEinbetten":
             {
-                var ed = new ed { l = Liste(p, "dateien"), ueber = (bool?)p["ueber"] ?? false, alc = cx };
-                return await Lauf("cover", ed.ald);
+                var einbetten = new CoverEinbettenAuftrag { l = Liste(p, "dateien"), ueber = (bool?)p["ueber"] ?? false, anfrage = anfrage };
+                return await Lauf("cover", einbetten.Einbetten);
             }
             case "coverVorlauf":
             {
                 // Ein neuer Vorlauf beendet den alten.
                 coverVorlauf?.Cancel();
-                var dy = new dy
+                var vorlauf = new CoverVorlaufAuftrag
                 {
-                    cts = coverVorlauf = new CancellationTokenSource(), aks = cx,
+                    cts = coverVorlauf = new CancellationTokenSource(), anfrage = anfrage,
                     l = (p["dateien"] as JsonArray)?.OfType<JsonObject>().Select(x => ((string?)x["pfad"] ?? "",
                         (string?)x["kuenstler"] ?? "", (string?)x["album"] ?? "", (string?)x["titel"] ?? "")).ToList() ?? new(),
                 };
-                _ = Task.Run(dy.aku);
+                _ = Task.Run(vorlauf.Holen);
                 return new JsonObject();
             }
 

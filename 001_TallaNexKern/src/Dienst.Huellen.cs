@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace TallaNex.Kern;
 
 /// <summary>Die Nutzlast des Ereignisses «cover»: die Datei, zu der ein Cover gefunden wurde.</summary>
-internal sealed class aj<T>(T pfad)
+internal sealed class CoverTreffer<T>(T pfad)
 {
     public T pfad { get; } = pfad;
 }
@@ -11,41 +11,41 @@ internal sealed class aj<T>(T pfad)
 public sealed partial class Dienst
 {
     /// <summary>Was alle Fälle des Verteilers teilen: die Anfrage und der Dienst.</summary>
-    private sealed class cx
+    private sealed class Anfrage
     {
         public JsonObject p = new();
-        public Dienst ahc = null!;
+        public Dienst dienst = null!;
     }
 
     /// <summary>Datei-Info für den Browser: die Datei und der Verteiler-Fall.</summary>
-    private sealed partial class du
+    private sealed partial class AbspielenAuftrag
     {
         public string pf = "";
-        public Dienst.cx akk = null!;
+        public Anfrage anfrage = null!;
     }
 
     /// <summary>Größen einer Auswahl.</summary>
-    private sealed partial class ei
+    private sealed partial class EinlesenAuftrag
     {
-        public Dienst.cx alk = null!;
+        public Anfrage anfrage = null!;
 
-        internal List<JsonObject> all() => alk.ahc.Einlesen(l);
+        internal List<JsonObject> Lesen() => anfrage.dienst.Einlesen(l);
     }
 
     /// <summary>Ein Titel beim Film rippen: sein Fortschritt, hinter den früheren Titeln.</summary>
-    private sealed class ej
+    private sealed class DiscRippenTitel
     {
-        public Dienst.eg alm = null!;
-        public string z = "";
-        public int kk;
-        public double vv;
+        public DiscRippenStand stand = null!;
+        public string ziel = "";
+        public int index;
+        public double vorher;
 
-        internal void aln(double s, double g)
+        internal void Fortschritt(double s, double g)
         {
-            var ef = alm.ali;
-            ef.alg.ahc.Fortschritt("rippen", (long)((vv + s) * 1000), (long)(alm.summe * 1000), new JsonObject
+            var auftrag = stand.auftrag;
+            auftrag.anfrage.dienst.Fortschritt("rippen", (long)((vorher + s) * 1000), (long)(stand.summe * 1000), new JsonObject
             {
-                ["datei"] = Path.GetFileName(z), ["titel"] = kk + 1, ["titelGesamt"] = ef.auftraege.Count,
+                ["datei"] = Path.GetFileName(ziel), ["titel"] = index + 1, ["titelGesamt"] = auftrag.auftraege.Count,
             });
         }
     }
