@@ -51,19 +51,19 @@ public static class DvdAutor
             {
                 abbruch.ThrowIfCancellationRequested();
                 var vob = Path.Combine(tmp, $"titel{i + 1:00}.vob");
-                var ii = info[i];
+                var angaben = info[i];
                 // Copied into locals so the progress lambda keeps the offset of this clip rather
                 // than a later value of gelaufen.
                 var basis = gelaufen;
                 int nr = i;
                 melden("umwandeln", (long)(gelaufen * 1000), (long)(dauer * 1000),
                     new JsonObject { ["titel"] = i + 1, ["titelGesamt"] = videos.Count });
-                Medien.Lauf(VobArgs(videos[i], ii, vob, pal, vbit), ii.Sekunden, s =>
-                    melden("umwandeln", (long)((basis + Math.Min(s, ii.Sekunden)) * 1000), (long)(dauer * 1000),
+                Medien.Lauf(VobArgs(videos[i], angaben, vob, pal, vbit), angaben.Sekunden, s =>
+                    melden("umwandeln", (long)((basis + Math.Min(s, angaben.Sekunden)) * 1000), (long)(dauer * 1000),
                         new JsonObject { ["titel"] = nr + 1, ["titelGesamt"] = videos.Count }), abbruch);
                 // Uses the same at-least-one-second rule as dauer, so the progress total and the
                 // summed offsets stay consistent.
-                gelaufen += Math.Max(1d, ii.Sekunden);
+                gelaufen += Math.Max(1d, angaben.Sekunden);
                 vobs.Add(new Vob { Datei = vob, Id = i + 1 });
             }
             melden("aufbau", 0, 1, null);
@@ -138,7 +138,7 @@ public static class DvdAutor
         var bilder = new List<(int art, long sektor)>(); // Bilder des laufenden VOBU: Art, letzte Sektornummer
         // A rolling 32-bit window over the video payload, so a start code split across PES packets
         // or sectors is still found.
-        uint vorbei = 0;                                  // die zuletzt gelesenen vier Bytes
+        uint fenster = 0;                                 // die zuletzt gelesenen vier Bytes
         var letzte = new long[4]; int zaehl = 0;
         var ptsListe = new List<long>();                 // PES-Zeiten im laufenden VOBU
         // One frame at the 90 kHz clock: 3600 ticks for 25 fps, 3003 for 29.97 fps.
@@ -198,12 +198,12 @@ public static class DvdAutor
                         if ((b[o + 7] & 0x80) != 0) ptsListe.Add(Pts(b, o + 9));
                         for (int q = o + 9 + kopf; q < ende; q++)
                         {
-                            vorbei = (vorbei << 8) | b[q];
+                            fenster = (fenster << 8) | b[q];
                             letzte[zaehl++ & 3] = sektor;
                             // A picture start code is 00 00 01 00. The picture coding type is
                             // taken from bits 3–5 of the second byte after it, provided that byte
                             // lies in the same packet.
-                            if ((vorbei & 0xFFFFFF00) == 0x100 && (vorbei & 0xFF) == 0 && q + 2 < ende)
+                            if ((fenster & 0xFFFFFF00) == 0x100 && (fenster & 0xFF) == 0 && q + 2 < ende)
                                 bilder.Add(((b[q + 2] >> 3) & 7, letzte[(zaehl - 4) & 3]));
                         }
                     }
@@ -269,10 +269,10 @@ public static class DvdAutor
         long titelZeit = 0;
         foreach (var v in vobs)
         {
-            long letztePunkt = v.Vobus[0].Spm;
+            long ersterPunkt = v.Vobus[0].Spm;
             int zid = 0;
             Zelle? akt = null;
-            long naechsterPunkt = letztePunkt;
+            long naechsterPunkt = ersterPunkt;
             // Uses IndexOf, so the count assumes each Vob object appears only once in the list.
             int nochVideos = vobs.Count - vobs.IndexOf(v) - 1;
             for (int i = 0; i < v.Vobus.Count; i++)
@@ -293,11 +293,11 @@ public static class DvdAutor
                 u.ZellStart = alle[akt.ErsteVobu].Spm;
                 // Title time runs on across videos. Each video adds its own span measured from its
                 // first VOBU's start.
-                u.TitelZeit = titelZeit + (u.Spm - letztePunkt);
+                u.TitelZeit = titelZeit + (u.Spm - ersterPunkt);
                 globalIndex++;
             }
             akt!.LetzteVobu = globalIndex - 1;
-            titelZeit += v.Vobus[^1].Epm - letztePunkt;
+            titelZeit += v.Vobus[^1].Epm - ersterPunkt;
         }
         // Sektorgrenzen und Dauer je Zelle
         foreach (var z in zellen)
@@ -323,7 +323,7 @@ public static class DvdAutor
         FileStream? f = null;
         // Starting at the limit forces the first write to open VTS_01_1.VOB. 524,272 sectors is
         // just under 1 GiB per part.
-        long schreib = 524_272;
+        long sektorenImTeil = 524_272;
         var b = new byte[S];
         long geschrieben = 0;
         try
@@ -332,25 +332,25 @@ public static class DvdAutor
             foreach (var v in vobs)
             {
                 using var roh = new FileStream(v.Datei, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20);
-                int nv = 0;
+                int naechsteVobu = 0;
                 for (long sektor = 0; sektor < v.Sektoren; sektor++)
                 {
                     if ((sektor & 1023) == 0) { abbruch.ThrowIfCancellationRequested(); melden("aufbau", geschrieben, gesamt, null); }
                     roh.ReadExactly(b);
-                    if (nv < v.Vobus.Count && v.Vobus[nv].Sektor == sektor)
+                    if (naechsteVobu < v.Vobus.Count && v.Vobus[naechsteVobu].Sektor == sektor)
                     {
                         // The NAV pack is rewritten in the buffer before the write, so the copy on
                         // disc carries the final cell and address data.
-                        Nav(b, vIndexBasis + nv, alle, zellen, v.Id, pal); nv++;
+                        Nav(b, vIndexBasis + naechsteVobu, alle, zellen, v.Id, pal); naechsteVobu++;
                     }
-                    if (schreib >= 524_272)
+                    if (sektorenImTeil >= 524_272)
                     {
                         f?.Dispose();
                         f = new FileStream(Path.Combine(vts, $"VTS_01_{++teil}.VOB"), FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20);
-                        schreib = 0;
+                        sektorenImTeil = 0;
                     }
                     f!.Write(b);
-                    schreib++; geschrieben++;
+                    sektorenImTeil++; geschrieben++;
                 }
                 vIndexBasis += v.Vobus.Count;
                 // The temporary VOB is deleted right after copying, which keeps the peak disk use
@@ -376,22 +376,22 @@ public static class DvdAutor
     {
         var vts = Path.Combine(ordner, "VIDEO_TS");
         var l = new List<Iso.Eintrag> { new("AUDIO_TS", 0, null) };
-        void D(string name)
+        void Aufnehmen(string name)
         {
             var p = Path.Combine(vts, name);
             if (File.Exists(p)) l.Add(new("VIDEO_TS/" + name, new FileInfo(p).Length, () => new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20)));
         }
-        D("VIDEO_TS.IFO"); D("VIDEO_TS.VOB"); D("VIDEO_TS.BUP");
+        Aufnehmen("VIDEO_TS.IFO"); Aufnehmen("VIDEO_TS.VOB"); Aufnehmen("VIDEO_TS.BUP");
         // Only title sets that have an IFO are listed. Within each set, the files follow the order
         // IFO, menu VOB, title VOBs 1–9, then BUP.
         for (int t = 1; t <= 99; t++)
         {
-            var pfad = $"VTS_{t:00}_";
-            if (File.Exists(Path.Combine(vts, pfad + "0.IFO")))
+            var vorsilbe = $"VTS_{t:00}_";
+            if (File.Exists(Path.Combine(vts, vorsilbe + "0.IFO")))
             {
-                D(pfad + "0.IFO"); D(pfad + "0.VOB");
-                for (int n = 1; n <= 9; n++) D(pfad + n + ".VOB");
-                D(pfad + "0.BUP");
+                Aufnehmen(vorsilbe + "0.IFO"); Aufnehmen(vorsilbe + "0.VOB");
+                for (int n = 1; n <= 9; n++) Aufnehmen(vorsilbe + n + ".VOB");
+                Aufnehmen(vorsilbe + "0.BUP");
             }
         }
         return l;
@@ -413,50 +413,50 @@ public static class DvdAutor
         int dsi = o + 6 + ((b[o + 4] << 8) | b[o + 5]);
         if (b[dsi] != 0 || b[dsi + 1] != 0 || b[dsi + 2] != 1 || b[dsi + 3] != 0xBF || b[dsi + 6] != 1)
             throw new Exception("NAV-Paket ohne DSI.");
-        int dsds = dsi + 7;
+        int dsiDaten = dsi + 7;
 
         // PCI und DSI leeren – danach die Werte einzeln setzen
         Array.Clear(b, pci, dsi - pci);
-        Array.Clear(b, dsds, S - dsds);
+        Array.Clear(b, dsiDaten, S - dsiDaten);
         var zeit = Bcd(u.Spm - u.ZellStart, pal);
         W32(b, pci, (uint)u.Global);                        // [Nr. des VOBU]
         W32(b, pci + 12, (uint)u.Spm);                      // Startzeit (90 kHz)
         W32(b, pci + 16, (uint)u.Epm);                      // Endzeit
         W32(b, pci + 24, zeit);                             // Zeit seit Zellbeginn
-        W32(b, dsds, u.Scr);
-        W32(b, dsds + 4, (uint)u.Global);
-        W32(b, dsds + 8, (uint)(u.Laenge - 1));
-        W32(b, dsds + 12, Ass(u.Ref1));
-        W32(b, dsds + 16, Ass(u.Ref2));
-        W32(b, dsds + 20, Ass(u.Ref3));
-        W16(b, dsds + 24, (ushort)vobId);
-        b[dsds + 27] = (byte)u.Zelle;
-        W32(b, dsds + 28, zeit);
+        W32(b, dsiDaten, u.Scr);
+        W32(b, dsiDaten + 4, (uint)u.Global);
+        W32(b, dsiDaten + 8, (uint)(u.Laenge - 1));
+        W32(b, dsiDaten + 12, RefEnde(u.Ref1));
+        W32(b, dsiDaten + 16, RefEnde(u.Ref2));
+        W32(b, dsiDaten + 20, RefEnde(u.Ref3));
+        W16(b, dsiDaten + 24, (ushort)vobId);
+        b[dsiDaten + 27] = (byte)u.Zelle;
+        W32(b, dsiDaten + 28, zeit);
         // Sprungzeiger vorwärts und rückwärts in Schritten von 0,5 s
-        int vI = dsds + 234;
+        int sprung = dsiDaten + 234;
         int[] schritte = [240, 120, 60, 20, 15, 14, 13, 12, 11, 10, 9, 8, 7, 6, 5, 4, 3, 2, 1];
-        W32(b, vI, Ast(vIndex + 1));
+        W32(b, sprung, VorZeiger(vIndex + 1));
         // Forward pointers point to the first VOBU in the same cell that ends after the target
         // time. Steps are in half seconds (45000 ticks).
-        for (int k = 0; k < 19; k++) W32(b, vI + 4 + k * 4, Ast(Asv(u.Spm + schritte[k] * 45000L, true)));
-        W32(b, vI + 80, Ast(vIndex + 1));
-        W32(b, vI + 84, Asu(vIndex - 1));
+        for (int k = 0; k < 19; k++) W32(b, sprung + 4 + k * 4, VorZeiger(Sprungziel(u.Spm + schritte[k] * 45000L, true)));
+        W32(b, sprung + 80, VorZeiger(vIndex + 1));
+        W32(b, sprung + 84, ZurueckZeiger(vIndex - 1));
         // Backward pointers list the same steps in reverse order, from 0.5 s up to 120 s.
-        for (int k = 0; k < 19; k++) W32(b, vI + 88 + k * 4, Asu(Asv(u.Spm - schritte[18 - k] * 45000L, false)));
-        W32(b, vI + 164, Asu(vIndex - 1));
+        for (int k = 0; k < 19; k++) W32(b, sprung + 88 + k * 4, ZurueckZeiger(Sprungziel(u.Spm - schritte[18 - k] * 45000L, false)));
+        W32(b, sprung + 164, ZurueckZeiger(vIndex - 1));
         // Tonzeiger: erste Adresse eines Tons im VOBU (sonst 0)
-        int m = dsds + 402;
+        int ton = dsiDaten + 402;
         // The audio offset is relative to the NAV sector and capped at 14 bits.
-        W16(b, m, u.Ton >= 0 ? (ushort)Math.Min(0x3FFF, u.Ton - u.Sektor) : (ushort)0);
-        for (int k = 1; k < 8; k++) W16(b, m + k * 2, 0);
+        W16(b, ton, u.Ton >= 0 ? (ushort)Math.Min(0x3FFF, u.Ton - u.Sektor) : (ushort)0);
+        for (int k = 1; k < 8; k++) W16(b, ton + k * 2, 0);
 
         // A reference end is stored relative to the NAV sector and clamped to the VOBU. 0 means no
         // such picture.
-        uint Ass(long x) => x < 0 ? 0u : (uint)Math.Clamp(x - u.Sektor, 0, u.Laenge - 1);
+        uint RefEnde(long x) => x < 0 ? 0u : (uint)Math.Clamp(x - u.Sektor, 0, u.Laenge - 1);
         // 0x3FFFFFFF marks a target outside the current cell. Bit 31 is set on valid targets.
-        uint Ast(int j) => j > zelle.LetzteVobu ? 0x3FFFFFFFu : 0x80000000u | (uint)(alle[j].Global - u.Global);
-        uint Asu(int j) => j < zelle.ErsteVobu ? 0x3FFFFFFFu : 0x80000000u | (uint)(u.Global - alle[j].Global);
-        int Asv(long ziel, bool vor)
+        uint VorZeiger(int j) => j > zelle.LetzteVobu ? 0x3FFFFFFFu : 0x80000000u | (uint)(alle[j].Global - u.Global);
+        uint ZurueckZeiger(int j) => j < zelle.ErsteVobu ? 0x3FFFFFFFu : 0x80000000u | (uint)(u.Global - alle[j].Global);
+        int Sprungziel(long ziel, bool vor)
         {
             if (vor)
             {
@@ -475,13 +475,13 @@ public static class DvdAutor
         int fps = pal ? 25 : 30;
         // Turns 90 kHz ticks into frames: 3600 per frame for PAL, 3003 per frame for NTSC.
         // Example: 90090 ticks equal 30 NTSC frames.
-        var ticks = pal ? t90 / 3600 : t90 * 30 / 90090;
-        long bilder = ticks % fps;
-        long sek = ticks / fps;
+        var bildZahl = pal ? t90 / 3600 : t90 * 30 / 90090;
+        long bilder = bildZahl % fps;
+        long sek = bildZahl / fps;
         // Packs 0–99 as two BCD digits. Example: 37 becomes 0x37.
-        static int B(long v) => (int)((v / 10 << 4) | (v % 10));
-        return (uint)((B(Math.Min(99, sek / 3600)) << 24) | (B((sek / 60) % 60) << 16) | (B(sek % 60) << 8) |
-            B(bilder) | (pal ? 0x40 : 0xC0));
+        static int Ziffern(long v) => (int)((v / 10 << 4) | (v % 10));
+        return (uint)((Ziffern(Math.Min(99, sek / 3600)) << 24) | (Ziffern((sek / 60) % 60) << 16) | (Ziffern(sek % 60) << 8) |
+            Ziffern(bilder) | (pal ? 0x40 : 0xC0));
     }
 
     private static void W32(byte[] b, int o, uint v) => BinaryPrimitives.WriteUInt32BigEndian(b.AsSpan(o), v);
@@ -493,7 +493,7 @@ public static class DvdAutor
     private static byte[] AudioAttr(string sprache) =>
         [0x04, 0x01, (byte)(sprache == "en" ? 'e' : 'd'), (byte)(sprache == "en" ? 'n' : 'e'), 0, 0, 0, 0];
 
-    private static byte[] VtsIfo(List<Vob> vobs, List<Vobu> alle, List<Zelle> zellen, long vobSektoren, bool pal, string sprache, long gesamt)
+    private static byte[] VtsIfo(List<Vob> vobs, List<Vobu> alle, List<Zelle> zellen, long vobSektoren, bool pal, string sprache, long gesamtDauer)
     {
         var f = new Puffer();
         f.Text(0, "DVDVIDEO-VTS");
@@ -504,10 +504,10 @@ public static class DvdAutor
         f.U16(0x202, 1);                                    // Zahl der Audio-Attribute
         f.Bytes(0x204, AudioAttr(sprache));
 
-        const int VTSI = 1;
+        const int ptt = 1;
         f.Platz(0x400);
         // PTT-Suchtabelle (PTT_SRPT), ein Titel über alle Kapitel
-        int o = VTSI * S;
+        int o = ptt * S;
         f.U16(o, 1);
         f.U32(o + 8, 12);
         for (int i = 0; i < zellen.Count; i++) { f.U16(o + 12 + i * 4, 1); f.U16(o + 14 + i * 4, i + 1); }
@@ -520,7 +520,7 @@ public static class DvdAutor
         f.U8(o + 8, 0x81);
         f.U32(o + 12, 16);                                  // Anfang der PGC-Daten im PGCI-Block
         int pgcStart = o + 16;
-        int pgcEnde = Pgc(f, pgcStart, zellen, pal, gesamt);
+        int pgcEnde = Pgc(f, pgcStart, zellen, pal, gesamtDauer);
         f.U32(o + 4, 16 + pgcEnde - 1);
         // Zeitsuchtabelle (TMAP)
         int mapSektor = f.NaechsterSektor();
@@ -561,8 +561,8 @@ public static class DvdAutor
         }
         f.U32(o + 4, 8 + zellen.Count * 12 - 1);
         // VOBU-Adressen
-        int vokSektor = f.NaechsterSektor();
-        o = vokSektor * S;
+        int vobuSektor = f.NaechsterSektor();
+        o = vobuSektor * S;
         for (int i = 0; i < alle.Count; i++) f.U32(o + 4 + i * 4, alle[i].Global);
         f.U32(o, 4 + alle.Count * 4 - 1);
 
@@ -572,24 +572,24 @@ public static class DvdAutor
         f.U32(0x0C, endSektor * 2 + vobSektoren - 1);
         f.U32(0x1C, endSektor - 1);
         f.U32(0xC4, endSektor);                             // Anfang der Titel-VOBs
-        f.U32(0xC8, VTSI);
+        f.U32(0xC8, ptt);
         f.U32(0xCC, pgcSektor);
         f.U32(0xD4, mapSektor);
         f.U32(0xE0, celSektor);
-        f.U32(0xE4, vokSektor);
+        f.U32(0xE4, vobuSektor);
         return f.Fertig();
     }
 
-    private static int Pgc(Puffer f, int o, List<Zelle> zellen, bool pal, long gesamt)
+    private static int Pgc(Puffer f, int o, List<Zelle> zellen, bool pal, long gesamtDauer)
     {
         int n = zellen.Count;
         f.U8(o + 2, n); f.U8(o + 3, n);
         f.U32(o + 4, Bcd(zellen.Sum(z => z.Dauer), pal));
         f.U16(o + 12, 0x8000);
         // Farbtabelle: 16 Einträge (Y, Cr, Cb)
-        uint[] befehle = [0x00108080, 0x00EB8080, 0x00808080, 0x00108080, 0x00108080, 0x00108080, 0x00108080,
+        uint[] farben = [0x00108080, 0x00EB8080, 0x00808080, 0x00108080, 0x00108080, 0x00108080, 0x00108080,
             0x00108080, 0x00108080, 0x00108080, 0x00108080, 0x00108080, 0x00108080, 0x00108080, 0x00108080, 0x00108080];
-        for (int i = 0; i < 16; i++) f.U32(o + 0xA4 + i * 4, befehle[i]);
+        for (int i = 0; i < 16; i++) f.U32(o + 0xA4 + i * 4, farben[i]);
         int prog = 0xEC;
         // The program table holds one byte per program, padded to an even length.
         int zWied = prog + ((n + 1) & ~1);
@@ -632,9 +632,9 @@ public static class DvdAutor
         f.U32(0x84, 0x00000400);                            // Anfang der Start-PGC
         f.Bytes(0x100, VideoAttr(pal));
         // Start-PGC mit einem Befehl: Sprung in Titel 1
-        int b0 = 0x00400;
-        f.U16(b0 + 0xE4, 0xEC);
-        int bef = b0 + 0xEC;
+        int startPgc = 0x00400;
+        f.U16(startPgc + 0xE4, 0xEC);
+        int bef = startPgc + 0xEC;
         f.U16(bef, 1); f.U16(bef + 2, 0); f.U16(bef + 4, 0);
         f.U16(bef + 6, 15);
         // A jump to title 1, written as an 8-byte navigation command.
@@ -643,30 +643,30 @@ public static class DvdAutor
         f.Platz(S);
         // Titelsuchtabelle (TT_SRPT), ein Titel
         const int tt = 1;
-        int a0 = tt * S;
-        f.U16(a0, 1);
-        f.U32(a0 + 4, 0x13);
-        f.U8(a0 + 8, 0); f.U8(a0 + 9, 1);
-        f.U16(a0 + 10, kapitel);
-        f.U16(a0 + 12, 0);
-        f.U8(a0 + 14, 1); f.U8(a0 + 15, 1);
-        int kol = a0 + 16;
+        int ttAnfang = tt * S;
+        f.U16(ttAnfang, 1);
+        f.U32(ttAnfang + 4, 0x13);
+        f.U8(ttAnfang + 8, 0); f.U8(ttAnfang + 9, 1);
+        f.U16(ttAnfang + 10, kapitel);
+        f.U16(ttAnfang + 12, 0);
+        f.U8(ttAnfang + 14, 1); f.U8(ttAnfang + 15, 1);
+        int vtsStartFeld = ttAnfang + 16;
         f.Platz(0x1000);
         // Attributtabelle der Titelfolge (VMG_VTS_ATRT), aus der VTS-IFO übernommen
         const int atr = 2;
-        int s1 = atr * S;
-        f.U16(s1, 1);
-        f.U32(s1 + 8, 12);
-        f.U32(s1 + 12, 541);
+        int atrAnfang = atr * S;
+        f.U16(atrAnfang, 1);
+        f.U32(atrAnfang + 8, 12);
+        f.U32(atrAnfang + 12, 541);
         // Copies the title-set category word at 0x22 of the VTS IFO, then its attributes from
         // 0x100 to 0x316.
-        f.U32(s1 + 16, BinaryPrimitives.ReadUInt32BigEndian(vtsIfo.AsSpan(0x22)));
-        f.Bytes(s1 + 20, vtsIfo[0x100..0x316]);
-        f.U32(s1 + 4, 553);
+        f.U32(atrAnfang + 16, BinaryPrimitives.ReadUInt32BigEndian(vtsIfo.AsSpan(0x22)));
+        f.Bytes(atrAnfang + 20, vtsIfo[0x100..0x316]);
+        f.U32(atrAnfang + 4, 553);
 
         int endSektor = f.NaechsterSektor();
         // The end sector of the VMG covers the IFO and the BUP, which has the same size.
-        f.U32(kol, endSektor * 2);
+        f.U32(vtsStartFeld, endSektor * 2);
         f.U32(0x0C, endSektor * 2 - 1);
         f.U32(0x1C, endSektor - 1);
         f.U32(0xC4, tt);                                     // Sektor der Titelsuchtabelle
