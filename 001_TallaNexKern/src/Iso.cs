@@ -97,14 +97,14 @@ public static class Iso
         }
         var isoT = Bfs(false);
         var jolT = Bfs(true);
-        int Tabb(List<Knoten> t, bool joliet) => t.Sum(k =>
+        int TabellenLaenge(List<Knoten> t, bool joliet) => t.Sum(k =>
         {
             int l = k == wurzel ? 1 : NameBytes(k, joliet).Length;
             // Each path table record is 8 bytes plus the name, padded to an even length; a 5-byte
             // name gives 8 + 5 + 1 = 14.
             return 8 + l + (l & 1);
         });
-        int isoTab = Tabb(isoT, false), jolTab = Tabb(jolT, true);
+        int isoTab = TabellenLaenge(isoT, false), jolTab = TabellenLaenge(jolT, true);
 
         // Platzplanung
         long ort = 16;
@@ -117,11 +117,11 @@ public static class Iso
         ort++;                // Abschluss der Deskriptoren
         ort += 3;             // UDF-Erkennung: BEA01, NSR02, TEA01
         if (boot) bootOrt = ort++; // Boot-Katalog
-        long isoM = ort;
+        long udfHaupt = ort;
         ort += 6;             // UDF-Hauptfolge
-        long jolM = ort;
+        long udfReserve = ort;
         ort += 6;             // UDF-Reservefolge
-        long udfVds = ort;
+        long udfIntegritaet = ort;
         ort += 2;             // UDF-Integritätsfolge
 
         // Everything before the UDF anchor must fit below sector 256, because the anchor is
@@ -193,7 +193,7 @@ public static class Iso
         }
         long udfLaenge = ort - partBeginn;
         // The last sector of the image holds the second UDF anchor.
-        long anhBeginn = ort++;
+        long endAnker = ort++;
         long gesamt = ort;
         // Sector numbers are stored as 32-bit fields throughout, so larger images cannot be
         // described.
@@ -286,22 +286,22 @@ public static class Iso
             }
         }
         // UDF: Haupt- und Reservefolge der Deskriptoren, dann die Integritätsfolge
-        foreach (var o in new[] { isoM, jolM })
+        foreach (var o in new[] { udfHaupt, udfReserve })
         {
             if (fs.Position != o * S) throw new InvalidOperationException("Lage UDF");
             fs.Write(udf.Pvd(o));
             fs.Write(udf.Iuvd(o + 1));
             fs.Write(udf.Pd(o + 2, partBeginn, udfLaenge));
-            fs.Write(udf.Lvd(o + 3, udfVds));
+            fs.Write(udf.Lvd(o + 3, udfIntegritaet));
             fs.Write(udf.Usd(o + 4));
             fs.Write(udf.Td(o + 5));
         }
-        fs.Write(udf.Lvid(udfVds, udfLaenge, uid, (uint)alleDateien.Count, (uint)(ordnerListe.Count)));
-        fs.Write(udf.Td(udfVds + 1));
+        fs.Write(udf.Lvid(udfIntegritaet, udfLaenge, uid, (uint)alleDateien.Count, (uint)(ordnerListe.Count)));
+        fs.Write(udf.Td(udfIntegritaet + 1));
         // Fill up to sector 256, where the first anchor must sit.
         while (fs.Position < 256L * S)
             fs.Write(leerS);
-        fs.Write(udf.Avdp(256, isoM, jolM));
+        fs.Write(udf.Avdp(256, udfHaupt, udfReserve));
         if (fs.Position != p1L * S) throw new InvalidOperationException("Lage Pfadtabellen");
         PfadTabelle(isoT, false, false, isoTab); PfadTabelle(isoT, false, true, isoTab);
         PfadTabelle(jolT, true, false, jolTab); PfadTabelle(jolT, true, true, jolTab);
@@ -365,8 +365,8 @@ public static class Iso
             long rest = Math.Max(1L, Sektoren(f.Laenge)) * S - f.Laenge;
             if (rest > 0) fs.Write(new byte[rest]);
         }
-        if (fs.Position != anhBeginn * S) throw new InvalidOperationException("Lage Endanker");
-        fs.Write(udf.Avdp(anhBeginn, isoM, jolM));
+        if (fs.Position != endAnker * S) throw new InvalidOperationException("Lage Endanker");
+        fs.Write(udf.Avdp(endAnker, udfHaupt, udfReserve));
         if (fs.Position != gesamt * S) throw new InvalidOperationException("Größe stimmt nicht.");
     }
 
@@ -406,10 +406,10 @@ public static class Iso
             // becomes "README_1.TXT", shortened where needed to stay within 31 characters.
             while (!vergeben.Add(grund))
             {
-                string sx = "_" + (n++);
+                string zusatz = "_" + (n++);
                 string endung = c.Ordner ? "" : (vorlage.LastIndexOf('.') is var d && d >= 0 ? vorlage[d..] : "");
                 var stamm = vorlage[..^endung.Length];
-                grund = stamm[..Math.Min(stamm.Length, 31 - endung.Length - sx.Length)] + sx + endung;
+                grund = stamm[..Math.Min(stamm.Length, 31 - endung.Length - zusatz.Length)] + zusatz + endung;
             }
             c.IsoName = grund;
         }
@@ -743,7 +743,7 @@ public static class Iso
             BitConverter.GetBytes((uint)4).CopyTo(b, 16);
             Zeichensatz(b, 20);
             DString(b, 84, 128, name);
-            BitConverter.GetBytes((uint)2048).CopyTo(b, 212);
+            BitConverter.GetBytes((uint)S).CopyTo(b, 212);
             RegId(b, 216, "*OSTA UDF Compliant", true);
             LongAd(b, 248, 4096, 0, 0);
             BitConverter.GetBytes((uint)6).CopyTo(b, 264);
