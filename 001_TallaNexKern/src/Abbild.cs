@@ -182,14 +182,14 @@ public static class Abbild
             int p = buf.AsSpan().IndexOf(z);
             while (p >= 0)
             {
-                int kopf = p - 1;
+                int deskriptor = p - 1;
                 foreach (var (ss, doff) in Varianten)
                 {
                     // Works back from a hit at byte p to the image start: the descriptor type byte
                     // sits one before the magic, and it is sector 16 at the variant's data offset.
                     // Example: ISO with 2048 header bytes of foreign data, p = 2048 + 32769 gives
                     // k = 2048.
-                    long k = kopf - 16L * ss - doff;
+                    long k = deskriptor - 16L * ss - doff;
                     if (k >= 0 && Pruefen(f, k, ss, doff, laenge, i)) return true;
                 }
                 int n = buf.AsSpan(p + 1).IndexOf(z);
@@ -396,11 +396,11 @@ public static class Abbild
             using (var f = new FileStream(i.Datei, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 if (!Pruefen(f, i.Kopf, i.Sektor, i.DatenOffset, f.Length, i))
                 {
-                    var ziel = new Info { Pfad = i.Pfad, Datei = i.Datei };
-                    if (Suchen(ziel))
+                    var gefunden = new Info { Pfad = i.Pfad, Datei = i.Datei };
+                    if (Suchen(gefunden))
                     {
-                        i.Sektor = ziel.Sektor; i.DatenOffset = ziel.DatenOffset; i.Kopf = ziel.Kopf;
-                        i.Sektoren = ziel.Sektoren; i.Bezeichnung = ziel.Bezeichnung; i.Dateisystem = ziel.Dateisystem; i.Art = "daten";
+                        i.Sektor = gefunden.Sektor; i.DatenOffset = gefunden.DatenOffset; i.Kopf = gefunden.Kopf;
+                        i.Sektoren = gefunden.Sektoren; i.Bezeichnung = gefunden.Bezeichnung; i.Dateisystem = gefunden.Dateisystem; i.Art = "daten";
                     }
                 }
             // Only a single plain 2048-byte track at offset 0 can be mounted without conversion.
@@ -424,11 +424,11 @@ public static class Abbild
     {
         var o = new List<string>();
         var sb = new System.Text.StringBuilder();
-        bool im = false;
+        bool inAnfuehrung = false;
         foreach (char c in z)
         {
-            if (c == '"') im = !im;
-            else if (c == ' ' && !im) { if (sb.Length > 0) { o.Add(sb.ToString()); sb.Clear(); } }
+            if (c == '"') inAnfuehrung = !inAnfuehrung;
+            else if (c == ' ' && !inAnfuehrung) { if (sb.Length > 0) { o.Add(sb.ToString()); sb.Clear(); } }
             else sb.Append(c);
         }
         if (sb.Length > 0) o.Add(sb.ToString());
@@ -472,7 +472,7 @@ public static class Abbild
                 {
                     // Rohsektoren: aus jedem Sektor die 2048 Nutzbytes hinter dem Versatz übernehmen
                     var roh = new byte[1024 * i.Sektor];
-                    var liste = new byte[1024 * 2048];
+                    var nutzdaten = new byte[1024 * 2048];
                     long n = 0;
                     while (n < sek)
                     {
@@ -482,10 +482,10 @@ public static class Abbild
                         // converted, a torn last sector is dropped.
                         int voll = fs.ReadAtLeast(roh.AsSpan(0, m * i.Sektor), m * i.Sektor, false) / i.Sektor;
                         for (int k = 0; k < voll; k++)
-                            Buffer.BlockCopy(roh, k * i.Sektor + i.DatenOffset, liste, k * 2048, 2048);
+                            Buffer.BlockCopy(roh, k * i.Sektor + i.DatenOffset, nutzdaten, k * 2048, 2048);
                         // Missing sectors in the block become zeros.
-                        if (voll < m) Array.Clear(liste, voll * 2048, (m - voll) * 2048);
-                        fd.Write(liste, 0, m * 2048);
+                        if (voll < m) Array.Clear(nutzdaten, voll * 2048, (m - voll) * 2048);
+                        fd.Write(nutzdaten, 0, m * 2048);
                         n += m;
                         melden?.Invoke("umwandeln", n, sek);
                         // After a short read, the rest of the requested sectors is written as
@@ -534,10 +534,10 @@ public static class Abbild
                     Path.GetRelativePath(arbeit, d).Replace('\\', '/'), new FileInfo(d).Length,
                     () => new FileStream(d, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 20))));
             // Gefundene Start-Dateien gleich mitgeben.
-            var vorab = StartDateien(dateien.Select(d => Path.GetRelativePath(arbeit, d).Replace('\\', '/')));
+            var startDateien = StartDateien(dateien.Select(d => Path.GetRelativePath(arbeit, d).Replace('\\', '/')));
             // Found boot files are passed on so the built ISO can be bootable; the lists are
             // searched in order and the first match wins.
-            Iso.Schreiben(ziel, Bezeichnung(name), liste, vorab.Boot, vorab.Efi, (a, g) => melden?.Invoke("iso", a, g), abbruch);
+            Iso.Schreiben(ziel, Bezeichnung(name), liste, startDateien.Boot, startDateien.Efi, (a, g) => melden?.Invoke("iso", a, g), abbruch);
             return Bezeichnung(name);
         }
         finally { Hilfen.Weg(arbeit); }
