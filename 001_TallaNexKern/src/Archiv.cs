@@ -30,21 +30,21 @@ public static class Archiv
 			return voll;
 		}
 
-		string typ = Path.GetFileName(archiv).ToLowerInvariant();
+		string name = Path.GetFileName(archiv).ToLowerInvariant();
 		// Einzeln komprimierte Dateien (.gz, .bz2, .xz, .lz ohne tar) gleich mit dem Leser öffnen, ebenso jedes tar.gz:
 		// ArchiveFactory sieht darin nur einen Eintrag ohne Namen.
-		bool einzeln = typ.EndsWith(".gz") || typ.EndsWith(".tgz") || typ.EndsWith(".bz2") && !typ.EndsWith(".tar.bz2")
-				|| typ.EndsWith(".xz") && !typ.EndsWith(".tar.xz") || typ.EndsWith(".lz") && !typ.EndsWith(".tar.lz");
+		bool einzeln = name.EndsWith(".gz") || name.EndsWith(".tgz") || name.EndsWith(".bz2") && !name.EndsWith(".tar.bz2")
+				|| name.EndsWith(".xz") && !name.EndsWith(".tar.xz") || name.EndsWith(".lz") && !name.EndsWith(".tar.lz");
 		if (!einzeln)
 		{
 			// Erst nach dem Öffnen ist ein Fehler einer des Inhalts und kein unbekanntes Archiv.
 			bool offen = false;
 			try
 			{
-				using var archiv1 = ArchiveFactory.Open(archiv);
-				var eintraege = archiv1.Entries.ToList();
+				using var geoeffnet = ArchiveFactory.Open(archiv);
+				var eintraege = geoeffnet.Entries.ToList();
 				offen = true;
-				long gesamt1 = eintraege.Where(e => !e.IsDirectory).Sum(e => e.Size);
+				long gesamtBytes = eintraege.Where(e => !e.IsDirectory).Sum(e => e.Size);
 				long fertig = 0;
 				// Encrypted entries are rejected before anything is written, so no partial output
 				// is left.
@@ -52,21 +52,21 @@ public static class Archiv
 					throw new Exception("Das Archiv ist mit einem Passwort geschützt. Das kann TallaNex noch nicht entpacken.");
 				// Solide Archive und 7z fortlaufend mit dem Lesestrom des Archivs entpacken; einzeln geoeffnete
 				// Eintraege wuerden den Entpacker bei jedem Eintrag neu aufbauen.
-				if (archiv1.IsSolid || archiv1.Type == ArchiveType.SevenZip)
+				if (geoeffnet.IsSolid || geoeffnet.Type == ArchiveType.SevenZip)
 				{
-					using var lese = archiv1.ExtractAllEntries();
-					while (lese.MoveToNextEntry())
+					using var archivLeser = geoeffnet.ExtractAllEntries();
+					while (archivLeser.MoveToNextEntry())
 					{
 						abbruch.ThrowIfCancellationRequested();
-						var e = lese.Entry;
+						var e = archivLeser.Entry;
 						string p = Sicher(e.Key ?? "");
 						if (e.IsDirectory) Directory.CreateDirectory(p);
 						else
 						{
 							Directory.CreateDirectory(Path.GetDirectoryName(p));
 							using var aus = File.Create(p);
-							using var inhalt = lese.OpenEntryStream();
-							Kopieren(inhalt, aus, ref fertig, gesamt1, melden, abbruch);
+							using var inhalt = archivLeser.OpenEntryStream();
+							Kopieren(inhalt, aus, ref fertig, gesamtBytes, melden, abbruch);
 						}
 					}
 					return;
@@ -81,7 +81,7 @@ public static class Archiv
 						Directory.CreateDirectory(Path.GetDirectoryName(p));
 						using var aus = File.Create(p);
 						using var inhalt = e.OpenEntryStream();
-						Kopieren(inhalt, aus, ref fertig, gesamt1, melden, abbruch);
+						Kopieren(inhalt, aus, ref fertig, gesamtBytes, melden, abbruch);
 					}
 				}
 				return;
@@ -98,12 +98,12 @@ public static class Archiv
 			var e = leser.Entry;
 			// A single compressed stream may carry no entry name; the archive name without its
 			// last extension is used, e.g. "bericht.txt.gz" becomes "bericht.txt".
-			string ziel2 = Sicher(string.IsNullOrEmpty(e.Key) ? Path.GetFileNameWithoutExtension(archiv) : e.Key);
-			if (e.IsDirectory) Directory.CreateDirectory(ziel2);
+			string eintragPfad = Sicher(string.IsNullOrEmpty(e.Key) ? Path.GetFileNameWithoutExtension(archiv) : e.Key);
+			if (e.IsDirectory) Directory.CreateDirectory(eintragPfad);
 			else
 			{
-				Directory.CreateDirectory(Path.GetDirectoryName(ziel2));
-				using var aus = File.Create(ziel2);
+				Directory.CreateDirectory(Path.GetDirectoryName(eintragPfad));
+				using var aus = File.Create(eintragPfad);
 				using var inhalt = leser.OpenEntryStream();
 				var puffer = new byte[1024 * 1024];
 				int n;
