@@ -30,13 +30,13 @@ public sealed class Aktualisierung
 	{
 		// Each part keeps only its leading digits, so "1.2rc3" reads as [1, 2] and a part with no
 		// leading digit counts as 0.
-		int[] T(string v) => [.. v.Split('.').Select(x =>
+		int[] Stellen(string v) => [.. v.Split('.').Select(x =>
 			int.TryParse(new string([.. x.TakeWhile(char.IsDigit)]), out int n) ? n : 0)];
-		int[] A = T(a), B = T(b);
+		int[] stellenA = Stellen(a), stellenB = Stellen(b);
 		// Missing parts count as 0, so "1.2" and "1.2.0" are equal and Neuer returns false.
-		for (int i = 0; i < Math.Max(A.Length, B.Length); i++)
+		for (int i = 0; i < Math.Max(stellenA.Length, stellenB.Length); i++)
 		{
-			int x = i < A.Length ? A[i] : 0, y = i < B.Length ? B[i] : 0;
+			int x = i < stellenA.Length ? stellenA[i] : 0, y = i < stellenB.Length ? stellenB[i] : 0;
 			if (x != y) return x > y;
 		}
 		return false;
@@ -101,7 +101,7 @@ public sealed class Aktualisierung
 				return (false, "Die Umleitung f\u00fchrt von hersteller.example weg. Abgebrochen.", "");
 			antwort.EnsureSuccessStatusCode();
 			long gesamt = antwort.Content.Headers.ContentLength ?? 0;
-			using (var aus = await antwort.Content.ReadAsStreamAsync())
+			using (var quelle = await antwort.Content.ReadAsStreamAsync())
 			using (var datenstrom = File.Create(datei))
 			using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
 			{
@@ -113,7 +113,7 @@ public sealed class Aktualisierung
 				long taktMs = -1000;
 				fortschritt?.Invoke(0, gesamt);
 				int n;
-				while ((n = await aus.ReadAsync(puffer)) > 0)
+				while ((n = await quelle.ReadAsync(puffer)) > 0)
 				{
 					await datenstrom.WriteAsync(puffer.AsMemory(0, n));
 					hash.AppendData(puffer, 0, n);
