@@ -27,11 +27,11 @@ public sealed class Einstellungen
             {
                 // Any failure here (no main file, unreadable JSON) is swallowed, so the new file
                 // is simply not created and the instance starts empty.
-                if (JsonNode.Parse(File.ReadAllText(Path.Combine(ordner, "einstellungen.json"))) is JsonObject ds)
+                if (JsonNode.Parse(File.ReadAllText(Path.Combine(ordner, "einstellungen.json"))) is JsonObject haupt)
                 {
                     var sauber = new JsonObject();
                     foreach (var g in geteilte)
-                        if (ds[g] is { } wert) sauber[g] = wert.DeepClone();
+                        if (haupt[g] is { } wert) sauber[g] = wert.DeepClone();
                     File.WriteAllText(datei, sauber.ToJsonString());
                 }
             }
