@@ -12,7 +12,7 @@ public sealed class MedienServer : IDisposable
 {
     public static MedienServer? Aktiv { get; private set; }
     public int Port { get; }
-    private readonly TcpListener l = new(IPAddress.Loopback, 0);
+    private readonly TcpListener lauscher = new(IPAddress.Loopback, 0);
     private readonly string schluessel = Guid.NewGuid().ToString("N");
     /// Freigaben: Bezeichner → Quelldatei. Bezeichner statt Pfad in der Adresse.
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, string> frei = new();
@@ -23,9 +23,9 @@ public sealed class MedienServer : IDisposable
     {
         // The newest instance becomes Aktiv; an earlier instance stays running.
         Aktiv = this;
-        l.Start();
+        lauscher.Start();
         // Port 0 lets the system choose a free port, which can only be read after Start.
-        Port = ((IPEndPoint)l.LocalEndpoint).Port;
+        Port = ((IPEndPoint)lauscher.LocalEndpoint).Port;
         _ = Task.Run(Annehmen);
     }
 
@@ -38,7 +38,7 @@ public sealed class MedienServer : IDisposable
         // The identifier is the first 16 hex digits of the SHA-1 of the lower-cased path, so paths
         // that differ only in case share one identifier and the later registration wins.
         var id = Convert.ToHexString(System.Security.Cryptography.SHA1.HashData(
-            System.Text.Encoding.UTF8.GetBytes(datei.ToLowerInvariant())))[..16];
+            Encoding.UTF8.GetBytes(datei.ToLowerInvariant())))[..16];
         frei[id] = datei;
         return id;
     }
@@ -49,7 +49,7 @@ public sealed class MedienServer : IDisposable
         {
             TcpClient c;
             // Cancellation or a stopped listener throws here and ends the accept loop.
-            try { c = await l.AcceptTcpClientAsync(ende.Token); } catch { break; }
+            try { c = await lauscher.AcceptTcpClientAsync(ende.Token); } catch { break; }
             _ = Task.Run(() => Bedienen(c));
         }
     }
@@ -84,10 +84,10 @@ public sealed class MedienServer : IDisposable
             // Only the first Range header is used; "Range:" is six characters, so the value starts
             // at index 6.
             var range = zeilen.FirstOrDefault(z => z.StartsWith("Range:", StringComparison.OrdinalIgnoreCase))?[6..].Trim();
-            int q = ziel.IndexOf('?');
-            string ziel0 = q >= 0 ? ziel[..q] : ziel;
-            var abfrage = System.Web.HttpUtility.ParseQueryString(q >= 0 ? ziel[(q + 1)..] : "");
-            var teile = ziel0.Trim('/').Split('/');
+            int fragezeichen = ziel.IndexOf('?');
+            string pfad = fragezeichen >= 0 ? ziel[..fragezeichen] : ziel;
+            var abfrage = System.Web.HttpUtility.ParseQueryString(fragezeichen >= 0 ? ziel[(fragezeichen + 1)..] : "");
+            var teile = pfad.Trim('/').Split('/');
             // Every path must begin with the session key and carry at least kind and identifier,
             // e.g. "/key/d/ABC…"; anything else gets 404.
             if (teile.Length < 3 || teile[0] != schluessel) { await Antwort(s, 404, "Not Found", "text/plain", null); return; }
@@ -109,11 +109,11 @@ public sealed class MedienServer : IDisposable
                     break;
                 case "s":   // ab t über ffmpeg umgewandelt.
                     double t = double.TryParse(abfrage["t"], System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out var tw) ? tw : 0;
-                    int ton = int.TryParse(abfrage["a"], out var aa) ? aa : 0;
+                        System.Globalization.CultureInfo.InvariantCulture, out var tWert) ? tWert : 0;
+                    int ton = int.TryParse(abfrage["a"], out var tonWert) ? tonWert : 0;
                     // -1 is the default when no picture-subtitle track is requested; other
                     // defaults are 0.
-                    int bildUt = int.TryParse(abfrage["b"], out var bb) ? bb : -1;
+                    int bildUt = int.TryParse(abfrage["b"], out var bildWert) ? bildWert : -1;
                     await Umwandeln(s, datei, t, ton, bildUt, methode == "HEAD");
                     break;
                 case "b":   // Cover-Bild: erst aus den Tags, sonst über Medien.
@@ -123,7 +123,7 @@ public sealed class MedienServer : IDisposable
                     await Antwort(s, 200, "OK", Tags.Typ(bild), bild);
                     break;
                 case "u":   // Untertitel einer Nebenspur als WebVTT.
-                    int nr = int.TryParse(abfrage["n"], out int nrw) ? nrw : 0;
+                    int nr = int.TryParse(abfrage["n"], out int nrWert) ? nrWert : 0;
                     byte[]? vtt = null;
                     string? utFehler = null;
                     try { vtt = await Task.Run(() => Medien.UntertitelVtt(datei, nr)); }
@@ -182,7 +182,7 @@ public sealed class MedienServer : IDisposable
     private static async Task StromSenden(NetworkStream s, Stream f, string typ, string? range, bool nurKopf)
     {
         long gesamt = f.Length, von = 0, bis = gesamt - 1;
-        bool part = false;
+        bool teilweise = false;
         if (range != null && range.StartsWith("bytes="))
         {
             var erste = range[6..].Split(',')[0].Split('-');
@@ -190,7 +190,7 @@ public sealed class MedienServer : IDisposable
             // larger than the file is clamped to start at 0.
             if (erste[0] == "" && long.TryParse(erste[1], out long suffix)) von = Math.Max(0, gesamt - suffix);
             else { long.TryParse(erste[0], out von); if (erste.Length > 1 && long.TryParse(erste[1], out long b)) bis = Math.Min(b, gesamt - 1); }
-            part = true;
+            teilweise = true;
             if (von >= gesamt)
             {
                 await s.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 416 Range Not Satisfiable\r\nContent-Range: bytes */{gesamt}\r\nConnection: close\r\n\r\n"));
@@ -200,9 +200,9 @@ public sealed class MedienServer : IDisposable
         // Inclusive range, so bytes=0-0 gives one byte; with no Range header the whole file is
         // sent with 200.
         long bytes = bis - von + 1;
-        string kopf = (part ? "HTTP/1.1 206 Partial Content\r\n" : "HTTP/1.1 200 OK\r\n") +
+        string kopf = (teilweise ? "HTTP/1.1 206 Partial Content\r\n" : "HTTP/1.1 200 OK\r\n") +
                       $"Content-Type: {typ}\r\nAccept-Ranges: bytes\r\nContent-Length: {bytes}\r\n" +
-                      (part ? $"Content-Range: bytes {von}-{bis}/{gesamt}\r\n" : "") +
+                      (teilweise ? $"Content-Range: bytes {von}-{bis}/{gesamt}\r\n" : "") +
                       "Cache-Control: no-store\r\nAccess-Control-Allow-Origin: *\r\nConnection: close\r\n\r\n";
         await s.WriteAsync(Encoding.ASCII.GetBytes(kopf));
         if (nurKopf) return;
@@ -292,7 +292,7 @@ public sealed class MedienServer : IDisposable
         ende.Cancel();
         // A stopped server must not stay the one that others hand out addresses for.
         if (Aktiv == this) Aktiv = null;
-        try { l.Stop(); } catch { }
+        try { lauscher.Stop(); } catch { }
         // Conversions still running would otherwise outlive the server.
         foreach (var p in laufend.Values) { try { p.Kill(entireProcessTree: true); } catch { } }
     }
