@@ -40,7 +40,7 @@ public static partial class Brenner
                 recorder = Neu("IMAPI2.MsftDiscRecorder2");
                 recorder.InitializeDiscRecorder(id);
                 var o = new JsonObject { ["id"] = id, ["name"] = ((string)recorder.VendorId).Trim() + " " + ((string)recorder.ProductId).Trim(),
-                    ["buchstabe"] = System.Linq.Enumerable.Cast<string>((object[])recorder.VolumePathNames).Select(x => x.TrimEnd('\\').TrimEnd(':')).FirstOrDefault() ?? "" };
+                    ["buchstabe"] = Enumerable.Cast<string>((object[])recorder.VolumePathNames).Select(x => x.TrimEnd('\\').TrimEnd(':')).FirstOrDefault() ?? "" };
 
                 var name = (string)o["name"];
                 bool virtuell = name.StartsWith("Msft Virtual", StringComparison.OrdinalIgnoreCase);
@@ -50,7 +50,7 @@ public static partial class Brenner
                 o["virtuell"] = virtuell;
 
                 try { o["firmware"] = ((string)recorder.ProductRevision).Trim(); } catch { }
-                var profile = new System.Collections.Generic.HashSet<int>();
+                var profile = new HashSet<int>();
                 // If the profile list cannot be read, the set stays empty and all three capability
                 // flags come out false instead of failing the drive.
                 try { foreach (var p in (object[])recorder.SupportedProfiles) profile.Add(Convert.ToInt32(p)); } catch { }
