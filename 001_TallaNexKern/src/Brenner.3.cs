@@ -43,12 +43,12 @@ public static partial class Brenner
         bool blank = (status & 2) != 0 || mediaType is 5 or 7 or 13 or 19;   // überschreibbare Medien zählen als frei
         if (!blank && !(bool)fmt.MediaHeuristicallyBlank)
         {
-            bool isPlus = mediaType is 3 or 10;
+            bool loeschbar = mediaType is 3 or 10;
             throw new Exception("Auf der Disc sind schon Daten. Ein Abbild lässt sich nur auf eine leere Disc brennen." +
-                (isPlus ? " Die CD-RW/DVD-RW vorher unter \"Disc löschen\" löschen." : ""));
+                (loeschbar ? " Die CD-RW/DVD-RW vorher unter \"Disc löschen\" löschen." : ""));
         }
 
-        long laenge = new System.IO.FileInfo(iso).Length;
+        long laenge = new FileInfo(iso).Length;
         // Sectors are counted at 2048 bytes each.
         long freiBytes = Convert.ToInt64(fmt.FreeSectorsOnMedia) * 2048;
         if (laenge > freiBytes)
