@@ -10,9 +10,9 @@ public static partial class Brenner
     {
         try
         {
-            dynamic er = Neu("IMAPI2.MsftDiscFormat2Erase");
-            er.Recorder = rec;
-            int mt = er.CurrentPhysicalMediaType;
+            dynamic loescher = Neu("IMAPI2.MsftDiscFormat2Erase");
+            loescher.Recorder = rec;
+            int mt = loescher.CurrentPhysicalMediaType;
             if (mt is 3 or 10)
                 return "Die CD-RW/DVD-RW ist schon beschrieben und abgeschlossen. " +
                        "Bitte erst unter \"Disc löschen\" löschen.";
