@@ -12,11 +12,11 @@ public static partial class Brenner
         Melder melden, CancellationToken abbruch)
     {
         dynamic r = Rekorder(id);
-        dynamic taa = Neu("IMAPI2.MsftDiscFormat2TrackAtOnce");
-        if (!(bool)taa.IsCurrentMediaSupported(r))
+        dynamic tao = Neu("IMAPI2.MsftDiscFormat2TrackAtOnce");
+        if (!(bool)tao.IsCurrentMediaSupported(r))
             throw new Exception("Für eine Audio-CD bitte eine leere CD-R oder CD-RW einlegen.");
-        taa.Recorder = r;
-        taa.ClientName = "TallaNex";
+        tao.Recorder = r;
+        tao.ClientName = "TallaNex";
 
         // 2352 bytes form one CD audio sector (1/75 s); a 10,584,000-byte file gives 4500 sectors,
         // one minute.
@@ -43,17 +43,17 @@ public static partial class Brenner
             catch { }
         };
 
-        ComEventsHelper.Combine(taa, TaoEreignisse, 512, ereignis);
+        ComEventsHelper.Combine(tao, TaoEreignisse, 512, ereignis);
         // Cancelling interrupts a running AddAudioTrack; the resulting COMException is turned into
         // OperationCanceledException below.
-        using var anmeldung = abbruch.Register(() => { try { taa.CancelAddTrack(); } catch { } });
+        using var anmeldung = abbruch.Register(() => { try { tao.CancelAddTrack(); } catch { } });
         var uhr = Stopwatch.StartNew();
         try
         {
-            taa.PrepareMedia();
+            tao.PrepareMedia();
             try
             {
-                long frei = Convert.ToInt64(taa.FreeSectorsOnMedia);
+                long frei = Convert.ToInt64(tao.FreeSectorsOnMedia);
                 // Each track needs a 150-sector (2 s) pregap; a free count of 0 or less skips the
                 // check.
                 if (frei > 0 && gesamt + pcmDateien.Count * 150 > frei)
@@ -65,7 +65,7 @@ public static partial class Brenner
                     aktuellLaenge = new FileInfo(datei).Length / 2352;
                     var strom = Strom(datei);
                     // Der Strom hält die Datei offen: gleich nach dem Titel freigeben.
-                    try { taa.AddAudioTrack(strom); } finally { Marshal.ReleaseComObject(strom); }
+                    try { tao.AddAudioTrack(strom); } finally { Marshal.ReleaseComObject(strom); }
                     fertigVorher += aktuellLaenge;
                 }
             }
@@ -74,12 +74,12 @@ public static partial class Brenner
                 // ReleaseMedia closes the session, so the final step is reported before it, even
                 // after a failure.
                 melden("abschliessen", gesamt, gesamt, null);
-                taa.ReleaseMedia();
+                tao.ReleaseMedia();
             }
         }
         catch (COMException) when (abbruch.IsCancellationRequested) { throw new OperationCanceledException(); }
         catch (COMException e) { throw new Exception(Text(e)); }
-        finally { try { ComEventsHelper.Remove(taa, TaoEreignisse, 512, ereignis); } catch { } }
+        finally { try { ComEventsHelper.Remove(tao, TaoEreignisse, 512, ereignis); } catch { } }
         if (auswerfen) try { r.EjectMedia(); } catch { }
         return new JsonObject { ["sekunden"] = (int)uhr.Elapsed.TotalSeconds, ["titel"] = pcmDateien.Count };
     }
