@@ -21,7 +21,7 @@ public static partial class Brenner
         Action<object, int, int> melde = (_, vergangen, gesamt) => melden("loeschen", vergangen, Math.Max(1, gesamt), null);
         // Subscribe the progress lambda to the erase event interface; it must be removed with the
         // same arguments in finally, or the sink stays attached to the COM object.
-        System.Runtime.InteropServices.ComEventsHelper.Combine(loescher, LoeschEreignisse, 512, melde);
+        ComEventsHelper.Combine(loescher, LoeschEreignisse, 512, melde);
         try
         {
             loescher.EraseMedia();
@@ -38,7 +38,7 @@ public static partial class Brenner
             {
                 // Failures while unsubscribing are swallowed so they cannot hide an exception from
                 // EraseMedia.
-                System.Runtime.InteropServices.ComEventsHelper.Remove(loescher, LoeschEreignisse, 512, melde);
+                ComEventsHelper.Remove(loescher, LoeschEreignisse, 512, melde);
             }
             catch { /* so oder so */ }
         }
@@ -49,7 +49,7 @@ public static partial class Brenner
     {
         // PreserveSig = false turns a failing HRESULT into an exception, so the caller never gets
         // an empty stream.
-        SHCreateStreamOnFileEx(datei, 0x40, 0, false, System.IntPtr.Zero, out IStream strom);
+        SHCreateStreamOnFileEx(datei, 0x40, 0, false, IntPtr.Zero, out IStream strom);
         return strom;
     }
 
