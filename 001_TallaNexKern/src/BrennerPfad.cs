@@ -18,7 +18,7 @@ public static partial class Brenner
         catch { /* Laufwerk wählt selbst */ }
 
         var letzte = DateTime.MinValue;
-        void Daten(object stueck, dynamic aktion)
+        void Fortschritt(object absender, dynamic aktion)
         {
             try
             {
@@ -28,13 +28,13 @@ public static partial class Brenner
                 // reported.
                 if ((jetzt - letzte).TotalMilliseconds < 200 && a == 4) return;
                 letzte = jetzt;
-                long vorher = Convert.ToInt64(aktion.StartLba);
-                long jetztZahl = Convert.ToInt64(aktion.SectorCount);
-                long noch = Convert.ToInt64(aktion.LastWrittenLba);
+                long anfang = Convert.ToInt64(aktion.StartLba);
+                long anzahl = Convert.ToInt64(aktion.SectorCount);
+                long zuletzt = Convert.ToInt64(aktion.LastWrittenLba);
                 // Clamping keeps any action code inside the eight-entry table, and the done count
                 // never goes below 0.
                 melden(Aktionen[Math.Clamp(a, 0, 7)],
-                    Math.Max(0, noch - vorher), jetztZahl,
+                    Math.Max(0, zuletzt - anfang), anzahl,
                     new JsonObject
                     {
                         ["rest"] = (int)aktion.RemainingTime,
@@ -46,11 +46,11 @@ public static partial class Brenner
         }
 
         System.Runtime.InteropServices.ComEventsHelper.Combine(fmt,
-            DatenEreignisse, 512, (Action<object, object>)Daten);
+            DatenEreignisse, 512, (Action<object, object>)Fortschritt);
         // Cancelling calls CancelWrite, so Write fails with a COMException, which is then raised
         // as OperationCanceledException.
-        using var faden = abbruch.Register(() => { try { fmt.CancelWrite(); } catch { } });
-        var z = System.Diagnostics.Stopwatch.StartNew();
+        using var anmeldung = abbruch.Register(() => { try { fmt.CancelWrite(); } catch { } });
+        var uhr = System.Diagnostics.Stopwatch.StartNew();
         try
         {
             fmt.Write(strom);
@@ -69,13 +69,13 @@ public static partial class Brenner
             // The handler is detached even when Write fails, so no later events reach this call.
             try
             { System.Runtime.InteropServices.ComEventsHelper.Remove(fmt, DatenEreignisse, 512,
-                    (Action<object, object>)Daten); }
+                    (Action<object, object>)Fortschritt); }
             catch { }
         }
         // Runs only after Write has returned without an exception.
         melden("fertig", sektoren, sektoren, null);
         if (auswerfen) { try { rec.EjectMedia(); } catch { } }
         // A sector is 2048 bytes: 1000 sectors report 2,048,000 bytes.
-        return new JsonObject { ["sekunden"] = (int)z.Elapsed.TotalSeconds, ["bytes"] = sektoren * 2048L };
+        return new JsonObject { ["sekunden"] = (int)uhr.Elapsed.TotalSeconds, ["bytes"] = sektoren * 2048L };
     }
 }
