@@ -151,11 +151,11 @@ public static class CoverOnline
         // The album wins over the title in the key, so all tracks of one album share one cover
         // file; the title only counts when the album normalises to empty. The "a:" and "t:"
         // prefixes keep an album and a title with equal text apart.
-        var spur = "v2|" + Norm(Haupt(kuenstler)) + "|"
+        var klartext = "v2|" + Norm(Haupt(kuenstler)) + "|"
                  + (Norm(Sauber(album)) is { Length: > 0 } a ? "a:" + a : "t:" + Norm(Sauber(titel)));
         // Twenty hex characters are the first 80 bits of the SHA-1; the key is only a file name,
         // not a security measure.
-        return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(spur)))[..20].ToLowerInvariant();
+        return Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(klartext)))[..20].ToLowerInvariant();
     }
 
     /// <summary>Treffer aus dem Merker, null wenn nichts gemerkt ist.</summary>
@@ -201,13 +201,13 @@ public static class CoverOnline
         if (kPunkte < 0.55) return 0;
         // Album and title are passed in already cleaned; only the found side is cleaned here. An
         // empty side counts as 0, so a hit with only a matching artist tops out at 45 points.
-        var meldeAl = al != "" && alGefunden != "" ? Aehnlich(al, Sauber(alGefunden)) : 0d;
-        var meldeTi = ti != "" && tiGefunden != "" ? Aehnlich(ti, Sauber(tiGefunden)) : 0d;
+        var alPunkte = al != "" && alGefunden != "" ? Aehnlich(al, Sauber(alGefunden)) : 0d;
+        var tiPunkte = ti != "" && tiGefunden != "" ? Aehnlich(ti, Sauber(tiGefunden)) : 0d;
         // Ein passender Titel zählt 95 Prozent eines passenden Albums.
-        var meldeMax = Math.Max(meldeAl, meldeTi * 0.95);
+        var alTiPunkte = Math.Max(alPunkte, tiPunkte * 0.95);
         // Artist weighs 45 percent and the best of album or title 55 percent. Example: artist 1.0,
         // album 0.88 gives round(100 × (0.45 + 0.484)) = 93.
-        return (int)Math.Round(100d * (0.45 * kPunkte + 0.55 * meldeMax));
+        return (int)Math.Round(100d * (0.45 * kPunkte + 0.55 * alTiPunkte));
     }
 
     private static async Task<JsonNode?> Json(string url, CancellationToken abbruch)
@@ -227,7 +227,7 @@ public static class CoverOnline
 
     private static async Task<List<Kandidat>> Deezer(string k, string al, string ti, CancellationToken abbruch)
     {
-        var goz = new List<Kandidat>();
+        var kandidaten = new List<Kandidat>();
         void NimmAuf(JsonNode? j)
         {
             if (j?["error"] is not null) throw new HttpRequestException("deezer");
@@ -239,7 +239,7 @@ public static class CoverOnline
                 if (string.IsNullOrEmpty(url)) continue;
                 // Album search hits are scored without a title, since an album result carries
                 // none.
-                goz.Add(new Kandidat(url, "Deezer", (string?)o["artist"]?["name"] ?? "",
+                kandidaten.Add(new Kandidat(url, "Deezer", (string?)o["artist"]?["name"] ?? "",
                     (string?)o["title"] ?? "", Punkte(k, al, "", (string?)o["artist"]?["name"] ?? "", (string?)o["title"] ?? "", "")));
             }
         }
@@ -249,10 +249,10 @@ public static class CoverOnline
                 "artist:" + Q(k) + " album:" + Q(al)), abbruch));
             // The free search only runs if the field search found nothing at 75 points or more,
             // saving a request on good hits.
-            if (!goz.Any(x => x.Punkte >= 75))
+            if (!kandidaten.Any(x => x.Punkte >= 75))
                 NimmAuf(await Json("https://api.deezer.com/search/album?limit=10&q=" + Uri.EscapeDataString(k + " " + al), abbruch));
         }
-        if (ti != "" && !goz.Any(x => x.Punkte >= 75))
+        if (ti != "" && !kandidaten.Any(x => x.Punkte >= 75))
         {
             // Über die Titelsuche zählt das Albumcover des Treffers – erst die
             // Feldsuche, dann die freie Suche.
@@ -265,22 +265,22 @@ public static class CoverOnline
                     var url = (string?)o["album"]?["cover_xl"] ?? (string?)o["album"]?["cover_big"];
                     if (string.IsNullOrEmpty(url)) continue;
                     var album = (string?)o["album"]?["title"] ?? "";
-                    goz.Add(new Kandidat(url, "Deezer", (string?)o["artist"]?["name"] ?? "",
+                    kandidaten.Add(new Kandidat(url, "Deezer", (string?)o["artist"]?["name"] ?? "",
                         album, Punkte(k, al, ti, (string?)o["artist"]?["name"] ?? "", album, (string?)o["title"] ?? "")));
                 }
             }
             NimmAufTitel(await Json("https://api.deezer.com/search?limit=10&q=" + Uri.EscapeDataString(
                 "artist:" + Q(k) + " track:" + Q(ti)), abbruch));
-            if (!goz.Any(x => x.Punkte >= 75))
+            if (!kandidaten.Any(x => x.Punkte >= 75))
                 NimmAufTitel(await Json("https://api.deezer.com/search?limit=10&q=" + Uri.EscapeDataString(k + " " + ti), abbruch));
         }
-        return goz;
+        return kandidaten;
     }
 
     private static async Task<List<Kandidat>> Itunes(string k, string al, string ti, CancellationToken abbruch)
     {
-        var goz = new List<Kandidat>();
-        async Task SucheUnd(string begriff, string art)
+        var kandidaten = new List<Kandidat>();
+        async Task SucheUndNimmAuf(string begriff, string art)
         {
             var erg = await Json("https://itunes.apple.com/search?media=music&entity=" + art
                                  + "&limit=10&term=" + Uri.EscapeDataString(begriff), abbruch);
@@ -294,21 +294,21 @@ public static class CoverOnline
                 url = url.Replace("100x100bb", "600x600bb");
                 var kGef = (string?)o["artistName"] ?? "";
                 var alGef = (string?)o["collectionName"] ?? "";
-                goz.Add(new Kandidat(url, "iTunes", kGef, alGef,
+                kandidaten.Add(new Kandidat(url, "iTunes", kGef, alGef,
                     art == "album" ? Punkte(k, al, "", kGef, alGef, "")
                                    : Punkte(k, al, ti, kGef, alGef, (string?)o["trackName"] ?? "")));
             }
         }
         if (al != "")
         {
-            await SucheUnd(k + " " + al, "album");
+            await SucheUndNimmAuf(k + " " + al, "album");
         }
-        if (ti != "" && !goz.Any(x => x.Punkte >= 75))
+        if (ti != "" && !kandidaten.Any(x => x.Punkte >= 75))
         {
             // Über das Lied kommt das Cover des Albums, zu dem es gehört.
-            await SucheUnd(k + " " + ti, "song");
+            await SucheUndNimmAuf(k + " " + ti, "song");
         }
-        return goz;
+        return kandidaten;
     }
 
     /// <summary>
@@ -320,7 +320,7 @@ public static class CoverOnline
 
     private static async Task<List<Kandidat>> MusicBrainz(string k, string al, string ti, CancellationToken abbruch)
     {
-        var kind = al != ""
+        var begriff = al != ""
             ? "artist:" + Q(k) + " AND release:" + Q(al)
             : "artist:" + Q(k) + " AND recording:" + Q(ti);
         var art = al != "" ? "release" : "recording";
@@ -335,13 +335,13 @@ public static class CoverOnline
             var rest = 1100 - (DateTime.UtcNow - mbLetzte).TotalMilliseconds;
             if (rest > 0) await Task.Delay((int)rest, abbruch);
             mbLetzte = DateTime.UtcNow;
-            erg = await Json($"https://musicbrainz.org/ws/2/{art}/?query={Uri.EscapeDataString(kind)}&fmt=json&limit=8", abbruch);
+            erg = await Json($"https://musicbrainz.org/ws/2/{art}/?query={Uri.EscapeDataString(begriff)}&fmt=json&limit=8", abbruch);
             // Set again after the reply so the gap counts from the end of a slow request, not only
             // its start.
             mbLetzte = DateTime.UtcNow;
         }
         finally { mbReihe.Release(); }
-        var goz = new List<Kandidat>();
+        var kandidaten = new List<Kandidat>();
         foreach (var e in erg?[feld] as JsonArray ?? [])
         {
             if (e is not JsonObject o) continue;
@@ -354,23 +354,23 @@ public static class CoverOnline
             {
                 var gruppe = (string?)o["release-group"]?["id"];
                 if (gruppe is { Length: > 0 })
-                    goz.Add(new Kandidat("https://coverartarchive.org/release-group/" + gruppe + "/front-500", "MusicBrainz", kGef, (string?)o["title"] ?? "",
+                    kandidaten.Add(new Kandidat("https://coverartarchive.org/release-group/" + gruppe + "/front-500", "MusicBrainz", kGef, (string?)o["title"] ?? "",
                         Math.Min(punkte, Punkte(k, al, "", kGef, (string?)o["title"] ?? "", "") + 5)));
             }
             else
             {
-                // Only the first three releases of a recording are used, and line 333 keeps at
+                // Only the first three releases of a recording are used, and the return below keeps at
                 // most four unique picture addresses.
                 foreach (var r in (o["releases"] as JsonArray ?? []).OfType<JsonObject>().Take(3))
                 {
                     var gruppe = (string?)r["release-group"]?["id"];
                     if (gruppe is { Length: > 0 })
-                        goz.Add(new Kandidat("https://coverartarchive.org/release-group/" + gruppe + "/front-500", "MusicBrainz", kGef, (string?)r["title"] ?? "",
+                        kandidaten.Add(new Kandidat("https://coverartarchive.org/release-group/" + gruppe + "/front-500", "MusicBrainz", kGef, (string?)r["title"] ?? "",
                             Math.Min(punkte, Punkte(k, al, ti, kGef, (string?)r["title"] ?? "", (string?)o["title"] ?? ""))));
                 }
             }
         }
-        return goz.GroupBy(x => x.Url).Select(g => g.First()).Take(4).ToList();
+        return kandidaten.GroupBy(x => x.Url).Select(g => g.First()).Take(4).ToList();
     }
 
     /// <summary>
