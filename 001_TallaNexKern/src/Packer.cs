@@ -115,7 +115,7 @@ public static class Packer
     public static (string format, List<Eintrag> eintraege, bool aendern) Inhalt(string archiv)
     {
         var fmt = Fmt(archiv);
-        var leg = new List<Eintrag>();
+        var eintraege = new List<Eintrag>();
 
         if (fmt == "glxb")
         {
@@ -126,8 +126,8 @@ public static class Packer
             long roh = Math.Max(1, g.RohGesamt);
             double anteil = (double)g.Laenge / roh;
             foreach (var e in g.Eintraege)
-                leg.Add(new Eintrag(e.Pfad, e.Groesse, (long)(e.Groesse * anteil), new DateTime(e.Zeit, DateTimeKind.Utc).ToLocalTime(), e.Ordner));
-            return (fmt, leg, true);
+                eintraege.Add(new Eintrag(e.Pfad, e.Groesse, (long)(e.Groesse * anteil), new DateTime(e.Zeit, DateTimeKind.Utc).ToLocalTime(), e.Ordner));
+            return (fmt, eintraege, true);
         }
 
         try
@@ -139,7 +139,7 @@ public static class Packer
             if (ar.Entries.Any(static e => e.IsEncrypted))
                 throw new Exception("Das Archiv ist mit einem Passwort geschützt. Das kann TallaNex noch nicht öffnen.");
             foreach (var e in ar.Entries)
-                leg.Add(new Eintrag(
+                eintraege.Add(new Eintrag(
                     (e.Key ?? "").Replace('\\', '/').Trim('/'),
                     e.IsDirectory ? 0 : e.Size,
                     e.IsDirectory ? 0 : e.CompressedSize,
@@ -152,26 +152,26 @@ public static class Packer
             try
             {
                 using var strom = File.OpenRead(archiv);
-                using var rader = ReaderFactory.Open(strom);
-                while (rader.MoveToNextEntry())
+                using var leser = ReaderFactory.Open(strom);
+                while (leser.MoveToNextEntry())
                 {
-                    var e = rader.Entry;
+                    var e = leser.Entry;
                     // Single-file formats often carry no name. The archive name without its last
                     // extension is used instead, so "x.txt.gz" lists as "x.txt".
                     var schluessel = string.IsNullOrEmpty(e.Key) ? Path.GetFileNameWithoutExtension(archiv) : e.Key.Replace('\\', '/').Trim('/');
-                    leg.Add(new Eintrag(schluessel, e.IsDirectory ? 0 : e.Size, e.IsDirectory ? 0 : e.CompressedSize, e.LastModifiedTime ?? DateTime.MinValue, e.IsDirectory));
+                    eintraege.Add(new Eintrag(schluessel, e.IsDirectory ? 0 : e.Size, e.IsDirectory ? 0 : e.CompressedSize, e.LastModifiedTime ?? DateTime.MinValue, e.IsDirectory));
                 }
             }
             catch { }
             // If the reader found nothing, or failed, the archive still shows one entry: no
             // unpacked size, and the file length as the packed size.
-            if (leg.Count == 0)
-                leg.Add(new Eintrag(Path.GetFileNameWithoutExtension(archiv), 0, new FileInfo(archiv).Length, File.GetLastWriteTime(archiv), false));
+            if (eintraege.Count == 0)
+                eintraege.Add(new Eintrag(Path.GetFileNameWithoutExtension(archiv), 0, new FileInfo(archiv).Length, File.GetLastWriteTime(archiv), false));
         }
         // Glxb returned earlier, so only ZIP, and 7z or RAR with their tool present, count as
         // changeable.
         bool aenderbar = fmt switch { "zip" => true, "7z" => SiebenZip != null, "rar" => WinRar != null, _ => false };
-        return (fmt, leg, aenderbar);
+        return (fmt, eintraege, aenderbar);
     }
 
     /// <summary>Gehört der Pfad zur Auswahl, selbst oder als Inhalt eines gewählten Ordners?
@@ -226,14 +226,14 @@ public static class Packer
             foreach (var e in eintraege)
             {
                 ct.ThrowIfCancellationRequested();
-                var ziel2 = Ziel(e.Pfad);
-                if (ziel2 is null) continue;
-                if (e.Ordner) { Directory.CreateDirectory(ziel2); continue; }
-                Directory.CreateDirectory(Path.GetDirectoryName(ziel2)!);
+                var zielPfad = Ziel(e.Pfad);
+                if (zielPfad is null) continue;
+                if (e.Ordner) { Directory.CreateDirectory(zielPfad); continue; }
+                Directory.CreateDirectory(Path.GetDirectoryName(zielPfad)!);
                 // Erst geschlossen (alles geschrieben), dann die Zeit setzen.
-                using (var aus = new FileStream(ziel2, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
+                using (var aus = new FileStream(zielPfad, FileMode.Create, FileAccess.Write, FileShare.None, 1 << 20))
                     g.Lesen(e, aus, n => { fertig += n; melden?.Invoke(fertig, gesamt); }, ct);
-                try { File.SetLastWriteTimeUtc(ziel2, new DateTime(e.Zeit, DateTimeKind.Utc)); } catch { }
+                try { File.SetLastWriteTimeUtc(zielPfad, new DateTime(e.Zeit, DateTimeKind.Utc)); } catch { }
             }
             // Folder times are set only after all files are written, because writing a file into a
             // folder changes that folder's time again.
@@ -260,12 +260,12 @@ public static class Packer
         {
             // Nicht zu öffnen: Einzeldatei (Gz, Bz2). Hier über einen Strom lesen.
             using var strom = File.OpenRead(archiv);
-            using var rader = ReaderFactory.Open(strom);
+            using var leser = ReaderFactory.Open(strom);
             var puffer = new byte[1 << 20];
-            while (rader.MoveToNextEntry())
+            while (leser.MoveToNextEntry())
             {
                 ct.ThrowIfCancellationRequested();
-                var arEint = rader.Entry;
+                var arEint = leser.Entry;
                 var arRel = string.IsNullOrEmpty(arEint.Key) ? Path.GetFileNameWithoutExtension(archiv) : arEint.Key;
                 if (!Gewaehlt(arRel.Replace('\\', '/').Trim('/'), auswahl)) continue;
                 var zieleinzel = Ziel(arRel);
@@ -273,7 +273,7 @@ public static class Packer
                 if (arEint.IsDirectory) { Directory.CreateDirectory(zieleinzel); continue; }
                 Directory.CreateDirectory(Path.GetDirectoryName(zieleinzel)!);
                 using var ausstrom = File.Create(zieleinzel);
-                using var s = rader.OpenEntryStream();
+                using var s = leser.OpenEntryStream();
                 int n;
                 while ((n = s.Read(puffer)) > 0)
                 {
@@ -294,7 +294,7 @@ public static class Packer
             var puffer = new byte[1 << 20];
             // Shared by both ways of reading. The progress counter and the buffer belong to the
             // enclosing loop, so entries must be written one after another.
-            void EinEintrag(SharpCompress.Common.IEntry e, Func<Stream> oeffnen)
+            void EinEintrag(IEntry e, Func<Stream> oeffnen)
             {
                 var pfad = Ziel(e.Key ?? "");
                 if (pfad is null) return;
@@ -321,11 +321,11 @@ public static class Packer
                 // Entries are matched by key, so the sequential reader can skip unwanted entries
                 // while still passing over them in order.
                 var gewuenscht = new HashSet<string>(eintraege.Select(e => e.Key ?? ""));
-                using var rader = ar.ExtractAllEntries();
-                while (rader.MoveToNextEntry())
+                using var leser = ar.ExtractAllEntries();
+                while (leser.MoveToNextEntry())
                 {
                     ct.ThrowIfCancellationRequested();
-                    if (gewuenscht.Contains(rader.Entry.Key ?? "")) EinEintrag(rader.Entry, rader.OpenEntryStream);
+                    if (gewuenscht.Contains(leser.Entry.Key ?? "")) EinEintrag(leser.Entry, leser.OpenEntryStream);
                 }
             }
             else
@@ -355,10 +355,7 @@ public static class Packer
                 return Glxb.Schreiben(ziel, null, null, Glxb.Sammeln(pfade, ""), stufe, melden, ct);
 
             case "zip":
-                {
-                    var q = Glxb.Sammeln(pfade, "");
-                    return ZipSchreiben(ziel, q, stufe, false, melden, ct);
-                }
+                return ZipSchreiben(ziel, Glxb.Sammeln(pfade, ""), stufe, false, melden, ct);
 
             case "7z":
                 string sz = SiebenZip ?? throw new Exception("7-Zip ist nicht installiert.");
@@ -530,8 +527,8 @@ public static class Packer
             using var g = Glxb.Oeffnen(archiv);
             // New files replace old entries with the same path, ignoring case. All other entries
             // are kept.
-            var nebst = new HashSet<string>(neu.Select(static x => x.Ziel), StringComparer.OrdinalIgnoreCase);
-            var behalten = g.Eintraege.Where(e => !nebst.Contains(e.Pfad)).ToList();
+            var neuePfade = new HashSet<string>(neu.Select(static x => x.Ziel), StringComparer.OrdinalIgnoreCase);
+            var behalten = g.Eintraege.Where(e => !neuePfade.Contains(e.Pfad)).ToList();
             return Glxb.Schreiben(archiv, g, behalten, neu, stufe, melden, ct).Ausgelassen;
         }
         if (fmt == "zip") return ZipSchreiben(archiv, neu, stufe, true, melden, ct).nicht;
