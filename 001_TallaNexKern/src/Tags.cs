@@ -473,7 +473,7 @@ public static class Tags
     {
         int p = 0;
         // Skips the vendor string; the comment count follows it.
-        int anbieter = BinaryPrimitives.ReadInt32LittleEndian(d); p = 4 + anbieter;
+        int anbieterLaenge = BinaryPrimitives.ReadInt32LittleEndian(d); p = 4 + anbieterLaenge;
         var zahl = BinaryPrimitives.ReadInt32LittleEndian(d.AsSpan(p));
         p += 4;
         // The count comes from the file, so the loop is also bounded by the data length.
@@ -573,10 +573,10 @@ public static class Tags
                         // Typ/Flags, 4 Byte Locale, dann die Nutzdaten.
                         if (d.Length >= 16 && !(Encoding.Latin1.GetString(d, 4, 4) != "data"))
                         {
-                            int langmatten = (int)BinaryPrimitives.ReadUInt32BigEndian(d);
+                            int laenge = (int)BinaryPrimitives.ReadUInt32BigEndian(d);
                             // Clamps the length stated in the file to the bytes actually read.
-                            langmatten = Math.Min(langmatten, d.Length);
-                            var nutz = d.AsSpan(16, langmatten - 16);
+                            laenge = Math.Min(laenge, d.Length);
+                            var nutz = d.AsSpan(16, laenge - 16);
                             if (typ == "covr")
                             {
                                 // Das erste Cover gewinnt; Datentyp 14 ist PNG.
@@ -735,9 +735,9 @@ public static class Tags
         // v2.4 frame sizes are synchsafe; v2.3 sizes are plain big-endian.
         if (ver == 4)
         {
-            int lyr = apic.Length;
-            rahmenGroesse[0] = (byte)((lyr >> 21) & 0x7F); rahmenGroesse[1] = (byte)((lyr >> 14) & 0x7F);
-            rahmenGroesse[2] = (byte)((lyr >> 7) & 0x7F);  rahmenGroesse[3] = (byte)(lyr & 0x7F);
+            int laenge = apic.Length;
+            rahmenGroesse[0] = (byte)((laenge >> 21) & 0x7F); rahmenGroesse[1] = (byte)((laenge >> 14) & 0x7F);
+            rahmenGroesse[2] = (byte)((laenge >> 7) & 0x7F);  rahmenGroesse[3] = (byte)(laenge & 0x7F);
         }
         else BinaryPrimitives.WriteInt32BigEndian(rahmenGroesse, apic.Length);
         rest.Write(rahmenGroesse);
