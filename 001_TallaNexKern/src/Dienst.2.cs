@@ -77,7 +77,7 @@ public sealed partial class Dienst
             if (z.StartsWith("file:///"))
             {
                 // Die file-URI entschlüsseln, sonst bleiben %-Folgen im Dateinamen
-                string u = z; z = Uri.UnescapeDataString(u[8..]).Replace('/', '\\');
+                z = Uri.UnescapeDataString(z[8..]).Replace('/', '\\');
             }
             string voll = Path.IsPathFullyQualified(z) ? z : Path.GetFullPath(Path.Combine(ordner, z));
             // Entries whose file does not exist are dropped silently, so the result can be empty.
@@ -158,7 +158,7 @@ public sealed partial class Dienst
                 {
                     // The read starts at sector Start times the raw sector size of the image, so
                     // Start counts sectors of the image file, not CD frames of 2352 bytes.
-                    q.Position = (long)spur.Start * spur.Sektor;
+                    q.Position = spur.Start * spur.Sektor;
                     var puffer = new byte[spur.Sektor * 64]; long rest = spur.Laenge;
                     while (rest > 0)
                     {
@@ -237,9 +237,9 @@ public sealed partial class Dienst
             {
                 // A failure reading the shared file leaves the program's own design and language
                 // values in place.
-                var ha = new Einstellungen(datenOrdner, "einstellungen.json");
-                r["design"] = ha.Text("design", "lanvedor");
-                r["sprache"] = ha.Text("sprache", "de");
+                var gemeinsam = new Einstellungen(datenOrdner, "einstellungen.json");
+                r["design"] = gemeinsam.Text("design", "lanvedor");
+                r["sprache"] = gemeinsam.Text("sprache", "de");
             }
             catch { }
         return r;
@@ -264,9 +264,9 @@ public sealed partial class Dienst
             {
                 case "einlegen":
                 {
-                    var ed = await Lauf("einlegen", t => Laufwerke.Einlegen(nr, datei,
+                    var laufwerk = await Lauf("einlegen", t => Laufwerke.Einlegen(nr, datei,
                         (ph, a, g) => Fortschritt(ph, a, g, null), t));
-                    return (En ? "Inserted into LANVEDOR drive " : "Eingelegt in LANVEDOR-Laufwerk ") + ed["nr"] + " (" + ed["buchstabe"] + ":)";
+                    return (En ? "Inserted into LANVEDOR drive " : "Eingelegt in LANVEDOR-Laufwerk ") + laufwerk["nr"] + " (" + laufwerk["buchstabe"] + ":)";
                 }
                 case "entladen":
                     // When unloading fails, the message tells an empty LANVEDOR drive apart from a
