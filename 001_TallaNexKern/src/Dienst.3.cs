@@ -32,10 +32,10 @@ public sealed partial class Dienst
         // gone before the fields are overwritten with the new image.
         AbbildSchliessen();
 
-        var knd = Abbild.Erkennen(q);
+        var erkannt = Abbild.Erkennen(q);
         var iso = q;
         var cache = false;
-        if (knd.Art == "archiv")
+        if (erkannt.Art == "archiv")
         {
             // A converted archive goes into a fresh work folder. cache marks that this iso is a
             // temporary copy, not the user's file.
@@ -45,19 +45,19 @@ public sealed partial class Dienst
             Abbild.ArchivZuIso(q, iso, new Abbild.Melder(
                 (ph, a, g) => Fortschritt(ph, a, g, null)), t);
         }
-        else if (knd.Art == "daten" && !knd.Direkt)
+        else if (erkannt.Art == "daten" && !erkannt.Direkt)
         {
             // Ein Abbild, das sich nicht direkt lesen lässt, wird erst zu
             // einem eigenen iso zusammengesetzt.
             iso = Path.Combine(Hilfen.NeuerArbeitsordner("bearbeiten"), "abbild.iso");
             aIso = iso; aCache = cache = true;
-            Abbild.ZuIso(knd, iso, new Abbild.Melder(
+            Abbild.ZuIso(erkannt, iso, new Abbild.Melder(
                 (ph, a, g) => Fortschritt(ph, a, g, null)), t);
         }
-        else if (knd.Art != "daten")
+        else if (erkannt.Art != "daten")
         {
-            throw new Exception(knd.Hinweis != ""
-                ? knd.Hinweis : "Das ist kein Abbild einer Daten-Disc.");
+            throw new Exception(erkannt.Hinweis != ""
+                ? erkannt.Hinweis : "Das ist kein Abbild einer Daten-Disc.");
         }
 
         // The stream stays open in aStrom after this method returns, because the file system read
@@ -85,9 +85,9 @@ public sealed partial class Dienst
 
         return new JsonObject
         {
-            ["name"] = knd.Bezeichnung,
-            ["format"] = knd.Format,
-            ["dateisystem"] = knd.Dateisystem,
+            ["name"] = erkannt.Bezeichnung,
+            ["format"] = erkannt.Format,
+            ["dateisystem"] = erkannt.Dateisystem,
             ["eintraege"] = new JsonArray(ordner.Concat(dateien).ToArray()),
         };
     }
@@ -120,10 +120,10 @@ public sealed partial class Dienst
         {
             // Every entry path goes through ZielPfad, so an entry like "../x" cannot write outside
             // the target folder.
-            var ziel2 = ZielPfad(z, d.pfad);
-            Directory.CreateDirectory(Path.GetDirectoryName(ziel2)!);
+            var zielDatei = ZielPfad(z, d.pfad);
+            Directory.CreateDirectory(Path.GetDirectoryName(zielDatei)!);
             using var von = aFs.OpenFile(d.pfad, FileMode.Open, FileAccess.Read);
-            using var nach = File.Create(ziel2);
+            using var nach = File.Create(zielDatei);
             int n;
             while ((n = von.Read(puffer, 0, puffer.Length)) > 0)
             {
@@ -193,11 +193,11 @@ public sealed partial class Dienst
         var teile = Teile(p);
         string art = (string?)p["art"] ?? "daten";
         bool offen = p["offen"]?.GetValue<bool?>() == true;
-        bool anh = p["anhaengen"]?.GetValue<bool?>() == true;
+        bool anhaengen = p["anhaengen"]?.GetValue<bool?>() == true;
         int tempo = (int?)p["tempo"] ?? 0;
         bool aus = p["auswerfen"]?.GetValue<bool?>() == true;
 
-        return Brenner.Daten(id, name, teile, art, offen, anh, tempo, aus,
+        return Brenner.Daten(id, name, teile, art, offen, anhaengen, tempo, aus,
             new Brenner.Melder((ph, a, g, x) => Fortschritt(ph, a, g, x)), t, Fremd);
     }
 
@@ -208,38 +208,38 @@ public sealed partial class Dienst
         bool aus = p["auswerfen"]?.GetValue<bool?>() == true;
         bool offen = p["offen"]?.GetValue<bool?>() == true;
         int tempo = (int?)p["tempo"] ?? 0;
-        var a = Abbild.Erkennen(q);
+        var erkannt = Abbild.Erkennen(q);
         string? arb = null;
         try
         {
             // Ein Audio-Abbild wird als Audio-CD gebrannt.
-            if (a.Art == "audio")
-                return AudioAusAbbild(id, a, aus, t);
+            if (erkannt.Art == "audio")
+                return AudioAusAbbild(id, erkannt, aus, t);
             string datei = q;
-            if (a.Art == "archiv")
+            if (erkannt.Art == "archiv")
             {
                 arb = Hilfen.NeuerArbeitsordner("brennen");
                 datei = Path.Combine(arb, "abbild.iso");
                 Abbild.ArchivZuIso(q, datei, new Abbild.Melder(
-                    (ph, a2, g2) => Fortschritt(ph, a2, g2, null)), t);
+                    (ph, a, g) => Fortschritt(ph, a, g, null)), t);
             }
-            else if (a.Art == "daten" && !a.Direkt)
+            else if (erkannt.Art == "daten" && !erkannt.Direkt)
             {
                 // Ein nicht direkt lesbares Abbild wird erst zu einem eigenen
                 // iso zusammengesetzt, das dann gebrannt wird.
                 arb = Hilfen.NeuerArbeitsordner("brennen");
                 datei = Path.Combine(arb, "abbild.iso");
-                Abbild.ZuIso(a, datei, new Abbild.Melder(
-                    (ph, a2, g2) => Fortschritt(ph, a2, g2, null)), t);
+                Abbild.ZuIso(erkannt, datei, new Abbild.Melder(
+                    (ph, a, g) => Fortschritt(ph, a, g, null)), t);
             }
-            else if (a.Art != "daten")
-                throw new Exception(a.Hinweis);
+            else if (erkannt.Art != "daten")
+                throw new Exception(erkannt.Hinweis);
             var ergebnis = Brenner.Iso(id, datei, offen, tempo, aus,
-                new Brenner.Melder((ph, a2, g2, x) => Fortschritt(ph, a2, g2, x)), t);
+                new Brenner.Melder((ph, a, g, x) => Fortschritt(ph, a, g, x)), t);
             // A hint from detection is passed on with the burn result even when the burn
             // succeeded.
-            if (a.Hinweis != "")
-                ergebnis["hinweis"] = a.Hinweis;
+            if (erkannt.Hinweis != "")
+                ergebnis["hinweis"] = erkannt.Hinweis;
             return ergebnis;
         }
         finally
@@ -329,13 +329,13 @@ public sealed partial class Dienst
             ?? throw new Exception("Es wurden keine Titel gewählt.");
         var titel = liste.Select(x => (string?)((x as JsonObject)?["pfad"] ?? x)!).ToArray();
         bool aus = p["auswerfen"]?.GetValue<bool?>() == true;
-        string tisch = Hilfen.NeuerArbeitsordner("audio");
+        string arbeitsordner = Hilfen.NeuerArbeitsordner("audio");
         try
         {
             var pcms = new List<string>();
             for (int i = 0; i < titel.Length; i++)
             {
-                string pcm = Path.Combine(tisch, $"titel{i + 1:00}.pcm");
+                string pcm = Path.Combine(arbeitsordner, $"titel{i + 1:00}.pcm");
                 // The index is copied so the progress callback keeps this title's number.
                 int nr = i;
                 // Each title counts as 1000 units. With 3 titles and the second half converted,
@@ -351,7 +351,7 @@ public sealed partial class Dienst
         finally
         {
             // The work folder with all PCM files is removed whether burning succeeded or not.
-            Hilfen.Weg(tisch);
+            Hilfen.Weg(arbeitsordner);
         }
     }
 
@@ -382,11 +382,11 @@ public sealed partial class Dienst
     {
         var b = (string?)p["b"]
             ?? throw new Exception("Es wurde nichts angegeben.");
-        var taken = (JsonArray?)p["titel"];
+        var gewaehlt = (JsonArray?)p["titel"];
         // Without "titel", all music tracks are ripped.
-        var nur = taken == null
+        var nur = gewaehlt == null
             ? new HashSet<int>()
-            : new HashSet<int>(taken.Select(x => (int)x!));
+            : new HashSet<int>(gewaehlt.Select(x => (int)x!));
         // Data tracks are always skipped, even when they are selected by number.
         var titel = Rippen.Inhalt(b).Where(x => !x.Daten && (nur.Count == 0 || nur.Contains(x.Nr))).ToList();
         if (titel.Count == 0)
@@ -397,7 +397,7 @@ public sealed partial class Dienst
         string format = Einst.Format;
         int kbit = Einst.Kbit;
         Directory.CreateDirectory(ordner);
-        string pcms = Hilfen.NeuerArbeitsordner("rippen");
+        string pcmOrdner = Hilfen.NeuerArbeitsordner("rippen");
         long fehler = 0;
         int nr = 0;
         var namen = p["namen"] as JsonObject ?? new JsonObject();
@@ -414,24 +414,24 @@ public sealed partial class Dienst
             {
                 // The PCM name uses the track number, so each track gets its own file in the work
                 // folder.
-                string pcm = Path.Combine(pcms, $"titel{ti.Nr:00}.pcm");
-                int kk = nr;
+                string pcm = Path.Combine(pcmOrdner, $"titel{ti.Nr:00}.pcm");
+                int stelle = nr;
                 // TitelLesen's return value is summed into the error count reported at the end.
                 // Progress uses the same 1000-units-per-title scale as converting, and Max(1, g)
                 // guards against a zero total.
                 fehler += Rippen.TitelLesen(b, ti, pcm, (a, g) => Fortschritt("lesen",
-                    kk * 1000 + a * 1000 / Math.Max(1, g), titel.Count * 1000,
+                    stelle * 1000 + a * 1000 / Math.Max(1, g), titel.Count * 1000,
                     new JsonObject { ["titel"] = ti.Nr, ["titelGesamt"] = titel.Count }), t);
 
-                string m = ((string?)namen[ti.Nr.ToString()] ?? "").Trim();
+                string titelName = ((string?)namen[ti.Nr.ToString()] ?? "").Trim();
                 // Example: album "X", track 3 without a name gives "X - 03 Track 03" or "X - 03
                 // Titel 03", then the extension. Sicher is applied to the name part only.
-                string dname = Sicher((name != "" ? $"{name} - " : "")
-                    + $"{ti.Nr:00} {(m != "" ? m : (En ? "Track " : "Titel ") + ti.Nr.ToString("00"))}")
+                string dateiname = Sicher((name != "" ? $"{name} - " : "")
+                    + $"{ti.Nr:00} {(titelName != "" ? titelName : (En ? "Track " : "Titel ") + ti.Nr.ToString("00"))}")
                     + (Medien.Da ? Medien.Endung(format) : $".{format}");
                 var tags = new Dictionary<string, string>
                 {
-                    ["title"] = m != "" ? m : (En ? "Track " : "Titel ") + ti.Nr,
+                    ["title"] = titelName != "" ? titelName : (En ? "Track " : "Titel ") + ti.Nr,
                     ["album"] = name, ["artist"] = kuenstler,
                     ["track"] = $"{ti.Nr}/{titel.Count}",
                 };
@@ -446,7 +446,7 @@ public sealed partial class Dienst
                         {
                             // Each task deletes its own PCM file and frees its slot in finally,
                             // even when conversion fails.
-                            Medien.PcmSpeichern(pcm, Path.Combine(ordner, dname),
+                            Medien.PcmSpeichern(pcm, Path.Combine(ordner, dateiname),
                                 format, kbit, tags, t);
                         }
                         catch (Exception e) { umwandelFehler ??= e; }
@@ -456,7 +456,7 @@ public sealed partial class Dienst
                 else
                 {
                     // Without Medien, saving runs synchronously here, one track after another.
-                    Audio.Speichern(pcm, Path.Combine(ordner, dname), format, kbit);
+                    Audio.Speichern(pcm, Path.Combine(ordner, dateiname), format, kbit);
                     Hilfen.Weg(pcm);
                 }
                 nr++;
@@ -475,7 +475,7 @@ public sealed partial class Dienst
             // still reads from it. Exceptions are ignored here because they were either already
             // thrown above or the try block is exiting with another error.
             try { Task.WaitAll(aufgaben.ToArray()); } catch {}
-            Hilfen.Weg(pcms);
+            Hilfen.Weg(pcmOrdner);
         }
         return new JsonObject
         {
