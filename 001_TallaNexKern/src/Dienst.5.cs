@@ -17,8 +17,8 @@ public sealed partial class Dienst
     {
         if (Directory.Exists(x))
         {
-            long s = 0;
-            int a = 0;
+            long groesse = 0;
+            int anzahl = 0;
             try
             {
                 foreach (FileInfo f in new DirectoryInfo(x).EnumerateFiles("*",
@@ -27,8 +27,8 @@ public sealed partial class Dienst
                 {
                     // The size sums every file below the folder. Inaccessible entries and system
                     // files are skipped rather than failing the whole folder.
-                    s += f.Length;
-                    a++;
+                    groesse += f.Length;
+                    anzahl++;
                 }
             }
             catch
@@ -38,7 +38,7 @@ public sealed partial class Dienst
             // For a drive root such as "D:\" the trimmed path has no file name, so the first
             // character of the path serves as the name.
             return new JsonObject { ["pfad"] = x, ["name"] = Path.GetFileName(x.TrimEnd('\\')) is { Length: > 0 } n ? n : x[..1],
-                ["ordner"] = true, ["groesse"] = s, ["anzahl"] = a };
+                ["ordner"] = true, ["groesse"] = groesse, ["anzahl"] = anzahl };
         }
         // A path that is neither an existing folder nor an existing file still yields an entry,
         // with size 0 and count 1.
@@ -76,9 +76,9 @@ public sealed partial class Dienst
         bool istMusik = Medien.MusikFormate.Contains(fmt) || nurTon;
         // Music runs with half the processor count as its degree, at least one. With 8 cores that
         // is 4 parallel conversions, with 1 core still 1.
-        int mit = istMusik ? Math.Max(1, Environment.ProcessorCount / 2) : 1;
+        int zugleich = istMusik ? Math.Max(1, Environment.ProcessorCount / 2) : 1;
 
-        Parallel.For(0, l.Length, new ParallelOptions { MaxDegreeOfParallelism = mit, CancellationToken = t }, k =>
+        Parallel.For(0, l.Length, new ParallelOptions { MaxDegreeOfParallelism = zugleich, CancellationToken = t }, k =>
         {
             string q = l[k];
 
@@ -199,8 +199,8 @@ public sealed partial class Dienst
 
     static JsonArray Datentraeger(bool intern) => Platten.AlsJson(intern);
 
-    static JsonObject PlatteRoh(uint nr, string q, bool intern, bool pr, Platten.Melder melder, CancellationToken t) =>
-        Platten.Roh(nr, q, intern, pr, melder, t);
+    static JsonObject PlatteRoh(uint nr, string q, bool intern, bool pruefen, Platten.Melder melder, CancellationToken t) =>
+        Platten.Roh(nr, q, intern, pruefen, melder, t);
 
     static JsonObject PlatteSetup(uint nr, string q, string name, bool intern, Platten.Melder melder, CancellationToken t) =>
         Platten.Setup(nr, q, name, intern, melder, t);
@@ -226,7 +226,7 @@ public sealed partial class Dienst
     /// <summary>
     /// Listet einen Ordner auf. Mit Endungen nur passende Dateien und gefundene Discs, ohne Endungen auch die Ordner.
     /// </summary>
-    static List<JsonObject> Auflisten(string pf, HashSet<string>? end, bool tief)
+    static List<JsonObject> Auflisten(string pf, HashSet<string>? endungen, bool tief)
     {
         EnumerationOptions opt = new() { RecurseSubdirectories = tief, IgnoreInaccessible = true,
             AttributesToSkip = FileAttributes.Hidden | FileAttributes.System };
@@ -234,7 +234,7 @@ public sealed partial class Dienst
         List<string> discs = new();
         // Finding discs is tied to ".vob" being among the wanted endings. Without it, disc folders
         // are not recognised.
-        if (end != null && end.Contains(".vob"))
+        if (endungen != null && endungen.Contains(".vob"))
         {
             if (Disc.Ist(pf))
                 discs.Add(OhneEnde(pf));
@@ -254,7 +254,7 @@ public sealed partial class Dienst
             foreach (string d in discs)
                 liste.Add(new JsonObject { ["pfad"] = d, ["ordner"] = false, ["disc"] = true });
         }
-        if (end == null)
+        if (endungen == null)
         {
             foreach (string o in Directory.EnumerateDirectories(pf, "*", opt))
                 liste.Add(new JsonObject { ["pfad"] = o, ["ordner"] = true });
@@ -267,7 +267,7 @@ public sealed partial class Dienst
             {
                 // "&&" binds tighter than "||", so VCD parts qualify as soon as ".mpg" is wanted,
                 // whatever their own ending.
-                if (end == null || end.Contains(Path.GetExtension(f).ToLowerInvariant()) || end.Contains(".mpg") && Disc.VcdTeil(f))
+                if (endungen == null || endungen.Contains(Path.GetExtension(f).ToLowerInvariant()) || endungen.Contains(".mpg") && Disc.VcdTeil(f))
                 {
                     // Files inside a found disc and VCD menu files are left out so that a disc
                     // appears only once.
