@@ -62,9 +62,9 @@ public static class Glxb
                 {
                     // ResolveLinkTarget(true) follows the whole link chain. If the target is
                     // missing or resolving fails, the link's own FileInfo is used.
-                    if (fi.ResolveLinkTarget(true) is FileInfo ziel3 &&
-                        ziel3.Exists)
-                        fi = ziel3;
+                    if (fi.ResolveLinkTarget(true) is FileInfo linkZiel &&
+                        linkZiel.Exists)
+                        fi = linkZiel;
                 }
                 catch { }
             }
@@ -80,7 +80,7 @@ public static class Glxb
 
         var liste = new List<Quelle>();
         // Unterordner: basis/<Name> statt <Name>.
-        string Z(string name) => basis == "" ? name : basis + "/" + name;
+        string MitBasis(string name) => basis == "" ? name : basis + "/" + name;
         void Ordner(DirectoryInfo ord, string ziel)
         {
             // Every folder gets its own entry with size 0, so empty folders are kept as well. If
@@ -101,7 +101,7 @@ public static class Glxb
                 else if (x is FileInfo sf) liste.Add(Datei(sf, ziel + "/" + sf.Name));
             }
         }
-        // Leading and trailing '/' are removed so that Z never produces double or leading
+        // Leading and trailing '/' are removed so that MitBasis never produces double or leading
         // separators.
         basis = basis.Trim('/');
         foreach (var roh in pfade)
@@ -113,12 +113,12 @@ public static class Glxb
                 var ord = new DirectoryInfo(p.EndsWith(':') ? p + "\\" : p);
                 // A drive root has no parent, so the path itself, with the colon removed,
                 // becomes the folder name.
-                Ordner(ord, Z(ord.Parent == null ? p.Replace(":", "") : ord.Name));
+                Ordner(ord, MitBasis(ord.Parent == null ? p.Replace(":", "") : ord.Name));
             }
             else if (File.Exists(p))
             {
                 var fi = new FileInfo(p);
-                liste.Add(Datei(fi, Z(fi.Name)));
+                liste.Add(Datei(fi, MitBasis(fi.Name)));
             }
         }
         return liste;
@@ -312,7 +312,7 @@ public static class Glxb
     /// Rohbytes der neu zugefügten Dateien. Nicht lesbare Quellen
     /// werden übersprungen und als Text zurückgegeben.
     /// </summary>
-    public static (long Bilder, long Archiv, List<string> Ausgelassen) Schreiben(
+    public static (long Roh, long Archiv, List<string> Ausgelassen) Schreiben(
         string ziel, Archiv? alt, IList<Eintrag>? behalten, IList<Quelle> neu,
         int stufe, Action<long, long>? melden, CancellationToken ct)
     {
@@ -341,19 +341,19 @@ public static class Glxb
         var ausgelassen = new List<string>();
         try
         {
-            using (var ziSt = new FileStream(tmp, FileMode.Create,
+            using (var zielStrom = new FileStream(tmp, FileMode.Create,
                        FileAccess.Write, FileShare.None, 1024 * 1024))
-            using (var y = new BinaryWriter(ziSt, Encoding.UTF8, true))
+            using (var schreiber = new BinaryWriter(zielStrom, Encoding.UTF8, true))
             {
                 // Kopf: Magie, Version, Reserve, Blockgröße, Reserve.
-                y.Write(Magie);
-                y.Write(FormatVersion);
-                y.Write((ushort)0);
-                y.Write(BlockGroesse);
-                y.Write(0);
-                y.Flush();
+                schreiber.Write(Magie);
+                schreiber.Write(FormatVersion);
+                schreiber.Write((ushort)0);
+                schreiber.Write(BlockGroesse);
+                schreiber.Write(0);
+                schreiber.Flush();
 
-                long geser = 0;     // Stromlänge der übernommenen Blöcke
+                long uebernommenLaenge = 0;     // Stromlänge der übernommenen Blöcke
                 if (alt != null && behalten != null && behalten.Count > 0)
                 {
                     // Copied blocks keep their old stream positions, which only line up if both
@@ -379,22 +379,22 @@ public static class Glxb
                         // so block number = stream position / block size stays true for every
                         // later block. Such a slot is never read.
                         if (!nötig.Contains(nr))
-                            bloecke.Add(new Blk { Pos = ziSt.Position,
+                            bloecke.Add(new Blk { Pos = zielStrom.Position,
                                                   Ungepackt = true }); // nie gelesen
                         else
                         {
                             var b = alt.Bloecke[nr];
                             var daten = alt.BlockGepackt(nr);
-                            bloecke.Add(new Blk { Pos = ziSt.Position,
+                            bloecke.Add(new Blk { Pos = zielStrom.Position,
                                 Gepackt = daten.Length, Roh = b.Roh,
                                 Ungepackt = b.Ungepackt });
-                            ziSt.Write(daten);
+                            zielStrom.Write(daten);
                         }
                     }
                     // Kept content ends at a block boundary, so new data always starts at the
-                    // first byte of a fresh block. Example: highest needed block 2 gives geser = 3
-                    // × 16 MiB = 48 MiB, and the first new file gets Start 48 MiB.
-                    geser = (hoechster + 1) * (long)BlockGroesse;
+                    // first byte of a fresh block. Example: highest needed block 2 gives
+                    // uebernommenLaenge = 3 × 16 MiB = 48 MiB, and the first new file gets Start 48 MiB.
+                    uebernommenLaenge = (hoechster + 1) * (long)BlockGroesse;
                     // Behaltene Einträge übernehmen (ihre Blöcke liegen an
                     // derselben Stelle im Strom).
                     verzeichnis.AddRange(behalten
@@ -403,8 +403,8 @@ public static class Glxb
                             Ordner = e.Ordner }));
                 }
 
-                long pos = geser;       // Stromposition = geser + alle Roh-Bytes
-                long start = pos;
+                long pos = uebernommenLaenge;       // Stromposition = uebernommenLaenge + alle Roh-Bytes
+                long geschrieben = pos;
                 // Folders take no stream bytes, so they are listed without a Start.
                 foreach (var q in neu.Where(q => q.Ordner))
                     verzeichnis.Add(new Eintrag { Pfad = q.Ziel, Ordner = true,
@@ -413,8 +413,8 @@ public static class Glxb
                 // Dateien lückenlos über Blöcke fließen lassen; je Runde bis zu
                 // threads Blöcke.
                 int dateiNr = 0;
-                Stream? FS = null;
-                long fsRest = 0, speicherStart = 0;
+                Stream? aktuellerStrom = null;
+                long fsRest = 0;
                 try
                 {
                     while (true)
@@ -428,7 +428,7 @@ public static class Glxb
                             while (fill < BlockGroesse)
                             {
                                 ct.ThrowIfCancellationRequested();
-                                if (FS == null)
+                                if (aktuellerStrom == null)
                                 {
                                     if (dateiNr >= dateien.Count) break;
                                     var q = dateien[dateiNr++];
@@ -453,37 +453,36 @@ public static class Glxb
                                     // The entry is recorded before any data is read. An empty file
                                     // or one with nothing to open gets a Start but takes no stream
                                     // bytes.
-                                    speicherStart = pos;
                                     verzeichnis.Add(new Eintrag
                                     {
                                         Pfad = q.Ziel, Groesse = q.Groesse,
-                                        Start = speicherStart,
+                                        Start = pos,
                                         Zeit = q.ZeitUtc.Ticks, Attr = (int)q.Attr
                                     });
                                     if (fs == null) continue;
-                                    FS = fs;
+                                    aktuellerStrom = fs;
                                     fsRest = q.Groesse;
                                 }
-                                int got = FS.Read(roh, fill,
-                                                  (int)Math.Min(BlockGroesse - fill,
-                                                                fsRest));
+                                int got = aktuellerStrom.Read(roh, fill,
+                                                              (int)Math.Min(BlockGroesse - fill,
+                                                                            fsRest));
                                 // The file returned fewer bytes than its recorded size. The gap is
                                 // filled with zeros so the Start of every later entry still
                                 // matches the stream.
                                 if (got <= 0)
                                 {
                                     // Datei kürzer geworden → mit Nullen auffüllen.
-                                    int e = (int)Math.Min(BlockGroesse - fill, fsRest);
-                                    Array.Clear(roh, fill, e);
-                                    got = e;
+                                    int luecke = (int)Math.Min(BlockGroesse - fill, fsRest);
+                                    Array.Clear(roh, fill, luecke);
+                                    got = luecke;
                                 }
                                 fill += got;
                                 fsRest -= got;
                                 pos += got;
                                 if (fsRest == 0)
                                 {
-                                    FS.Dispose();
-                                    FS = null;
+                                    aktuellerStrom.Dispose();
+                                    aktuellerStrom = null;
                                 }
                             }
                             if (fill == 0) break;
@@ -521,15 +520,16 @@ public static class Glxb
                         // finished, so block numbers keep following the stream order.
                         for (int i = 0; i < stapel.Count; i++)
                         {
-                            bloecke.Add(new Blk { Pos = ziSt.Position,
+                            bloecke.Add(new Blk { Pos = zielStrom.Position,
                                 Gepackt = ergebnis[i].Laenge, Roh = laengen[i],
                                 Ungepackt = ergebnis[i].Ungepackt });
-                            ziSt.Write(ergebnis[i].Daten, 0,
-                                       ergebnis[i].Laenge);
-                            start += laengen[i];
-                            // start − geser counts the raw bytes of new files written so far.
+                            zielStrom.Write(ergebnis[i].Daten, 0,
+                                            ergebnis[i].Laenge);
+                            geschrieben += laengen[i];
+                            // geschrieben − uebernommenLaenge counts the raw bytes of new files written so
+                            // far.
                             // gesamt is the total of those files, minus any that were skipped.
-                            melden?.Invoke(start - geser, gesamt);
+                            melden?.Invoke(geschrieben - uebernommenLaenge, gesamt);
                         }
                         // The last block of a round was short, so all data is written. If it was
                         // exactly full, the next round finds nothing and stops at the empty batch
@@ -539,7 +539,7 @@ public static class Glxb
                 }
                 finally
                 {
-                    FS?.Dispose();
+                    aktuellerStrom?.Dispose();
                 }
 
                 // Verzeichnis + Blockliste → zstd, dann Koffer.
@@ -565,7 +565,7 @@ public static class Glxb
                         m.Write(b.Ungepackt);
                     }
                 }
-                byte[] noetig = zuMem.ToArray();
+                byte[] verzeichnisRoh = zuMem.ToArray();
                 byte[] vPacked;
                 using (var m = new Compressor(19))
                 {
@@ -573,18 +573,18 @@ public static class Glxb
                         .ZSTD_c_checksumFlag, 1);
                     // The directory is always packed at level 19 with a checksum, whatever level
                     // was chosen for the blocks.
-                    vPacked = m.Wrap(noetig).ToArray();
+                    vPacked = m.Wrap(verzeichnisRoh).ToArray();
                 }
-                long vPos = ziSt.Position;
-                ziSt.Write(vPacked);
+                long vPos = zielStrom.Position;
+                zielStrom.Write(vPacked);
                 // Trailer of 24 bytes: directory position (8), packed length (4), raw length (4),
                 // magic (4), reserve (4). The reader finds it at file length − 24.
-                y.Write(vPos);
-                y.Write(vPacked.Length);
-                y.Write(noetig.Length);
-                y.Write(Magie);
-                y.Write(0);
-                y.Flush();
+                schreiber.Write(vPos);
+                schreiber.Write(vPacked.Length);
+                schreiber.Write(verzeichnisRoh.Length);
+                schreiber.Write(Magie);
+                schreiber.Write(0);
+                schreiber.Flush();
             }
 
             // The reader holds the old file open. It must be closed before the move can replace
@@ -593,8 +593,8 @@ public static class Glxb
             File.Move(tmp, ziel, true);
             // Raw size of all listed entries, kept and new, including files whose data had to be
             // padded with zeros.
-            long boden = verzeichnis.Sum(e => e.Groesse);
-            return (boden, new FileInfo(ziel).Length, ausgelassen);
+            long rohGesamt = verzeichnis.Sum(e => e.Groesse);
+            return (rohGesamt, new FileInfo(ziel).Length, ausgelassen);
         }
         catch
         {
