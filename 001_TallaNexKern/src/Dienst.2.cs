@@ -87,7 +87,7 @@ public sealed partial class Dienst
     }
 
     // Eine Berechnung im Hintergrund
-    static Task<T> Sta<T>(Func<T> f) => Task.Run(f);
+    static Task<T> ImHintergrund<T>(Func<T> f) => Task.Run(f);
 
     // Aus den Brennteilen werden die Einträge des Abbilds: Ordner ohne, Dateien mit Öffner
     IEnumerable<Iso.Eintrag> Eintraege(List<Brenner.Teil> teile, CancellationToken t)

@@ -5,7 +5,7 @@ namespace TallaNex.Kern;
 public sealed partial class Dienst
 {
     // Der Verteiler: jede Nachricht der Seite { id, m, p } endet hier. Lange Vorgänge laufen über
-    // Lauf (einer zur Zeit, mit «vorgang» und «fortschritt»), kurze über Sta.
+    // Lauf (einer zur Zeit, mit «vorgang» und «fortschritt»), kurze über ImHintergrund.
     //
     // Nachricht {Felder von p} → Antwort d
     //
@@ -129,23 +129,23 @@ public sealed partial class Dienst
                 host.Kontextmenue();
                 return new JsonObject();
             case "autostart":
-                if (p["an"] is JsonNode an) await Sta(() => { host.Autostart((bool)an); return true; });
+                if (p["an"] is JsonNode an) await ImHintergrund(() => { host.Autostart((bool)an); return true; });
                 return new JsonObject { ["an"] = host.AutostartAn };
 
             // ---------- Virtuelle Laufwerke ----------
-            case "laufwerke": return await Sta(Laufwerke.Liste);
+            case "laufwerke": return await ImHintergrund(Laufwerke.Liste);
             case "einlegen": return await Lauf("einlegen", t => Einlegen(p, t));
             case "entladen":
-                await Sta(() => { Laufwerke.Entladen((int?)p["laufwerk"] ?? 0); return true; });
+                await ImHintergrund(() => { Laufwerke.Entladen((int?)p["laufwerk"] ?? 0); return true; });
                 return new JsonObject();
             case "alleEntladen":
-                await Sta(() => { Laufwerke.AlleEntladen(); return true; });
+                await ImHintergrund(() => { Laufwerke.AlleEntladen(); return true; });
                 return new JsonObject();
             case "laufwerkAnzahl":
-                await Sta(() => { Laufwerke.AnzahlSetzen((int?)p["anzahl"] ?? 1); return true; });
+                await ImHintergrund(() => { Laufwerke.AnzahlSetzen((int?)p["anzahl"] ?? 1); return true; });
                 return new JsonObject();
             case "laufwerkBuchstabe":
-                await Sta(() => { Laufwerke.BuchstabeSetzen((int?)p["laufwerk"] ?? 0, (string?)p["buchstabe"] ?? ""); return true; });
+                await ImHintergrund(() => { Laufwerke.BuchstabeSetzen((int?)p["laufwerk"] ?? 0, (string?)p["buchstabe"] ?? ""); return true; });
                 return new JsonObject();
             case "wiederherstellen":
                 return await Lauf("wiederherstellen", t =>
@@ -153,10 +153,10 @@ public sealed partial class Dienst
                     Laufwerke.Wiederherstellen((ph, a, g) => Fortschritt(ph, a, g, null), t);
                     return new JsonObject();
                 });
-            case "abgleichen": return new JsonObject { ["geaendert"] = await Sta(Laufwerke.Abgleichen) };
+            case "abgleichen": return new JsonObject { ["geaendert"] = await ImHintergrund(Laufwerke.Abgleichen) };
 
             // ---------- Abbilder und ISO ----------
-            case "abbildErkennen": return await Sta(new AbbildErkennenAuftrag { pf = Pfad(p, "pfad") }.Erkennen);
+            case "abbildErkennen": return await ImHintergrund(new AbbildErkennenAuftrag { pf = Pfad(p, "pfad") }.Erkennen);
             case "abbildOeffnen": return await Lauf("oeffnen", t => AbbildOeffnen(p, t));
             case "abbildEntpacken": return await Lauf("entpacken", t => AbbildEntpacken(p, t));
             case "abbildZuIso":
@@ -181,29 +181,29 @@ public sealed partial class Dienst
                 string z = Pfad(p, "ziel");
                 return await Lauf("kopieren", t => Kopieren(teile, z, t));
             }
-            case "einlesen": return await Sta(new EinlesenAuftrag { l = Liste(p, "dateien"), anfrage = anfrage }.Lesen);
+            case "einlesen": return await ImHintergrund(new EinlesenAuftrag { l = Liste(p, "dateien"), anfrage = anfrage }.Lesen);
             case "auflisten":
             {
                 string pf = Pfad(p, "pfad");
                 var end = p["endungen"] is JsonArray e
                     ? e.Select(x => ((string?)x ?? "").ToLowerInvariant()).ToHashSet() : null;
                 bool tief = (bool?)p["tief"] ?? false;
-                return await Sta(() => Auflisten(pf, end, tief));
+                return await ImHintergrund(() => Auflisten(pf, end, tief));
             }
 
             // ---------- Brenner ----------
-            case "brenner": return await Sta(Brenner.Liste);
-            case "auswerfen": return await Sta(() => Auswerfen(p));
-            case "schliessen": return await Sta(() => Schliessen(p));
+            case "brenner": return await ImHintergrund(Brenner.Liste);
+            case "auswerfen": return await ImHintergrund(() => Auswerfen(p));
+            case "schliessen": return await ImHintergrund(() => Schliessen(p));
             case "enthalten": SperreVoll(); return await Lauf("brennen", t => Enthalten(p, t));
             case "einbrennen": SperreVoll(); return await Lauf("brennen", t => Einbrennen(p, t));
-            case "titel": return await Sta(() => Titel(p));
+            case "titel": return await ImHintergrund(() => Titel(p));
             case "audioBrennen": SperreVoll(); return await Lauf("brennen", t => AudioBrennen(p, t));
             case "loeschen": SperreVoll(); return await Lauf("loeschen", t => Loeschen(p, t));
 
             // ---------- Discs auslesen ----------
             case "laden": SperreVoll(); return await Lauf("laden", t => Laden(p, t));
-            case "rippenLaden": return await Sta(() => RippenLaden(p));
+            case "rippenLaden": return await ImHintergrund(() => RippenLaden(p));
             case "ripp": SperreVoll(); return await Lauf("rippen", t => Ripp(p, t));
 
             // ---------- Umwandeln, Video-DVD, Blu-ray, Film rippen ----------
@@ -249,7 +249,7 @@ public sealed partial class Dienst
                 return await Lauf("bluray", t => BdErstellen(ziel, pfad, l, platz, name, tempo, aus,
                     (ph, a, g, x) => Fortschritt(ph, a, g, x), (ph, a, g, x) => Fortschritt(ph, a, g, x), t));
             }
-            case "discLesen": return await Sta(new DiscLesenAuftrag { pf = OhneEnde(Pfad(p, "pfad")), anfrage = anfrage }.Lesen);
+            case "discLesen": return await ImHintergrund(new DiscLesenAuftrag { pf = OhneEnde(Pfad(p, "pfad")), anfrage = anfrage }.Lesen);
             case "discRippen":
             {
                 SperreVoll();
@@ -265,7 +265,7 @@ public sealed partial class Dienst
             }
 
             // ---------- USB-Sticks und Platten ----------
-            case "platten": return await Sta(() => Datentraeger((bool?)p["intern"] ?? false));
+            case "platten": return await ImHintergrund(() => Datentraeger((bool?)p["intern"] ?? false));
             case "platteRoh":
             {
                 SperreVoll();
@@ -286,7 +286,7 @@ public sealed partial class Dienst
 
             // ---------- Partitionen ----------
             case "partitionen":
-                return await Sta(() =>
+                return await ImHintergrund(() =>
                 {
                     using var g = Geraet(p, "nr");
                     var j = Engine.AlsJson(Engine.Lesen(g));
@@ -311,7 +311,7 @@ public sealed partial class Dienst
                     using var g = Geraet(p, "nr");
                     return Engine.Fortsetzen(g, Engine.Kennung(g), (ph, a, b) => Fortschritt(ph, a, b, null), t);
                 });
-            case "offeneProtokolle": return await Sta(Engine.OffeneProtokolle);
+            case "offeneProtokolle": return await ImHintergrund(Engine.OffeneProtokolle);
             case "partitionKopieren":
                 SperreVoll();
                 return await Lauf("kopieren", t =>
@@ -363,10 +363,10 @@ public sealed partial class Dienst
                         : Engine.Fat32Formatieren(g, start, Engine.Fat32Cluster(laenge * g.Sektor), name, melder, t);
                 });
             case "startsektor":
-                return await Sta(() => { using var g = Geraet(p, "nr"); return Engine.StartsektorInfo(g, (long?)p["start"] ?? 0); });
+                return await ImHintergrund(() => { using var g = Geraet(p, "nr"); return Engine.StartsektorInfo(g, (long?)p["start"] ?? 0); });
             case "seriennummer":
                 SperreVoll();
-                return await Sta(() =>
+                return await ImHintergrund(() =>
                 {
                     using var g = Geraet(p, "nr");
                     ulong serie = (ulong?)p["serie"] ?? (ulong)Random.Shared.NextInt64();
@@ -374,7 +374,7 @@ public sealed partial class Dienst
                 });
             case "startsektorAnpassen":
                 SperreVoll();
-                return await Sta(() =>
+                return await ImHintergrund(() =>
                 {
                     using var g = Geraet(p, "nr");
                     return new JsonObject { ["dateisystem"] = Engine.StartsektorAnpassen(g, (long?)p["start"] ?? 0, (long?)p["laenge"] ?? 0, g.Sektor) };
@@ -396,7 +396,7 @@ public sealed partial class Dienst
                 // Ein neues Archiv: die Temps des alten dürfen weg.
                 ArchivTempWeg();
                 archivTemps.Clear();
-                var (format, eintraege, aendern) = await Sta(() => Packer.Inhalt(pf));
+                var (format, eintraege, aendern) = await ImHintergrund(() => Packer.Inhalt(pf));
                 return new JsonObject
                 {
                     ["format"] = format, ["aendern"] = aendern,
@@ -431,14 +431,14 @@ public sealed partial class Dienst
             case "entpackenStill":
             {
                 string pf = Pfad(p, "pfad"), z = Pfad(p, "ziel");
-                return await Sta(() => EntpackenStill(pf, z, Liste(p, "auswahl"), (string?)p["basis"] ?? ""));
+                return await ImHintergrund(() => EntpackenStill(pf, z, Liste(p, "auswahl"), (string?)p["basis"] ?? ""));
             }
             case "eintragOeffnen":
             {
                 string pf = Pfad(p, "pfad");
                 string eintrag = (string?)p["eintrag"] ?? throw new Exception("Es wurde nichts gewählt.");
                 string ordner = Path.Combine(ArchivTempOrdner, Guid.NewGuid().ToString("N")[..8]);
-                var dateien = await Sta(() => EintragEntpacken(pf, ordner, eintrag, (string?)p["basis"] ?? ""));
+                var dateien = await ImHintergrund(() => EintragEntpacken(pf, ordner, eintrag, (string?)p["basis"] ?? ""));
                 archivTemps[ordner] = dateien;
                 var datei = dateien.FirstOrDefault(File.Exists) ?? throw new Exception("Der Eintrag ließ sich nicht entpacken.");
                 host.Oeffnen(datei);
@@ -447,25 +447,25 @@ public sealed partial class Dienst
             case "freierName": return new JsonObject { ["pfad"] = Packer.FreierName(Pfad(p, "pfad")) };
 
             // ---------- Player ----------
-            case "abspielen": return await Sta(new AbspielenAuftrag { pf = Pfad(p, "pfad"), anfrage = anfrage }.Info);
+            case "abspielen": return await ImHintergrund(new AbspielenAuftrag { pf = Pfad(p, "pfad"), anfrage = anfrage }.Info);
             case "discTitel":
             {
                 var titel = new DiscTitelAuftrag { nr = (int?)p["nr"] ?? 0, abspielen = new AbspielenAuftrag { pf = OhneEnde(Pfad(p, "pfad")), anfrage = anfrage } };
                 // Der Titel der Disc wird gespielt wie eine Datei.
-                titel.abspielen.pf = await Sta(titel.Datei);
-                return await Sta(titel.abspielen.Info);
+                titel.abspielen.pf = await ImHintergrund(titel.Datei);
+                return await ImHintergrund(titel.abspielen.Info);
             }
-            case "playlisten": return await Sta(() => PlDateien().ToList());
+            case "playlisten": return await ImHintergrund(() => PlDateien().ToList());
             case "m3uSpeichern":
             {
                 string z = Pfad(p, "ziel");
-                await Sta(() => { M3u(z, p["eintraege"] as JsonArray); return true; });
+                await ImHintergrund(() => { M3u(z, p["eintraege"] as JsonArray); return true; });
                 return new JsonObject { ["datei"] = z };
             }
-            case "m3uLesen": return await Sta(() => M3uLesen(Pfad(p, "pfad")));
+            case "m3uLesen": return await ImHintergrund(() => M3uLesen(Pfad(p, "pfad")));
 
             // ---------- Tags und Cover ----------
-            case "dateiInfo": return await Sta(new DateiInfoAuftrag { pf = Pfad(p, "pfad"), anfrage = anfrage }.Lesen);
+            case "dateiInfo": return await ImHintergrund(new DateiInfoAuftrag { pf = Pfad(p, "pfad"), anfrage = anfrage }.Lesen);
             case "tagsSchreiben":
             {
                 var tags = new TagsSchreibenAuftrag
@@ -473,12 +473,12 @@ public sealed partial class Dienst
                     pf = Pfad(p, "pfad"), ti = (string?)p["titel"] ?? "", k = (string?)p["kuenstler"] ?? "",
                     al = (string?)p["album"] ?? "", j = (string?)p["jahr"] ?? "", bild = (string?)p["bild"] ?? "", anfrage = anfrage,
                 };
-                await Sta(() => { tags.Schreiben(); return true; });
+                await ImHintergrund(() => { tags.Schreiben(); return true; });
                 return new JsonObject();
             }
             case "coverDaten":
             {
-                var (da, k, al, ti) = await Sta(new CoverDatenAuftrag { pf = (string?)p["pfad"] ?? "", anfrage = anfrage }.Lesen);
+                var (da, k, al, ti) = await ImHintergrund(new CoverDatenAuftrag { pf = (string?)p["pfad"] ?? "", anfrage = anfrage }.Lesen);
                 return new JsonObject { ["da"] = da, ["kuenstler"] = k, ["album"] = al, ["titel"] = ti };
             }
             case "coverSuchen":
@@ -553,7 +553,7 @@ public sealed partial class Dienst
                 });
             case "updateStarten":
             {
-                var (ok, grund) = await Sta(() => Update.Starten(updateDatei ?? throw new Exception("Es wurde noch kein Update geladen.")));
+                var (ok, grund) = await ImHintergrund(() => Update.Starten(updateDatei ?? throw new Exception("Es wurde noch kein Update geladen.")));
                 if (!ok) throw new Exception(grund);
                 Melden("beenden", null);
                 return new JsonObject();
@@ -561,11 +561,11 @@ public sealed partial class Dienst
             case "wasIstNeu": return new JsonObject { ["text"] = Texte.WasIstNeu };
 
             // ---------- Dialoge ----------
-            case "dateienWaehlen": return await Sta(() => host.DateienWaehlen((string?)p["filter"] ?? "", (bool?)p["mehrere"] ?? true));
-            case "speichernUnter": return await Sta(() => host.Speichern((string?)p["filter"] ?? "", (string?)p["vorschlag"] ?? ""));
-            case "inhaltWaehlen": return await Sta(() => host.InhaltWaehlen((string?)p["filter"] ?? "", (string?)p["vorschlag"] ?? ""));
-            case "ordnerWaehlen": return await Sta(() => host.OrdnerWaehlen((string?)p["vorschlag"] ?? ""));
-            case "ordnerWaehlenMehrere": return await Sta(() => host.OrdnerWaehlenMehrere((string?)p["vorschlag"] ?? ""));
+            case "dateienWaehlen": return await ImHintergrund(() => host.DateienWaehlen((string?)p["filter"] ?? "", (bool?)p["mehrere"] ?? true));
+            case "speichernUnter": return await ImHintergrund(() => host.Speichern((string?)p["filter"] ?? "", (string?)p["vorschlag"] ?? ""));
+            case "inhaltWaehlen": return await ImHintergrund(() => host.InhaltWaehlen((string?)p["filter"] ?? "", (string?)p["vorschlag"] ?? ""));
+            case "ordnerWaehlen": return await ImHintergrund(() => host.OrdnerWaehlen((string?)p["vorschlag"] ?? ""));
+            case "ordnerWaehlenMehrere": return await ImHintergrund(() => host.OrdnerWaehlenMehrere((string?)p["vorschlag"] ?? ""));
             case "oeffnen": host.Oeffnen(Pfad(p, "pfad")); return new JsonObject();
 
             // ---------- Vorgang ----------
