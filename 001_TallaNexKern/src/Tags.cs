@@ -571,7 +571,7 @@ public static class Tags
                         f.ReadExactly(d);
                         // Der Wert steckt in einer 'data'-Box: 8 Byte Kopf, 4 Byte
                         // Typ/Flags, 4 Byte Locale, dann die Nutzdaten.
-                        if (d.Length >= 16 && !(Encoding.Latin1.GetString(d, 4, 4) != "data"))
+                        if (d.Length >= 16 && Encoding.Latin1.GetString(d, 4, 4) == "data")
                         {
                             int laenge = (int)BinaryPrimitives.ReadUInt32BigEndian(d);
                             // Clamps the length stated in the file to the bytes actually read.
