@@ -17,7 +17,7 @@ public static partial class Engine
     static unsafe long Laenge(Microsoft.Win32.SafeHandles.SafeFileHandle h)
     {
         long l = 0;
-        if (OperatingSystem.IsWindows() && DeviceIoControl(h, 0x0007_405C, 0, 0, (nint)(&l), 8, out _, 0))
+        if (OperatingSystem.IsWindows() && DeviceIoControl(h, Hilfen.IOCTL_DISK_GET_LENGTH_INFO, 0, 0, (nint)(&l), 8, out _, 0))
             return l;
         return RandomAccess.GetLength(h);
     }
@@ -156,10 +156,10 @@ public static partial class Engine
         var zweit = Lies(g, t.ZweitKopfLba * s, s);
         if (Encoding.ASCII.GetString(zweit, 0, 8) == "EFI PART")
         {
-            long feld2 = (long)BinaryPrimitives.ReadUInt64LittleEndian(zweit.AsSpan(72));
+            long zweitFeldLba = (long)BinaryPrimitives.ReadUInt64LittleEndian(zweit.AsSpan(72));
             // The backup header's own array position is used, since it lies at the end of the
             // disk, not at FeldLba.
-            Schreib(g, feld2 * s, t.Feld);
+            Schreib(g, zweitFeldLba * s, t.Feld);
             BinaryPrimitives.WriteUInt32LittleEndian(zweit.AsSpan(88), crc);
             KopfCrc(zweit);
             Schreib(g, t.ZweitKopfLba * s, zweit);
@@ -218,15 +218,15 @@ public static partial class Engine
 
     public static List<JsonObject> OffeneProtokolle()
     {
-        var a = new List<JsonObject>();
-        if (!Directory.Exists(ProtokollOrdner)) return a;
+        var liste = new List<JsonObject>();
+        if (!Directory.Exists(ProtokollOrdner)) return liste;
         foreach (var datei in Directory.GetFiles(ProtokollOrdner, "verschieben-*.json"))
         {
             var kennung = Path.GetFileNameWithoutExtension(datei)["verschieben-".Length..];
             // A log that cannot be read is skipped so that one bad file does not hide the others.
-            try { var p = Protokoll.Laden(kennung); if (p != null) a.Add(p.AlsJson()); } catch { /* Datei beschädigt — übergehen */ }
+            try { var p = Protokoll.Laden(kennung); if (p != null) liste.Add(p.AlsJson()); } catch { /* Datei beschädigt — übergehen */ }
         }
-        return a;
+        return liste;
     }
 
     public static JsonObject AlsJson(Tabelle t) => new JsonObject
@@ -257,10 +257,10 @@ public static partial class Engine
         if (e.Logisch) throw new Exception("Logische Laufwerke lassen sich noch nicht verschieben.");
         if (neuerStart == alterStart) return new JsonObject { ["verschoben"] = 0 };
 
-        long neues = neuerStart + e.Laenge - 1;
-        if (neuerStart < t.ErsteLba || neues > t.LetzteLba) throw new Exception("Das Ziel liegt außerhalb des nutzbaren Bereichs der Platte.");
+        long neuesEnde = neuerStart + e.Laenge - 1;
+        if (neuerStart < t.ErsteLba || neuesEnde > t.LetzteLba) throw new Exception("Das Ziel liegt außerhalb des nutzbaren Bereichs der Platte.");
         // Overlap with its own old area is allowed; only other entries block the target.
-        foreach (var x in t.Eintraege) if (!ReferenceEquals(x, e) && x.Start <= neues && neuerStart <= x.Ende)
+        foreach (var x in t.Eintraege) if (!ReferenceEquals(x, e) && x.Start <= neuesEnde && neuerStart <= x.Ende)
             throw new Exception("Am Ziel liegt schon eine andere Partition.");
         // A pending log for this disk would be overwritten, losing the chance to finish the
         // earlier move.
@@ -305,19 +305,19 @@ public static partial class Engine
             // Lauf den alten Inhalt hier ab, bevor derselbe Block nochmal kopiert wird.
             if (p.Sicherung >= 0 && File.Exists(p.DatenDatei))
             {
-                var s0 = File.ReadAllBytes(p.DatenDatei);
+                var gesichert = File.ReadAllBytes(p.DatenDatei);
                 // The first 8 bytes must match the offset recorded in the log; a leftover file
                 // from another block is discarded rather than replayed.
-                if (s0.Length > 8 && BinaryPrimitives.ReadInt64LittleEndian(s0) == p.Sicherung)
+                if (gesichert.Length > 8 && BinaryPrimitives.ReadInt64LittleEndian(gesichert) == p.Sicherung)
                 {
                     // The backup holds the original source data, so writing it to the target
                     // completes the interrupted block whether or not its write had reached the
                     // disk.
-                    Schreib(g, p.Neu * s + p.Sicherung, s0.AsSpan(8));
+                    Schreib(g, p.Neu * s + p.Sicherung, gesichert.AsSpan(8));
                     g.Sichern();
                     // Counting the replayed block as done means the loop resumes with the next
                     // block instead of re-reading a source area that may already be overwritten.
-                    p.Erledigt += s0.Length - 8;
+                    p.Erledigt += gesichert.Length - 8;
                 }
                 // The marker is cleared even when the file did not match, so a stale backup is
                 // never replayed twice.
@@ -397,12 +397,12 @@ public static partial class Engine
             { BinaryPrimitives.WriteUInt32LittleEndian(boot.AsSpan(28), sektor); Schreib(g, start * s, boot); }
             // Die Sicherung des Boot-Sektors liegt im letzten Sektor der Partition.
             long sicherung = (start + laenge - 1) * s;
-            var s2 = Lies(g, sicherung, s);
+            var kopie = Lies(g, sicherung, s);
             // The backup is only changed if it really holds an NTFS boot sector.
-            if (Encoding.ASCII.GetString(s2, 3, 8) == "NTFS    " && BinaryPrimitives.ReadUInt32LittleEndian(s2.AsSpan(28)) != sektor)
+            if (Encoding.ASCII.GetString(kopie, 3, 8) == "NTFS    " && BinaryPrimitives.ReadUInt32LittleEndian(kopie.AsSpan(28)) != sektor)
             {
-                BinaryPrimitives.WriteUInt32LittleEndian(s2.AsSpan(28), sektor);
-                Schreib(g, sicherung, s2);
+                BinaryPrimitives.WriteUInt32LittleEndian(kopie.AsSpan(28), sektor);
+                Schreib(g, sicherung, kopie);
             }
             return "NTFS";
         }
@@ -438,11 +438,11 @@ public static partial class Engine
             // be the main boot sector itself.
             if (sicherung > 0 && sicherung < 32)
             {
-                var s2 = Lies(g, (start + sicherung) * s, s);
-                if (Encoding.ASCII.GetString(s2, 82, 5) == "FAT32" && BinaryPrimitives.ReadUInt32LittleEndian(s2.AsSpan(28)) != sektor)
+                var kopie = Lies(g, (start + sicherung) * s, s);
+                if (Encoding.ASCII.GetString(kopie, 82, 5) == "FAT32" && BinaryPrimitives.ReadUInt32LittleEndian(kopie.AsSpan(28)) != sektor)
                 {
-                    BinaryPrimitives.WriteUInt32LittleEndian(s2.AsSpan(28), sektor);
-                    Schreib(g, (start + sicherung) * s, s2);
+                    BinaryPrimitives.WriteUInt32LittleEndian(kopie.AsSpan(28), sektor);
+                    Schreib(g, (start + sicherung) * s, kopie);
                 }
             }
             return "FAT32";
