@@ -18,11 +18,11 @@ public static partial class Engine
         var liste = t.Eintraege.Where(x => !x.Erweitert).OrderBy(x => x.Start).ToList();
         // Entry array is fixed at 128 entries of 128 bytes (16384 bytes); with 512-byte sectors
         // that is 32 sectors, with 4096-byte sectors 4.
-        int felder = 16384 / s;
+        int feldSektoren = 16384 / s;
         // Usable area starts after MBR, header and array: 2 + 32 = 34 with 512-byte sectors.
-        long erste = 2 + felder;
+        long erste = 2 + feldSektoren;
         // Leaves room at the end for the backup array and backup header, mirroring erste.
-        long letzte = gesamt - 2 - felder;
+        long letzte = gesamt - 2 - feldSektoren;
         if (liste.Count > 128) throw new Exception("Zu viele Partitionen für GPT.");
         if (liste.Count > 0 && liste[0].Start < erste)
             throw new Exception("Die erste Partition beginnt zu weit vorn. Für GPT müssen die ersten 17 KB frei sein.");
@@ -78,12 +78,12 @@ public static partial class Engine
             KopfCrc(k);
             return k;
         }
-        var feldBytes = new byte[felder * s];
+        var feldBytes = new byte[feldSektoren * s];
         feld.CopyTo(feldBytes, 0);
         // Backup entry array goes right before the last sector, e.g. 512-byte sectors: 32 array
         // sectors at gesamt-33, backup header at gesamt-1.
-        Schreib(g, (gesamt - 1 - felder) * s, feldBytes);
-        Schreib(g, (gesamt - 1) * s, Kopf(gesamt - 1, 1, gesamt - 1 - felder));
+        Schreib(g, (gesamt - 1 - feldSektoren) * s, feldBytes);
+        Schreib(g, (gesamt - 1) * s, Kopf(gesamt - 1, 1, gesamt - 1 - feldSektoren));
         Schreib(g, 2L * s, feldBytes);
         // Primary header is written last among GPT structures, after backup and both arrays, and
         // the MBR stays untouched until the GPT is flushed.
@@ -95,18 +95,18 @@ public static partial class Engine
         // All four old partition slots are cleared; only the first becomes the 0xEE protective
         // entry. Boot code and signature before 446 are kept.
         neu.AsSpan(446, 64).Clear();
-        var sp0 = neu.AsSpan(446, 16);
-        sp0[1] = 0x00;
-        sp0[2] = 0x02;
-        sp0[3] = 0x00;
-        sp0[4] = 0xEE;
-        sp0[5] = 0xFF;
-        sp0[6] = 0xFF;
-        sp0[7] = 0xFF;
-        BinaryPrimitives.WriteUInt32LittleEndian(sp0[8..], 1);
+        var schutz = neu.AsSpan(446, 16);
+        schutz[1] = 0x00;
+        schutz[2] = 0x02;
+        schutz[3] = 0x00;
+        schutz[4] = 0xEE;
+        schutz[5] = 0xFF;
+        schutz[6] = 0xFF;
+        schutz[7] = 0xFF;
+        BinaryPrimitives.WriteUInt32LittleEndian(schutz[8..], 1);
         // Protective entry covers the disk from LBA 1, capped at the 32-bit maximum for disks past
         // 2 TB at 512-byte sectors.
-        BinaryPrimitives.WriteUInt32LittleEndian(sp0[12..], (uint)Math.Min(gesamt - 1, 0xFFFFFFFF));
+        BinaryPrimitives.WriteUInt32LittleEndian(schutz[12..], (uint)Math.Min(gesamt - 1, 0xFFFFFFFF));
         Schreib(g, 0, neu);
         g.Sichern();
 
@@ -169,7 +169,7 @@ public static partial class Engine
     /// Same mapping as in MbrNachGpt, used when a partition copied from an MBR disk needs a GPT
     /// type.
     /// </summary>
-    private static (Guid typ, ulong attr, string name) GptTypAusMbr(byte t) => t switch
+    private static (Guid typ, ulong attr, string name) GptTypAusMbr(byte mbrTyp) => mbrTyp switch
     {
         0x27 => (GWieder, 0x8000000000000001UL, "Wiederherstellung"),
         0xEF => (GEfi, 0UL, "EFI system partition"),
@@ -225,19 +225,19 @@ public static partial class Engine
     {
         int sektor = z.Sektor;
         // Buffer is up to 8 MiB rounded down to whole sectors, but never below one sector.
-        int blocke = (int)Math.Max(sektor, Math.Min(8 << 20, bytes) / sektor * sektor);
-        using var puffer = new Ausgerichtet(blocke);
-        for (long bis = 0; bis < bytes;)
+        int blockGroesse = (int)Math.Max(sektor, Math.Min(Block, bytes) / sektor * sektor);
+        using var puffer = new Ausgerichtet(blockGroesse);
+        for (long fertig = 0; fertig < bytes;)
         {
             abbruch.ThrowIfCancellationRequested();
-            var n = (int)Math.Min(blocke, bytes - bis);
+            var n = (int)Math.Min(blockGroesse, bytes - fertig);
             var block = puffer.Memory.Span[..n];
-            LeseQuelle(q, ersatz, von + bis, block);
-            z.Schreiben(nach + bis, block);
-            bis += n;
+            LeseQuelle(q, ersatz, von + fertig, block);
+            z.Schreiben(nach + fertig, block);
+            fertig += n;
             erledigt += n;
             // Flush and progress every eighth full block (about 64 MiB) and at the end.
-            if (bis == bytes || bis / blocke % 8 == 0)
+            if (fertig == bytes || fertig / blockGroesse % 8 == 0)
             {
                 z.Sichern();
                 melden("kopieren", erledigt, gesamt);
@@ -259,12 +259,12 @@ public static partial class Engine
         var x = tq.Eintraege.FirstOrDefault(e => e.Start == qStart) ?? throw new Exception("Die Partition steht nicht mehr an dieser Stelle. Bitte neu einlesen.");
         Pruefe(!x.Erweitert, "Eine erweiterte Partition lässt sich nicht als Ganzes kopieren. Bitte die logischen Laufwerke einzeln kopieren.");
         var tz = gleichePlatte ? tq : Lesen(z);
-        long bisEnde = zStart + x.Laenge - 1;
-        Pruefe(zStart >= tz.ErsteLba && bisEnde <= tz.LetzteLba, "Das Ziel liegt außerhalb des nutzbaren Bereichs der Platte.");
-        // Target range must not overlap any existing entry; bisEnde is inclusive.
-        foreach (var e in tz.Eintraege) Pruefe(e.Start > bisEnde || zStart > e.Ende, "Am Ziel liegt schon eine Partition.");
+        long zEnde = zStart + x.Laenge - 1;
+        Pruefe(zStart >= tz.ErsteLba && zEnde <= tz.LetzteLba, "Das Ziel liegt außerhalb des nutzbaren Bereichs der Platte.");
+        // Target range must not overlap any existing entry; zEnde is inclusive.
+        foreach (var e in tz.Eintraege) Pruefe(e.Start > zEnde || zStart > e.Ende, "Am Ziel liegt schon eine Partition.");
         // Slot search happens before copying so a full table fails without writing data.
-        int nr = FreierPlatz(tz, bisEnde, x.Laenge);
+        int platz = FreierPlatz(tz, zEnde, x.Laenge);
 
         long gesamt = x.Laenge * s;
         long erledigt = 0;
@@ -289,7 +289,7 @@ public static partial class Engine
         // partition's content.
         byte mbrTyp = tz.Stil != "MBR" ? (byte)0 : tq.Stil == "MBR" ? x.MbrTyp : MbrTypAusGpt(q, x);
         // Table entry is written only after data and boot sector are flushed.
-        EintragSchreiben(z, tz, nr, zStart, bisEnde, mbrTyp, art, attr, name);
+        EintragSchreiben(z, tz, platz, zStart, zEnde, mbrTyp, art, attr, name);
         z.Sichern();
         return new JsonObject { ["kopiert"] = gesamt, ["start"] = zStart, ["fs"] = fs, ["seriennummer"] = serie };
     }
