@@ -181,8 +181,8 @@ namespace TallaNex.Kern
                 kennung = plattenGuid.ToString();
             }
             z.Sichern();
-            JsonArray gewachsen = new JsonArray(zuKopieren.Where(e => e.Wachsen).Select(e => (JsonNode)new JsonObject { ["nummer"] = e.Nummer, ["name"] = e.Code(), ["laenge"] = plan[e.Start].Neu, ["ende"] = plan[e.Start].Start + plan[e.Start].Neu - 1 }).ToArray());
-            JsonArray lage = new JsonArray(zuKopieren.Select(e => (JsonNode)new JsonObject { ["nummer"] = e.Nummer, ["name"] = e.Code(), ["start"] = plan[e.Start].Start, ["laenge"] = e.Laenge, ["kopiert"] = true }).ToArray());
+            JsonArray gewachsen = new JsonArray(zuKopieren.Where(e => e.Wachsen).Select(e => (JsonNode)new JsonObject { ["nummer"] = e.Nummer, ["name"] = e.Kurzname(), ["laenge"] = plan[e.Start].Neu, ["ende"] = plan[e.Start].Start + plan[e.Start].Neu - 1 }).ToArray());
+            JsonArray lage = new JsonArray(zuKopieren.Select(e => (JsonNode)new JsonObject { ["nummer"] = e.Nummer, ["name"] = e.Kurzname(), ["start"] = plan[e.Start].Start, ["laenge"] = e.Laenge, ["kopiert"] = true }).ToArray());
             // "frei" is the space behind the source end sector, not behind the grown layout.
             return new JsonObject { ["partitionen"] = zuKopieren.Count, ["kopiert"] = kopiert, ["stil"] = tq.Stil, ["kennung"] = kennung, ["frei"] = (gesamtZ - 1 - zuKopieren[^1].Ende) * s, ["wachsen"] = gewachsen, ["lage"] = lage };
         }

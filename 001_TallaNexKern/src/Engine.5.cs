@@ -65,7 +65,7 @@ namespace TallaNex.Kern
             public bool Wachsen => TypGuid == GDaten || (TypGuid == Guid.Empty && MbrTyp == 0x07);
 
             /// <summary>Kurzname für die Anzeige: der GPT-Name, sonst die Art der Partition.</summary>
-            public string Code()
+            public string Kurzname()
             {
                 if (Name != "") return Name;
                 if (TypGuid != Guid.Empty)
