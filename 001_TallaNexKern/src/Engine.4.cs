@@ -38,9 +38,9 @@ public static partial class Engine
 		var partitionen=t.Eintraege.Where(x=>!ldm.Contains(x)&&!x.Logisch).ToList();
 		foreach(var v in vols)foreach(var p in partitionen)
 			Pruefe(p.Start>v.start+v.laenge-1||v.start>p.Ende,"Ein Volume überschneidet sich mit einer anderen Partition.");
-		var kopf=new List<(long start,long laenge,string dateisystem)>();
+		var neuePartitionen=new List<(long start,long laenge,string dateisystem)>();
 		foreach(var v in vols)
-			kopf.Add((v.start,v.laenge,Startsektor(Lies(g,v.start*s,s),s)?.Item1??""));
+			neuePartitionen.Add((v.start,v.laenge,Startsektor(Lies(g,v.start*s,s),s)?.fs??""));
 		if(t.Stil=="MBR")
 		{
 			// The free-slot search below throws if no slot is left, so this count check must come
@@ -50,7 +50,7 @@ public static partial class Engine
 			Pruefe(vols.All(v=>v.start+v.laenge-1<=0xFFFFFFFFL),"Bei MBR geht das nur bis 2 TB.");
 			// The LDM entries are cleared first, so the slot search below can reuse their places.
 			foreach(var m in ldm)t.Mbr.AsSpan(446+m.Platz*16,16).Clear();
-			foreach(var v in kopf)
+			foreach(var v in neuePartitionen)
 			{
 				// A slot counts as free when its type byte at offset 4 is zero.
 				int i=Enumerable.Range(0,4).First(i=>t.Mbr[446+i*16+4]==0);
@@ -85,7 +85,7 @@ public static partial class Engine
 				}
 				t.Feld.AsSpan(m.Platz*t.EintragGroesse,t.EintragGroesse).Clear();
 			}
-			foreach(var v in kopf)
+			foreach(var v in neuePartitionen)
 			{
 				// An entry with an all-empty type GUID counts as unused.
 				int i=Enumerable.Range(0,t.Anzahl).First(i=>new Guid(t.Feld.AsSpan(i*t.EintragGroesse,16).ToArray())==Guid.Empty);
@@ -102,11 +102,11 @@ public static partial class Engine
 		// The partition tables are flushed before the volumes' boot sectors are touched.
 		g.Sichern();   // zuerst müssen die Metadaten-Partitionen verschwunden sein
 		// Startsektoren der Volumes an ihre neue Lage anpassen
-		foreach(var e in kopf)StartsektorAnpassen(g,e.start,e.laenge,s);
+		foreach(var e in neuePartitionen)StartsektorAnpassen(g,e.start,e.laenge,s);
 		g.Sichern();
 		return new()
 		{
-			["partitionen"]=kopf.Count,
+			["partitionen"]=neuePartitionen.Count,
 			["stil"]=t.Stil
 		};
 	}
@@ -134,28 +134,28 @@ public static partial class Engine
 		Pruefe(cluster>=s&&cluster<=65536&&(cluster&(cluster-1))==0,"Diese Clustergröße geht bei FAT32 nicht.");
 		int spc=cluster/s;                     // Sektoren je Cluster
 		Pruefe(spc<=128,"Diese Clustergröße geht bei FAT32 nicht.");  // FAT32 kennt höchstens 64-KiB-Cluster
-		long rs=1,fat=0,daten=0;               // FAT-Sektoren, Cluster
+		long fatSektoren=1,anzahlCluster=0,daten=0;               // FAT-Sektoren, Cluster
 		// The FAT size depends on the cluster count, which in turn depends on the FAT size. The
-		// loop grows rs until it stops changing. Example: 2^24 sectors of 512 bytes with spc 8
+		// loop grows fatSektoren until it stops changing. Example: 2^24 sectors of 512 bytes with spc 8
 		// settle at about 16,370 FAT sectors.
 		for(int i=0;i<20;i++)
 		{
-			fat=(anzahlSektoren-32-2*rs)/spc;
-			long neu=((fat+2)*4+s-1)/s;
-			if(neu<=rs)break;
-			rs=neu;
+			anzahlCluster=(anzahlSektoren-32-2*fatSektoren)/spc;
+			long neu=((anzahlCluster+2)*4+s-1)/s;
+			if(neu<=fatSektoren)break;
+			fatSektoren=neu;
 		}
-		fat=(anzahlSektoren-32-2*rs)/spc;
-		daten=fat;
+		anzahlCluster=(anzahlSektoren-32-2*fatSektoren)/spc;
+		daten=anzahlCluster;
 		// FAT32 needs at least 65525 clusters and at most 268435445, or readers take it for
 		// another FAT type.
 		Pruefe(daten>=65525,"Die Partition ist für FAT32 mit dieser Clustergröße zu klein. Bitte eine kleinere Clustergröße oder FAT/exFAT wählen.");
 		Pruefe(daten<=268435445,"Für so viele Cluster ist FAT32 nicht gemacht. Bitte eine größere Clustergröße wählen.");
 		long basis=start*s;
-		uint id=(uint)Random.Shared.NextInt64(1,4294967295);
+		uint id=(uint)Random.Shared.NextInt64(1,uint.MaxValue);
 		// The label is upper-cased, characters not allowed in short names become '_', and it is
 		// padded or cut to 11 bytes.
-		var bez=Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(name)?"NO NAME":new string((name.ToUpperInvariant()).Select(c=>c>=' '&&c<127&&!"\"*+,./:;<=>?[\\]|".Contains(c)?c:'_').ToArray())).PadRight(11)[..11]);
+		var bezeichnung=Encoding.ASCII.GetBytes((string.IsNullOrWhiteSpace(name)?"NO NAME":new string((name.ToUpperInvariant()).Select(c=>c>=' '&&c<127&&!"\"*+,./:;<=>?[\\]|".Contains(c)?c:'_').ToArray())).PadRight(11)[..11]);
 		var bs=new byte[s];
 		bs[0]=0xEB;bs[1]=0x58;bs[2]=0x90;
 		Encoding.ASCII.GetBytes("MSWIN4.1").CopyTo(bs,3);
@@ -169,30 +169,30 @@ public static partial class Engine
 		// The hidden-sectors field is 32-bit, so larger starts are capped.
 		BinaryPrimitives.WriteUInt32LittleEndian(bs.AsSpan(28),(uint)Math.Min(start,0xFFFFFFFFL));
 		BinaryPrimitives.WriteUInt32LittleEndian(bs.AsSpan(32),(uint)anzahlSektoren);
-		BinaryPrimitives.WriteUInt32LittleEndian(bs.AsSpan(36),(uint)rs);
+		BinaryPrimitives.WriteUInt32LittleEndian(bs.AsSpan(36),(uint)fatSektoren);
 		BinaryPrimitives.WriteUInt32LittleEndian(bs.AsSpan(44),2);
 		BinaryPrimitives.WriteUInt16LittleEndian(bs.AsSpan(48),1);
 		BinaryPrimitives.WriteUInt16LittleEndian(bs.AsSpan(50),6);
 		bs[64]=0x80;
 		bs[66]=0x29;
 		BinaryPrimitives.WriteUInt32LittleEndian(bs.AsSpan(67),id);
-		bez.CopyTo(bs,71);
+		bezeichnung.CopyTo(bs,71);
 		Encoding.ASCII.GetBytes("FAT32   ").CopyTo(bs,82);
 		Fat32Startcode.CopyTo(bs,90);
 		bs[510]=0x55;bs[511]=0xAA;
-		var fs=new byte[s];
+		var fsInfo=new byte[s];
 		// FSInfo: the free count is daten-1 because cluster 2 already holds the root, and the next
 		// free cluster is 3.
-		BinaryPrimitives.WriteUInt32LittleEndian(fs.AsSpan(0),0x41615252);
-		BinaryPrimitives.WriteUInt32LittleEndian(fs.AsSpan(484),0x61417272);
-		BinaryPrimitives.WriteUInt32LittleEndian(fs.AsSpan(488),(uint)(daten-1));
-		BinaryPrimitives.WriteUInt32LittleEndian(fs.AsSpan(492),3);
-		BinaryPrimitives.WriteUInt32LittleEndian(fs.AsSpan(508),0xAA550000);
-		var bk=new byte[s];
-		bk[510]=0x55;bk[511]=0xAA;
+		BinaryPrimitives.WriteUInt32LittleEndian(fsInfo.AsSpan(0),0x41615252);
+		BinaryPrimitives.WriteUInt32LittleEndian(fsInfo.AsSpan(484),0x61417272);
+		BinaryPrimitives.WriteUInt32LittleEndian(fsInfo.AsSpan(488),(uint)(daten-1));
+		BinaryPrimitives.WriteUInt32LittleEndian(fsInfo.AsSpan(492),3);
+		BinaryPrimitives.WriteUInt32LittleEndian(fsInfo.AsSpan(508),0xAA550000);
+		var signaturSektor=new byte[s];
+		signaturSektor[510]=0x55;signaturSektor[511]=0xAA;
 
 		// Reservebereich, beide FATs und den ersten Datencluster löschen, damit alte Einträge nicht mehr gelten — Stück für Stück in 4-MiB-Blöcken schicken
-		long groesse=(32+2*rs+spc)*s;
+		long groesse=(32+2*fatSektoren+spc)*s;
 		using(var leer=new Werkzeuge.Ausgerichtet(4<<20))
 		{
 			leer.Memory.Span.Clear();
@@ -210,18 +210,18 @@ public static partial class Engine
 		BinaryPrimitives.WriteUInt32LittleEndian(fat0.AsSpan(0),0x0FFFFFF8);
 		BinaryPrimitives.WriteUInt32LittleEndian(fat0.AsSpan(4),0x0FFFFFFF);
 		BinaryPrimitives.WriteUInt32LittleEndian(fat0.AsSpan(8),0x0FFFFFFF);
-		for(int kopie=0;kopie<2;kopie++)Schreib(g,basis+(32+kopie*rs)*s,fat0);
-		var kl=new byte[s];
-		bez.CopyTo(kl,0);
+		for(int kopie=0;kopie<2;kopie++)Schreib(g,basis+(32+kopie*fatSektoren)*s,fat0);
+		var wurzel=new byte[s];
+		bezeichnung.CopyTo(wurzel,0);
 		// Attribute 8 marks this root entry as the volume label.
-		kl[11]=8;
-		Schreib(g,basis+(32+2*rs)*s,kl);
+		wurzel[11]=8;
+		Schreib(g,basis+(32+2*fatSektoren)*s,wurzel);
 
 		// Bootsektoren: erst die Sicherungskopie, zum Schluss der Hauptbootsektor
-		Schreib(g,basis+1*s,fs);
-		Schreib(g,basis+2*s,bk);
-		Schreib(g,basis+7*s,fs);
-		Schreib(g,basis+8*s,bk);
+		Schreib(g,basis+1*s,fsInfo);
+		Schreib(g,basis+2*s,signaturSektor);
+		Schreib(g,basis+7*s,fsInfo);
+		Schreib(g,basis+8*s,signaturSektor);
 		Schreib(g,basis+6*s,bs);
 		g.Sichern();
 		Schreib(g,basis,bs);
@@ -247,7 +247,7 @@ public static partial class Engine
 		{
 			["cluster"]=cluster,
 			["cluster_anzahl"]=daten,
-			["fatSektoren"]=rs,
+			["fatSektoren"]=fatSektoren,
 			["seriennummer"]=id.ToString("X8")
 		};
 	}
@@ -298,7 +298,7 @@ public static partial class Engine
 		// address.
 		Pruefe(anzahlSektoren<=0xFFFFFFFFL*spc+heap,"Die Partition ist für diese Clustergröße zu groß.");
 		long basis=start*s;
-		uint id=(uint)Random.Shared.NextInt64(1,4294967295);
+		uint id=(uint)Random.Shared.NextInt64(1,uint.MaxValue);
 		long bitmapBytes=(daten+7)/8;
 		long bitmapCluster=(bitmapBytes+cluster-1)/cluster;
 		long upcaseCluster=(ExFatUpcase.Length+cluster-1)/cluster;
@@ -328,11 +328,11 @@ public static partial class Engine
 		// The boot code area is filled with 0xF4 up to the signature.
 		for(int i=120;i<510;i++)bs[i]=0xF4;
 		bs[510]=0x55;bs[511]=0xAA;
-		var nd=new byte[s];
-		nd[s-2]=0x55;nd[s-1]=0xAA;
+		var erweiterterSektor=new byte[s];
+		erweiterterSektor[s-2]=0x55;erweiterterSektor[s-1]=0xAA;
 		var nullSektor=new byte[s];
 		var satz=new List<byte[]>{bs};
-		for(int i=0;i<8;i++)satz.Add(nd);
+		for(int i=0;i<8;i++)satz.Add(erweiterterSektor);
 		satz.Add(nullSektor);
 		satz.Add(nullSektor);
 		uint summe=0;
@@ -366,7 +366,7 @@ public static partial class Engine
 			// Each cluster points to the next one, and the last gets the end mark.
 			for(long i=0;i<anzahl;i++)BinaryPrimitives.WriteUInt32LittleEndian(fattab.AsSpan((int)((cluster+i)*4)),i==anzahl-1?0xFFFFFFFF:(uint)(cluster+i+1));
 		}
-		long cluster2sektor(uint nr)=>basis+(heap+(nr-2)*(long)spc)*s;
+		long ClusterAdresse(uint nr)=>basis+(heap+(nr-2)*spc)*s;
 		KetteAnlegen(clusterBitmap,bitmapCluster);
 		KetteAnlegen(clusterUpcase,upcaseCluster);
 		KetteAnlegen(clusterWurzel,1);
@@ -375,14 +375,14 @@ public static partial class Engine
 		var bmp=new byte[(belegt+7)/8+s-1&~(s-1)];
 		// Marks as used the first belegt clusters, counted from cluster 2.
 		for(long i=0;i<belegt;i++)bmp[i/8]|=(byte)(1<<(int)(i%8));
-		Schreib(g,cluster2sektor(clusterBitmap),bmp);
+		Schreib(g,ClusterAdresse(clusterBitmap),bmp);
 		// ---- Upcase
-		var ut=new byte[(ExFatUpcase.Length+s-1)/s*s];
-		ExFatUpcase.CopyTo(ut,0);
-		Schreib(g,cluster2sektor(clusterUpcase),ut);
+		var upcaseTabelle=new byte[(ExFatUpcase.Length+s-1)/s*s];
+		ExFatUpcase.CopyTo(upcaseTabelle,0);
+		Schreib(g,ClusterAdresse(clusterUpcase),upcaseTabelle);
 		// Prüfsumme der Upcase-Tabelle
-		uint summe2=0;
-		foreach(byte b in ExFatUpcase)summe2=ExSumme(summe2,b);
+		uint upcaseSumme=0;
+		foreach(byte b in ExFatUpcase)upcaseSumme=ExSumme(upcaseSumme,b);
 		// ---- Wurzelverzeichnis: Bitmap, Upcase-Tabelle, Bezeichnung ----
 		var wurzel=new byte[s];
 		name??="";name=name.Trim();if(name.Length>11)name=name[..11];
@@ -400,10 +400,10 @@ public static partial class Engine
 		BinaryPrimitives.WriteUInt32LittleEndian(wurzel.AsSpan(52),clusterBitmap);
 		BinaryPrimitives.WriteUInt64LittleEndian(wurzel.AsSpan(56),(ulong)bitmapBytes);
 		wurzel[64]=0x82;
-		BinaryPrimitives.WriteUInt32LittleEndian(wurzel.AsSpan(68),summe2);
+		BinaryPrimitives.WriteUInt32LittleEndian(wurzel.AsSpan(68),upcaseSumme);
 		BinaryPrimitives.WriteUInt32LittleEndian(wurzel.AsSpan(84),clusterUpcase);
 		BinaryPrimitives.WriteUInt64LittleEndian(wurzel.AsSpan(88),(ulong)ExFatUpcase.Length);
-		Schreib(g,cluster2sektor(clusterWurzel),wurzel);
+		Schreib(g,ClusterAdresse(clusterWurzel),wurzel);
 		// ---- erst der Sicherungsbootbereich (Sektoren 12–23), zuletzt der Hauptbootbereich ----
 		for(int i=12;i<24;i++)Schreib(g,basis+i*s,satz[i-12]);
 		g.Sichern();
