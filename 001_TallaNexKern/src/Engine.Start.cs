@@ -88,17 +88,17 @@ public static partial class Engine
         if (fs == "exFAT")
         {
             // Sektor 0 und 12: in beiden Startbereichen stehen die Nummer und die Summe.
-            foreach (var it in new[] { 0L, 12 })
+            foreach (var rel in new[] { 0L, 12 })
             {
                 // Read all twelve sectors at once, because the checksum covers sectors 0 to 10 and
                 // is written into sector 11.
-                var bl = Lies(g, (start + it) * s, 12 * s);
+                var bl = Lies(g, (start + rel) * s, 12 * s);
                 // A backup region that does not start with the exFAT OEM name is left alone
                 // instead of being overwritten.
                 if (Encoding.ASCII.GetString(bl, 3, 8) != "EXFAT   ") continue;
                 Setze(bl);
                 ExfatPruefsumme(bl, s);
-                Schreib(g, (start + it) * s, bl);
+                Schreib(g, (start + rel) * s, bl);
             }
         }
         else
@@ -158,12 +158,12 @@ public static partial class Engine
     {
         int s = g.Sektor;
 
-        var schuell = new byte[1 << 20];
-        Schreib(g, 0, schuell);
-        long ende = g.Groesse / s;
+        var leer = new byte[1 << 20];
+        Schreib(g, 0, leer);
+        long gesamt = g.Groesse / s;
         // Clear the last megabyte only when the device is larger than one megabyte; this also
         // removes a backup GPT at the end.
-        if (ende > (1 << 20) / s) Schreib(g, (ende - (1 << 20) / s) * s, schuell);
+        if (gesamt > (1 << 20) / s) Schreib(g, (gesamt - (1 << 20) / s) * s, leer);
         var d = new byte[s];
         LanvedorStartcode.CopyTo(d, 0);
         // The signature is never zero, because Next(1, …) starts at 1.
