@@ -98,8 +98,8 @@ public sealed class Laufwerke
             (string?)f["iso"] is { Length: > 0 } &&
             Eingebunden(f))
         {
-            var heute = Hilfen.Buchstaben(aktuelleVol);
-            if (!heute.Contains(b))
+            var aktuelleBuchstaben = Hilfen.Buchstaben(aktuelleVol);
+            if (!aktuelleBuchstaben.Contains(b))
             {
                 // The letter is checked before the old name entry is removed, so if it is taken,
                 // the running drive stays as it was.
@@ -241,8 +241,7 @@ public sealed class Laufwerke
             {
                 if (info.Art == "archiv")
                 {
-                    var bez = Abbild.ArchivZuIso(quelle, iso, melden, abbruch);
-                    info.Bezeichnung = bez;
+                    info.Bezeichnung = Abbild.ArchivZuIso(quelle, iso, melden, abbruch);
                 }
                 else
                     Abbild.ZuIso(info, iso, melden, abbruch);
@@ -285,7 +284,7 @@ public sealed class Laufwerke
         f["art"] = info.Art;
         // The size of a data image counts 2048 bytes per sector, e.g. 1000 sectors give 2,048,000
         // bytes.
-        f["groesse"] = info.Art == "vhd" ? info.Bytes : (long)info.Sektoren * 2048;
+        f["groesse"] = info.Art == "vhd" ? info.Bytes : info.Sektoren * 2048;
         f["vhd"] = info.Art == "vhd";
         FachSetzen(nr, f);
         // VHDs get no label or icon entry; they keep their own volume name.
@@ -452,8 +451,8 @@ public sealed class Laufwerke
                 if (!File.Exists(quelle)) { Entladen(nr); continue; }
                 // das ISO darf liegen bleiben, es wird nur wieder eingebunden
                 string iso = (string?)f["iso"] ?? "";
-                char? want = (string?)f["wunsch"] is { Length: 1 } w ? w[0] : null;
-                char? gewuenscht = want ?? Freier(nr, (string?)f["zuletzt"]);
+                char? wunsch = (string?)f["wunsch"] is { Length: 1 } w ? w[0] : null;
+                char? gewuenscht = wunsch ?? Freier(nr, (string?)f["zuletzt"]);
                 if (iso != "" && File.Exists(iso))
                 {
                     var (vol, buchstabe) = Anhaengen(iso, (bool?)f["vhd"] ?? false, nr, gewuenscht);
@@ -558,10 +557,10 @@ public sealed class Laufwerke
             { Benennen(alt, nr, null); return false; }
             try { Abhaengen(iso, false); } catch { }
         }
-        char? want = (string?)f["wunsch"] is { Length: 1 } w ? w[0] : null;
+        char? wunsch = (string?)f["wunsch"] is { Length: 1 } w ? w[0] : null;
         // Ist der Wunschbuchstabe belegt, einen freien nehmen.
-        if (want is char wc && Hilfen.BelegteBuchstaben().Contains(wc)) want = null;
-        string buchstabe = Anhaengen(iso, false, nr, want ?? Freier(nr, (string?)f["zuletzt"])).Item2;
+        if (wunsch is char wc && Hilfen.BelegteBuchstaben().Contains(wc)) wunsch = null;
+        string buchstabe = Anhaengen(iso, false, nr, wunsch ?? Freier(nr, (string?)f["zuletzt"])).Item2;
         f = Fach(nr);
         f["leer"] = buchstabe;
         if (buchstabe != "") f["zuletzt"] = buchstabe;
@@ -725,14 +724,14 @@ public sealed class Laufwerke
         var fi = new FileInfo(quelle);
         // The first 10 hex digits of a SHA-1 hash over the lowercase path, the length and the
         // write time in ticks.
-        string schein = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(
+        string pruefsumme = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(
             quelle.ToLowerInvariant() + "|" + fi.Length + "|" + fi.LastWriteTimeUtc.Ticks))).Substring(0, 10);
         string kurz = new string(Path.GetFileNameWithoutExtension(quelle)
             .Select(c => char.IsLetterOrDigit(c) || c == '-' || c == '_' ? c : '_').ToArray());
         // The name part is limited to 40 characters; characters not allowed in file names become
         // '_'.
         if (kurz.Length > 40) kurz = kurz[..40];
-        return Path.Combine(Hilfen.Cache, $"laufwerk{nr}-{kurz}-{schein}.iso");
+        return Path.Combine(Hilfen.Cache, $"laufwerk{nr}-{kurz}-{pruefsumme}.iso");
     }
 
     // ====== Windows-Schnittstelle ======
@@ -831,7 +830,7 @@ public sealed class Laufwerke
     private static (string Vol, string Buchstabe) Anhaengen(string pfad, bool vhd, int nr, char? buchstabe)
     {
         using var h = Oeffnen(pfad, vhd);
-        bool davon = false;
+        bool selbstAngehaengt = false;
         // An 8-byte parameter block: version 1 and a reserved zero, written as two Int32 values.
         var vorgabe = Marshal.AllocHGlobal(8);
         try
@@ -844,12 +843,12 @@ public sealed class Laufwerke
             // afterwards by Zuweisen.
             uint flags = ATTACH_VIRTUAL_DISK_FLAG_READ_ONLY | ATTACH_VIRTUAL_DISK_FLAG_PERMANENT_LIFETIME
                 | (vhd ? 0 : ATTACH_VIRTUAL_DISK_FLAG_NO_DRIVE_LETTER);
-            uint code2 = AttachVirtualDisk(h, IntPtr.Zero,
+            uint code = AttachVirtualDisk(h, IntPtr.Zero,
                 flags, 0, vorgabe, IntPtr.Zero);
-            // An image that is already attached counts as success. In that case davon stays false,
+            // An image that is already attached counts as success. In that case selbstAngehaengt stays false,
             // so a later failure does not detach a drive this call never attached.
-            if (code2 != 0 && code2 != FehlerSchonAngehaengt) throw new Exception(Fehler(code2, pfad));
-            davon = code2 == 0;
+            if (code != 0 && code != FehlerSchonAngehaengt) throw new Exception(Fehler(code, pfad));
+            selbstAngehaengt = code == 0;
         }
         finally { Marshal.FreeHGlobal(vorgabe); }
         try { return AnhaengenRest(h, vhd, buchstabe); }
@@ -857,7 +856,7 @@ public sealed class Laufwerke
         {
             // Only a drive that this call attached itself is detached again when finding the
             // volume or the letter fails.
-            if (davon) try { DetachVirtualDisk(h, 0, 0); } catch { }
+            if (selbstAngehaengt) try { DetachVirtualDisk(h, 0, 0); } catch { }
             throw;
         }
     }
@@ -875,8 +874,8 @@ public sealed class Laufwerke
         {
             foreach (var v in Hilfen.Volumes())
             {
-                var z = Hilfen.Geraetenummer(v);
-                if (z is not { } s || s.Item2 != disk) continue;
+                var nummer = Hilfen.Geraetenummer(v);
+                if (nummer is not { } s || s.Item2 != disk) continue;
                 // An image attached as ISO shows up as a CD or DVD device, while a VHD or VHDX
                 // shows up as a disk. Matching on the device type stops a volume of another type
                 // on the same disk number from being picked.
@@ -904,10 +903,10 @@ public sealed class Laufwerke
         }
         // Returns an empty letter if the volume ends up without one. Callers store that empty
         // string as is.
-        string buchstabeFrei = liste.FirstOrDefault() ?? "";
-        if (buchstabeFrei != "")
-            SHChangeNotify(SHCNE_DRIVEADD, SHCNF_PATHW, buchstabeFrei + ":\\", IntPtr.Zero);
-        return (vol, buchstabeFrei);
+        string zugewiesen = liste.FirstOrDefault() ?? "";
+        if (zugewiesen != "")
+            SHChangeNotify(SHCNE_DRIVEADD, SHCNF_PATHW, zugewiesen + ":\\", IntPtr.Zero);
+        return (vol, zugewiesen);
     }
 
     /// <summary>Dem Volume einen Buchstaben zuweisen; seine bisherigen Buchstaben werden vorher entfernt.</summary>
