@@ -31,10 +31,10 @@ public static class Platten
     /// <summary>Alle Platten mit ihren Volumes und Laufwerksbuchstaben.</summary>
     public static List<Platte> Lesen()
     {
-        var volPlatte = new Dictionary<uint, List<(string vol, List<string> buche)>>();
+        var volPlatte = new Dictionary<uint, List<(string vol, List<string> buchstaben)>>();
         foreach (var vol in Hilfen.Volumes())
         {
-            foreach (var nr in Platten_(vol))
+            foreach (var nr in PlattenVon(vol))
             {
                 if (!volPlatte.TryGetValue(nr, out var liste)) volPlatte[nr] = liste = new();
                 liste.Add((vol, Hilfen.Buchstaben(vol)));
@@ -42,7 +42,7 @@ public static class Platten
         }
         // Mono nennt außerhalb von Windows keinen Windows-Ordner; dann gilt C wie ohne Wurzel.
         var windowsOrdner = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
-        var windowsPlatte = windowsOrdner == "" ? "C" : Path.GetPathRoot(windowsOrdner)?[..1].ToUpperInvariant() ?? "C";
+        var windowsBuchstabe = windowsOrdner == "" ? "C" : Path.GetPathRoot(windowsOrdner)?[..1].ToUpperInvariant() ?? "C";
 
         var ergebnis = new List<Platte>();
         // PhysicalDrive numbers up to 63 are tried. Numbers that cannot be opened, or report no
@@ -57,10 +57,10 @@ public static class Platten
             var (groesse, sektor) = Masse(h);
             if (groesse <= 0) continue;
             var volumes = volPlatte.GetValueOrDefault(nr) ?? new();
-            var buchstaben = volumes.SelectMany(x => x.buche).Distinct().OrderBy(x => x).ToList();
+            var buchstaben = volumes.SelectMany(x => x.buchstaben).Distinct().OrderBy(x => x).ToList();
             // A disk counts as the system disk if it holds the Windows drive letter, or a pagefile
             // or System32 on any of its letters.
-            bool system = buchstaben.Contains(windowsPlatte) || SeitenDatei(buchstaben);
+            bool system = buchstaben.Contains(windowsBuchstabe) || SeitenDatei(buchstaben);
             ergebnis.Add(new Platte(nr, name, Busse.GetValueOrDefault(busNr, "Platte"), busNr,
                 groesse, sektor, system, wechsel, buchstaben, volumes.Select(x => x.vol).ToList()));
         }
@@ -112,7 +112,7 @@ public static class Platten
         return a;
     }
 
-    private static unsafe List<uint> Platten_(string vol)
+    private static unsafe List<uint> PlattenVon(string vol)
     {
         var ergebnis = new List<uint>();
         using var h = Hilfen.CreateFile(@"\\.\" + vol.TrimEnd('\\')[4..], 0, 3, nint.Zero, 3, 0, nint.Zero);
@@ -134,7 +134,7 @@ public static class Platten
     {
         byte* abfrage = stackalloc byte[12]; // PropertyId + QueryType + Zusatz
         var puffer = new byte[1024];
-        string T(int o)
+        string TextAb(int o)
         {
             int s = BitConverter.ToInt32(puffer, o);
             // An offset of 0 means the string is absent, and offsets outside the buffer are
@@ -149,7 +149,7 @@ public static class Platten
                     (nint)p, (uint)puffer.Length, out _, nint.Zero))
                 return ("Platte", 0, false);
         }
-        var name = (T(12) + " " + T(16)).Trim();   // Hersteller, Produkt
+        var name = (TextAb(12) + " " + TextAb(16)).Trim();   // Hersteller, Produkt
         // Offset 28 is BusType and byte 10 is RemovableMedia in the STORAGE_DEVICE_DESCRIPTOR.
         return (name == "" ? "Platte" : name, BitConverter.ToInt32(puffer, 28), puffer[10] != 0); // BusType, RemovableMedia
     }
@@ -189,10 +189,10 @@ public static class Platten
             ?? throw new Exception("Die Platte gibt es nicht mehr. Bitte die Liste neu einlesen.");
         if (p.System) throw new Exception("Das ist die Windows-Platte. Darauf schreibt TallaNex nie.");
         bool wechselnd = p.BusNr is 7 or 12 or 13 || p.Wechsel;
-        // Despite its name, intern is true only for virtual disks on buses 14 and 15, and those
+        // virtuell is true only for virtual disks on buses 14 and 15, and those
         // may be written without the switch.
-        bool intern = p.BusNr is 14 or 15;
-        if (!wechselnd && !intern && !internErlaubt)
+        bool virtuell = p.BusNr is 14 or 15;
+        if (!wechselnd && !virtuell && !internErlaubt)
             throw new Exception("Das ist eine eingebaute Platte. Sie wird nur beschrieben, wenn "
                 + "\"Auch eingebaute Platten anzeigen\" eingeschaltet ist.");
         // Das Abbild darf nicht auf der Platte liegen, die überschrieben wird.
@@ -223,7 +223,7 @@ public static class Platten
     /// Für Hybrid-ISOs und Disc-Abbilder.
     /// </summary>
     public static JsonObject Roh(uint nr, string quelle, bool internErlaubt, bool pruefen,
-                                 Melder melden, System.Threading.CancellationToken abbruch)
+                                 Melder melden, CancellationToken abbruch)
     {
         var p = Pruefen(nr, internErlaubt, quelle);
         var info = Abbild.Erkennen(quelle);
@@ -265,14 +265,14 @@ public static class Platten
 
             // Vorab das letzte MB der Platte löschen: dort liegt sonst noch ein
             // alter GPT-Zwilling, der quer übrig bleibt.
-            using (var anfang = new Werkzeuge.Ausgerichtet(1024 * 1024))
+            using (var leerBlock = new Werkzeuge.Ausgerichtet(1024 * 1024))
             {
-                anfang.Memory.Span.Clear();
+                leerBlock.Memory.Span.Clear();
                 // The clearing write starts one MB before the end, rounded down to a whole sector.
                 // On a 16 GB disk with 512-byte sectors the start is 16 GB minus 1 MB; a disk
                 // under 1 MB is cleared from offset 0 and only for its own length.
                 geraet.Schreiben(Math.Max(0, geraet.Groesse - 1024 * 1024) / p.Sektor * p.Sektor,
-                    anfang.Memory.Span[..(int)Math.Min(1024 * 1024, geraet.Groesse)]);
+                    leerBlock.Memory.Span[..(int)Math.Min(1024 * 1024, geraet.Groesse)]);
             }
 
             using var puffer = new Werkzeuge.Ausgerichtet(4 * 1024 * 1024);
@@ -305,19 +305,19 @@ public static class Platten
                 byte[] hash = schreibHash.GetHashAndReset();
                 using var pruefung = System.Security.Cryptography.IncrementalHash.CreateHash(
                     System.Security.Cryptography.HashAlgorithmName.SHA256);
-                long zu = 0;
-                while (zu < laenge)
+                long geprueft = 0;
+                while (geprueft < laenge)
                 {
                     abbruch.ThrowIfCancellationRequested();
                     // Reads are whole sectors as well. The tail is rounded up, so 1000 bytes still
                     // to check with 512-byte sectors becomes a 1024-byte read. Only noetig bytes
                     // go into the hash.
-                    int n = (int)Math.Min(puffer.Memory.Length, (laenge - zu + p.Sektor - 1) / p.Sektor * p.Sektor);
-                    geraet.Lesen(zu, puffer.Memory.Span[..n]);
-                    int noetig = (int)Math.Min(n, laenge - zu);
+                    int n = (int)Math.Min(puffer.Memory.Length, (laenge - geprueft + p.Sektor - 1) / p.Sektor * p.Sektor);
+                    geraet.Lesen(geprueft, puffer.Memory.Span[..n]);
+                    int noetig = (int)Math.Min(n, laenge - geprueft);
                     pruefung.AppendData(puffer.Memory.Span[..noetig]);
-                    zu += noetig;
-                    melden("pruefen", zu, laenge, null);
+                    geprueft += noetig;
+                    melden("pruefen", geprueft, laenge, null);
                 }
                 // The check compares the hash of what was written with the hash of what is read
                 // back from the device. A stick that silently drops data shows up here instead of
@@ -356,7 +356,7 @@ public static class Platten
     /// </summary>
     /// <param name="internErlaubt">Eingebaute Platten zulassen (sonst sperrt die Vorprüfung).</param>
     /// <param name="name">Bezeichnung des Laufwerks (max. 11 Zeichen), leer nimmt den Namen des Abbilds.</param>
-    public static JsonObject Setup(uint nr, string quelle, string name, bool internErlaubt, Melder melden, System.Threading.CancellationToken abbruch)
+    public static JsonObject Setup(uint nr, string quelle, string name, bool internErlaubt, Melder melden, CancellationToken abbruch)
     {
         var p = Pruefen(nr, internErlaubt, quelle);
 
@@ -443,10 +443,10 @@ public static class Platten
             // install.wim is skipped here. It is copied to the work folder later and written to
             // the stick only as split parts.
             if ((pfad, bytes) == wim) continue;
-            string dest = Path.Combine(ziel, pfad);
-            Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
+            string zielDatei = Path.Combine(ziel, pfad);
+            Directory.CreateDirectory(Path.GetDirectoryName(zielDatei)!);
             using var von = fs.OpenFile(pfad, FileMode.Open, FileAccess.Read);
-            using var nach = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024);
+            using var nach = new FileStream(zielDatei, FileMode.Create, FileAccess.Write, FileShare.None, 1024 * 1024);
             int n;
             while ((n = von.Read(puffer, 0, puffer.Length)) > 0)
             {
@@ -467,9 +467,9 @@ public static class Platten
         if (wim is var (wimPfad, wimBytes) && (wimPfad != null || wimBytes != 0))
         {
             // install.wim erst in den Arbeitsordner kopieren, dann von dort geteilt auf den Stick.
-            var gestap = Path.Combine(arbeit, "install.wim");
+            var wimKopie = Path.Combine(arbeit, "install.wim");
             using (var von = fs.OpenFile(wimPfad!, FileMode.Open, FileAccess.Read))
-            using (var nach = File.Create(gestap))
+            using (var nach = File.Create(wimKopie))
             {
                 int n;
                 while ((n = von.Read(puffer, 0, puffer.Length)) > 0)
@@ -482,8 +482,8 @@ public static class Platten
             }
             melden("teilen", 0, 1, null);
             var (rg, alles) = Hilfen.Lauf(Path.Combine(Environment.SystemDirectory, "dism.exe"),
-                $@"/Split-Image /ImageFile:""{gestap}"" /SWMFile:""{ziel}sources\install.swm"" /FileSize:3800", 3600, null, abbruch);
-            Hilfen.Weg(gestap);
+                $@"/Split-Image /ImageFile:""{wimKopie}"" /SWMFile:""{ziel}sources\install.swm"" /FileSize:3800", 3600, null, abbruch);
+            Hilfen.Weg(wimKopie);
             if (rg != 0) throw new Exception("Das Teilen der install.wim ist fehlgeschlagen: "
                 + alles.Trim().Split('\n').LastOrDefault());
             hinweise.Add("install.wim war größer als 4 GB und wurde in Teile (install.swm) geteilt. "
@@ -525,9 +525,9 @@ public static class Platten
         {
             foreach (var vol in Hilfen.Volumes())
             {
-                if (!Platten_(vol).Contains(nr)) continue;
-                var buche = Hilfen.Buchstaben(vol);
-                if (buche.Count > 0) return buche[0];
+                if (!PlattenVon(vol).Contains(nr)) continue;
+                var buchstaben = Hilfen.Buchstaben(vol);
+                if (buchstaben.Count > 0) return buchstaben[0];
                 // Windows weist dem Stick nicht immer von selbst einen Buchstaben zu —
                 // nach sechs vergeblichen Runden selbst einen freien vergeben.
                 if (i >= 6 && Enumerable.Range('D', 23).Select(n => (char)n)
@@ -535,7 +535,7 @@ public static class Platten
                     && Hilfen.SetVolumeMountPoint(frei + @":\", vol))
                     return frei.ToString();
             }
-            System.Threading.Thread.Sleep(500);
+            Thread.Sleep(500);
         }
         return null;
     }
