@@ -845,8 +845,8 @@ public sealed class Laufwerke
                 | (vhd ? 0 : ATTACH_VIRTUAL_DISK_FLAG_NO_DRIVE_LETTER);
             uint code = AttachVirtualDisk(h, IntPtr.Zero,
                 flags, 0, vorgabe, IntPtr.Zero);
-            // An image that is already attached counts as success. In that case selbstAngehaengt stays false,
-            // so a later failure does not detach a drive this call never attached.
+            // An image that is already attached counts as success. In that case selbstAngehaengt
+            // stays false, so a later failure does not detach a drive this call never attached.
             if (code != 0 && code != FehlerSchonAngehaengt) throw new Exception(Fehler(code, pfad));
             selbstAngehaengt = code == 0;
         }
