@@ -9,8 +9,8 @@ internal static class FormatSymbole
 {
     static string Neben(string name) => Path.Combine(AppContext.BaseDirectory, "Formate", name);
     // Ablage im Benutzerprofil: dorthin werden eingebaute Symbole entpackt, damit Windows eine wirkliche Symboldatei bekommt.
-    public static string Ablage => Path.Combine(System.Environment.GetFolderPath(
-        System.Environment.SpecialFolder.LocalApplicationData), "TallaNex", "Formate");
+    public static string Ablage => Path.Combine(Environment.GetFolderPath(
+        Environment.SpecialFolder.LocalApplicationData), "TallaNex", "Formate");
 
     // Eingebautes Symbol aus der Assembly (eingebettete Ressource), null = nicht da.
     static byte[] Eingebaut(string name)
@@ -27,9 +27,9 @@ internal static class FormatSymbole
         // Only the file name is kept, so a name with folder parts cannot reach outside the Formate
         // folder.
         name = Path.GetFileName(name);
-        var wichtig = Neben(name);
+        var neben = Neben(name);
         // If the file exists but cannot be read, the built-in icon is used instead.
-        if (File.Exists(wichtig)) try { return File.ReadAllBytes(wichtig); } catch { }
+        if (File.Exists(neben)) try { return File.ReadAllBytes(neben); } catch { }
         return Eingebaut(name);
     }
     /// <summary>
@@ -52,7 +52,7 @@ internal static class FormatSymbole
             var p = Path.Combine(Ablage, name);
             // Only the length is compared, so a changed icon of the same size is not written
             // again.
-            if (!File.Exists(p) || new System.IO.FileInfo(p).Length != bytes.Length)
+            if (!File.Exists(p) || new FileInfo(p).Length != bytes.Length)
             {
                 File.WriteAllBytes(p, bytes);                            // fehlt oder veraltet → neu entpacken
                 Neu = true;                                              // Formatsatz kam auf die Platte
