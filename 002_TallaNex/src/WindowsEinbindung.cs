@@ -49,8 +49,8 @@ internal static class WindowsEinbindung
     /// </summary>
     static IEnumerable<string> Schluessel()
     {
-        foreach (string b in Abbild.Einbindbar.Concat(Medien.Alle))
-            yield return $@"Software\Classes\SystemFileAssociations\{b}\shell\{Name}";
+        foreach (string endung in Abbild.Einbindbar.Concat(Medien.Alle))
+            yield return $@"Software\Classes\SystemFileAssociations\{endung}\shell\{Name}";
         yield return $@"Software\Classes\Drive\shell\{Name}";
         yield return $@"Software\Classes\Directory\shell\{Name}";
         yield return $@"Software\Classes\*\shell\{Packen}";
@@ -79,13 +79,13 @@ internal static class WindowsEinbindung
         try
         {
             // ── abmelden ──
-            foreach (string b in Schluessel())
+            foreach (string schluessel in Schluessel())
             {
                 // Every key from Schluessel() is deleted first, even when the menus are written
                 // again straight after. Entries for formats or drives that no longer apply
                 // therefore never outlive a new run. The false argument means a missing key throws
                 // nothing, and the empty catch lets one locked key not stop the rest.
-                try { Registry.CurrentUser.DeleteSubKeyTree(b, false); }
+                try { Registry.CurrentUser.DeleteSubKeyTree(schluessel, false); }
                 catch { }
             }
             // With an false the method stops after the deletion, so the file associations in
@@ -93,15 +93,15 @@ internal static class WindowsEinbindung
             if (!an) return;
 
             // ── Abbilder ─────────────────────────────────
-            foreach (string b in Abbild.Einbindbar)
+            foreach (string endung in Abbild.Einbindbar)
             {
                 // Archive formats in Einbindbar get the archive menu in addition to the drive and
                 // action menus. In the action menu they lose burn, stick and edit and keep only
                 // the ISO conversion.
-                bool archiv = Abbild.Archive.Contains(b);
+                bool archiv = Abbild.Archive.Contains(endung);
                 if (archiv)
                     // Archiv → Vorgänge am Archiv (Dateien entpacken …)
-                    using (RegistryKey k = Menue($@"Software\Classes\SystemFileAssociations\{b}\shell\{ArchivMenue}",
+                    using (RegistryKey k = Menue($@"Software\Classes\SystemFileAssociations\{endung}\shell\{ArchivMenue}",
                                                  en ? "LANVEDOR Archive" : "LANVEDOR Archiv",
                                                  Archivsymbol))
                     {
@@ -110,7 +110,7 @@ internal static class WindowsEinbindung
                     }
 
                 // Abbild → Laufwerk: aus Windows heraus einlegen
-                using (RegistryKey k = Menue($@"Software\Classes\SystemFileAssociations\{b}\shell\{LaufwerkMenue}",
+                using (RegistryKey k = Menue($@"Software\Classes\SystemFileAssociations\{endung}\shell\{LaufwerkMenue}",
                                              en ? "LANVEDOR Drive" : "LANVEDOR Laufwerk",
                                              Laufwerksymbol))
                 {
@@ -129,7 +129,7 @@ internal static class WindowsEinbindung
 
                 // Abbild → Vorgänge am Abbild (brennen, umwandeln …)
                 using (RegistryKey k = Menue(
-                           $@"Software\Classes\SystemFileAssociations\{b}\shell\{Name}", Aufgabe))
+                           $@"Software\Classes\SystemFileAssociations\{endung}\shell\{Name}", Aufgabe))
                 {
                     int nr = 1;
                     if (!archiv)
@@ -143,7 +143,7 @@ internal static class WindowsEinbindung
                     }
                     // An .iso gets no "convert to ISO" entry. So for an archive that is also .iso,
                     // the action submenu would be left empty.
-                    if (b != ".iso")
+                    if (endung != ".iso")
                         Eintrag(k, nr++, en ? "Convert to ISO …" : "In ISO umwandeln …",
                                 "--aktion umwandeln --datei \"%1\"");
                 }
@@ -258,11 +258,11 @@ internal static class WindowsEinbindung
                             "--abspielen \"%1\"", flags: 0x20);
             }
             // Medien-Dateien: abspielen, brennen, umwandeln
-            foreach (string b in Medien.Alle)
+            foreach (string endung in Medien.Alle)
             {
-                bool video = Medien.VideoEndungen.Contains(b);
+                bool video = Medien.VideoEndungen.Contains(endung);
                 using (RegistryKey k = Menue(
-                           $@"Software\Classes\SystemFileAssociations\{b}\shell\{Name}", Aufgabe))
+                           $@"Software\Classes\SystemFileAssociations\{endung}\shell\{Name}", Aufgabe))
                 {
                     // As with packing, the Player model allows a multi-file selection to be played
                     // or queued in one go.
@@ -432,27 +432,27 @@ internal static class WindowsEinbindung
                         PlayerAnmelden(en, player, Symbol);
 
                     // Abbilder immer, Medien nur ohne LANVEDOR Player.
-                    foreach (string b in Abbild.Einbindbar.Concat(
+                    foreach (string endung in Abbild.Einbindbar.Concat(
                                              player != null ? [] : Medien.Alle))
                     {
-                        bool medium = Medien.Alle.Contains(b);
+                        bool medium = Medien.Alle.Contains(endung);
                         // The ProgId is Name plus the extension, e.g. ".iso" becomes "TallaNex.iso".
                         // VerknuepfenEntfernen and PlayerAnmelden rebuild exactly this name to
                         // delete it.
-                        string name = Name + b;
+                        string name = Name + endung;
                         using (RegistryKey k2 = Registry.CurrentUser.CreateSubKey(
                                    $@"Software\Classes\{name}")!)
                         {
-                            bool archiv = Abbild.Archive.Contains(b);
+                            bool archiv = Abbild.Archive.Contains(endung);
                             k2.SetValue("",
-                                (medium ? Medien.VideoEndungen.Contains(b)
+                                (medium ? Medien.VideoEndungen.Contains(endung)
                                             ? en ? "Video" : "Video"
                                             : en ? "Music" : "Musik"
                                  : archiv ? en ? "Archive" : "Archiv"
                                  : en ? "Disc image" : "Abbild")
-                                + $" ({b.TrimStart('.').ToUpperInvariant()})");
+                                + $" ({endung.TrimStart('.').ToUpperInvariant()})");
                             using (RegistryKey icon = k2.CreateSubKey("DefaultIcon")!)
-                                icon.SetValue("", Symbol(b));
+                                icon.SetValue("", Symbol(endung));
                             // The open command follows the kind: media play, archives open, other
                             // images are inserted into a drive.
                             using (RegistryKey cmd = k2.CreateSubKey(@"shell\open\command")!)
@@ -463,11 +463,11 @@ internal static class WindowsEinbindung
                         }
                         // „Öffnen mit"-Kandidat für die Endung.
                         using (RegistryKey oder = Registry.CurrentUser.CreateSubKey(
-                                   $@"Software\Classes\{b}\OpenWithProgids")!)
+                                   $@"Software\Classes\{endung}\OpenWithProgids")!)
                             oder.SetValue(name, Array.Empty<byte>(), RegistryValueKind.None);
                         // Standard-App-Angaben und unterstützte Typen.
-                        fa.SetValue(b, name);
-                        typen.SetValue(b, "");
+                        fa.SetValue(endung, name);
+                        typen.SetValue(endung, "");
                     }
                 }
             }
@@ -482,17 +482,17 @@ internal static class WindowsEinbindung
     static void PlayerAnmelden(bool en, string player, Func<string, string> symbol)
     {
         // Medienverknüpfungen gehören LANVEDOR Player.
-        foreach (string b in Medien.Alle)
+        foreach (string endung in Medien.Alle)
         {
-            // "TallaNex" + b matches Name + b from Verknuepfen, so the ProgId written there is the
-            // one removed here.
-            try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\TallaNex{b}", false); }
+            // "TallaNex" + endung matches Name + endung from Verknuepfen, so the ProgId written there is
+            // the one removed here.
+            try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\TallaNex{endung}", false); }
             catch { }
             try
             {
                 using RegistryKey? d = Registry.CurrentUser.OpenSubKey(
-                    $@"Software\Classes\{b}\OpenWithProgids", true);
-                d?.DeleteValue(Name + b, false);
+                    $@"Software\Classes\{endung}\OpenWithProgids", true);
+                d?.DeleteValue(Name + endung, false);
             }
             catch { }
             try
@@ -501,7 +501,7 @@ internal static class WindowsEinbindung
                     $@"Software\LANVEDOR Tools\TallaNex\Capabilities\FileAssociations", true);
                 // Only the media values of TallaNex's FileAssociations are deleted; image values
                 // stay.
-                f?.DeleteValue(b, false);
+                f?.DeleteValue(endung, false);
             }
             catch { }
         }
@@ -523,21 +523,21 @@ internal static class WindowsEinbindung
             cmd.SetValue("", Befehl("\"%1\"", player));
         using RegistryKey typen = app.CreateSubKey("SupportedTypes")!;
 
-        foreach (string b in Medien.Alle)
+        foreach (string endung in Medien.Alle)
         {
             // The ProgId for the Player is PlayerVerb plus the extension, e.g.
             // "LANVEDORPlayer.mp4".
-            string name = PlayerVerb + b;
+            string name = PlayerVerb + endung;
             using (RegistryKey k2 = Registry.CurrentUser.CreateSubKey(
                        $@"Software\Classes\{name}")!)
             {
                 k2.SetValue("",
-                    (Medien.VideoEndungen.Contains(b)
+                    (Medien.VideoEndungen.Contains(endung)
                         ? "Video"
                         : en ? "Music" : "Musik")
-                    + $" ({b.TrimStart('.').ToUpperInvariant()})");
+                    + $" ({endung.TrimStart('.').ToUpperInvariant()})");
                 using (RegistryKey icon = k2.CreateSubKey("DefaultIcon")!)
-                    icon.SetValue("", symbol(b));
+                    icon.SetValue("", symbol(endung));
                 using (RegistryKey cmd = k2.CreateSubKey(@"shell\open\command")!)
                     cmd.SetValue("", Befehl("\"%1\"", player));
                 // enqueue gets its caption and its command as two separate subkeys, written one
@@ -548,10 +548,10 @@ internal static class WindowsEinbindung
                     cmd.SetValue("", Befehl("--dazu \"%1\"", player));
             }
             using (RegistryKey oder = Registry.CurrentUser.CreateSubKey(
-                       $@"Software\Classes\{b}\OpenWithProgids")!)
+                       $@"Software\Classes\{endung}\OpenWithProgids")!)
                 oder.SetValue(name, Array.Empty<byte>(), RegistryValueKind.None);
-            fa.SetValue(b, name);
-            typen.SetValue(b, "");
+            fa.SetValue(endung, name);
+            typen.SetValue(endung, "");
         }
     }
 
@@ -562,16 +562,16 @@ internal static class WindowsEinbindung
     static void VerknuepfenEntfernen()
     {
         // Verknüpfungen der Medien, die LANVEDOR Player angemeldet hat.
-        foreach (string b in Medien.Alle)
+        foreach (string endung in Medien.Alle)
         {
-            // "LANVEDORPlayer" + b is the same string as PlayerVerb + b from PlayerAnmelden.
-            try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\LANVEDORPlayer{b}", false); }
+            // "LANVEDORPlayer" + endung is the same string as PlayerVerb + endung from PlayerAnmelden.
+            try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\LANVEDORPlayer{endung}", false); }
             catch { }
             try
             {
                 using RegistryKey? d = Registry.CurrentUser.OpenSubKey(
-                    $@"Software\Classes\{b}\OpenWithProgids", true);
-                d?.DeleteValue(PlayerVerb + b, false);
+                    $@"Software\Classes\{endung}\OpenWithProgids", true);
+                d?.DeleteValue(PlayerVerb + endung, false);
             }
             catch { }
         }
@@ -590,15 +590,15 @@ internal static class WindowsEinbindung
 
         // Media are included even when the Player was installed, since TallaNex may have registered
         // them in an earlier run without it. All deletes tolerate missing keys.
-        foreach (string b in Abbild.Einbindbar.Concat(Medien.Alle))
+        foreach (string endung in Abbild.Einbindbar.Concat(Medien.Alle))
         {
-            try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\{Name}{b}", false); }
+            try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\Classes\{Name}{endung}", false); }
             catch { }
             try
             {
                 using RegistryKey? d = Registry.CurrentUser.OpenSubKey(
-                    $@"Software\Classes\{b}\OpenWithProgids", true);
-                d?.DeleteValue(Name + b, false);
+                    $@"Software\Classes\{endung}\OpenWithProgids", true);
+                d?.DeleteValue(Name + endung, false);
             }
             catch { }
         }
