@@ -348,12 +348,12 @@ internal static class WindowsEinbindung
         // OpenWithProgids: alle Einträge außer dem eigenen entfernen.
         try
         {
-            using RegistryKey? offen = Registry.CurrentUser.OpenSubKey(
+            using RegistryKey? oeffnenMit = Registry.CurrentUser.OpenSubKey(
                 @"Software\Classes\.glxb\OpenWithProgids", true);
-            if (offen != null)
-                foreach (string wert in offen.GetValueNames())
+            if (oeffnenMit != null)
+                foreach (string wert in oeffnenMit.GetValueNames())
                     if (wert != "TallaNex.glxb" && wert != "")
-                        offen.DeleteValue(wert, false);
+                        oeffnenMit.DeleteValue(wert, false);
         }
         catch { }
     }
@@ -362,12 +362,12 @@ internal static class WindowsEinbindung
     {
         // Symbol je Format aus den Format-Symbolen — fehlt eines, das
         // Symbol der Exe.
-        string Symbol(string z)
+        string Symbol(string endung)
         {
-            string? an = FormatSymbole.Pfad(z);
-            if (an == null)
+            string? pfad = FormatSymbole.Pfad(endung);
+            if (pfad == null)
                 return $"\"{Exe}\",0";
-            return $"\"{an}\",0";
+            return $"\"{pfad}\",0";
         }
 
         // Capabilities must exist before RegisteredApplications points to its path, and the
@@ -395,23 +395,23 @@ internal static class WindowsEinbindung
                         cmd.SetValue("", Befehl("\"%1\""));
                     using RegistryKey typen = app.CreateSubKey("SupportedTypes")!;
                     // GLXB-Datei: eigene ProgId mit Anzeigename, Symbol und Befehl.
-                    using (RegistryKey fl = Registry.CurrentUser.CreateSubKey(@"Software\Classes\TallaNex.glxb")!)
+                    using (RegistryKey kennung = Registry.CurrentUser.CreateSubKey(@"Software\Classes\TallaNex.glxb")!)
                     {
-                        fl.SetValue("", en ? "LANVEDOR archive" : "LANVEDOR-Archiv");
-                        using (RegistryKey icon = fl.CreateSubKey("DefaultIcon")!)
+                        kennung.SetValue("", en ? "LANVEDOR archive" : "LANVEDOR-Archiv");
+                        using (RegistryKey icon = kennung.CreateSubKey("DefaultIcon")!)
                             icon.SetValue("", Symbol(".glxb"));
-                        using (RegistryKey cmd = fl.CreateSubKey(@"shell\open\command")!)
+                        using (RegistryKey cmd = kennung.CreateSubKey(@"shell\open\command")!)
                             cmd.SetValue("", Befehl("--archiv \"%1\""));
                     }
                     // Die Endung .glxb auf die eigene ProgId zeigen lassen.
-                    using (RegistryKey z = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.glxb")!)
+                    using (RegistryKey glxb = Registry.CurrentUser.CreateSubKey(@"Software\Classes\.glxb")!)
                     {
-                        z.SetValue("", "TallaNex.glxb");
-                        z.SetValue("Content Type", "application/x-glxb");
-                        using RegistryKey anmeldung = z.CreateSubKey("OpenWithProgids")!;
+                        glxb.SetValue("", "TallaNex.glxb");
+                        glxb.SetValue("Content Type", "application/x-glxb");
+                        using RegistryKey oeffnenMit = glxb.CreateSubKey("OpenWithProgids")!;
                         // OpenWithProgids entries are marked by the value name alone; the value is
                         // an empty REG_NONE.
-                        anmeldung.SetValue("TallaNex.glxb", Array.Empty<byte>(),
+                        oeffnenMit.SetValue("TallaNex.glxb", Array.Empty<byte>(),
                                            RegistryValueKind.None);
                     }
 
@@ -440,31 +440,31 @@ internal static class WindowsEinbindung
                         // VerknuepfenEntfernen and PlayerAnmelden rebuild exactly this name to
                         // delete it.
                         string name = Name + endung;
-                        using (RegistryKey k2 = Registry.CurrentUser.CreateSubKey(
+                        using (RegistryKey kennung = Registry.CurrentUser.CreateSubKey(
                                    $@"Software\Classes\{name}")!)
                         {
                             bool archiv = Abbild.Archive.Contains(endung);
-                            k2.SetValue("",
+                            kennung.SetValue("",
                                 (medium ? Medien.VideoEndungen.Contains(endung)
                                             ? en ? "Video" : "Video"
                                             : en ? "Music" : "Musik"
                                  : archiv ? en ? "Archive" : "Archiv"
                                  : en ? "Disc image" : "Abbild")
                                 + $" ({endung.TrimStart('.').ToUpperInvariant()})");
-                            using (RegistryKey icon = k2.CreateSubKey("DefaultIcon")!)
+                            using (RegistryKey icon = kennung.CreateSubKey("DefaultIcon")!)
                                 icon.SetValue("", Symbol(endung));
                             // The open command follows the kind: media play, archives open, other
                             // images are inserted into a drive.
-                            using (RegistryKey cmd = k2.CreateSubKey(@"shell\open\command")!)
+                            using (RegistryKey cmd = kennung.CreateSubKey(@"shell\open\command")!)
                                 cmd.SetValue("", Befehl(
                                     (medium ? "--abspielen "
                                      : archiv ? "--archiv "
                                      : "--einlegen ") + "\"%1\""));
                         }
                         // „Öffnen mit"-Kandidat für die Endung.
-                        using (RegistryKey oder = Registry.CurrentUser.CreateSubKey(
+                        using (RegistryKey oeffnenMit = Registry.CurrentUser.CreateSubKey(
                                    $@"Software\Classes\{endung}\OpenWithProgids")!)
-                            oder.SetValue(name, Array.Empty<byte>(), RegistryValueKind.None);
+                            oeffnenMit.SetValue(name, Array.Empty<byte>(), RegistryValueKind.None);
                         // Standard-App-Angaben und unterstützte Typen.
                         fa.SetValue(endung, name);
                         typen.SetValue(endung, "");
@@ -490,9 +490,9 @@ internal static class WindowsEinbindung
             catch { }
             try
             {
-                using RegistryKey? d = Registry.CurrentUser.OpenSubKey(
+                using RegistryKey? oeffnenMit = Registry.CurrentUser.OpenSubKey(
                     $@"Software\Classes\{endung}\OpenWithProgids", true);
-                d?.DeleteValue(Name + endung, false);
+                oeffnenMit?.DeleteValue(Name + endung, false);
             }
             catch { }
             try
@@ -528,28 +528,28 @@ internal static class WindowsEinbindung
             // The ProgId for the Player is PlayerVerb plus the extension, e.g.
             // "LANVEDORPlayer.mp4".
             string name = PlayerVerb + endung;
-            using (RegistryKey k2 = Registry.CurrentUser.CreateSubKey(
+            using (RegistryKey kennung = Registry.CurrentUser.CreateSubKey(
                        $@"Software\Classes\{name}")!)
             {
-                k2.SetValue("",
+                kennung.SetValue("",
                     (Medien.VideoEndungen.Contains(endung)
                         ? "Video"
                         : en ? "Music" : "Musik")
                     + $" ({endung.TrimStart('.').ToUpperInvariant()})");
-                using (RegistryKey icon = k2.CreateSubKey("DefaultIcon")!)
+                using (RegistryKey icon = kennung.CreateSubKey("DefaultIcon")!)
                     icon.SetValue("", symbol(endung));
-                using (RegistryKey cmd = k2.CreateSubKey(@"shell\open\command")!)
+                using (RegistryKey cmd = kennung.CreateSubKey(@"shell\open\command")!)
                     cmd.SetValue("", Befehl("\"%1\"", player));
                 // enqueue gets its caption and its command as two separate subkeys, written one
                 // after the other.
-                using (RegistryKey dazu = k2.CreateSubKey(@"shell\enqueue")!)
+                using (RegistryKey dazu = kennung.CreateSubKey(@"shell\enqueue")!)
                     dazu.SetValue("", en ? "Add to LANVEDOR Player playlist" : "Zur Playlist im LANVEDOR Player");
-                using (RegistryKey cmd = k2.CreateSubKey(@"shell\enqueue\command")!)
+                using (RegistryKey cmd = kennung.CreateSubKey(@"shell\enqueue\command")!)
                     cmd.SetValue("", Befehl("--dazu \"%1\"", player));
             }
-            using (RegistryKey oder = Registry.CurrentUser.CreateSubKey(
+            using (RegistryKey oeffnenMit = Registry.CurrentUser.CreateSubKey(
                        $@"Software\Classes\{endung}\OpenWithProgids")!)
-                oder.SetValue(name, Array.Empty<byte>(), RegistryValueKind.None);
+                oeffnenMit.SetValue(name, Array.Empty<byte>(), RegistryValueKind.None);
             fa.SetValue(endung, name);
             typen.SetValue(endung, "");
         }
@@ -569,9 +569,9 @@ internal static class WindowsEinbindung
             catch { }
             try
             {
-                using RegistryKey? d = Registry.CurrentUser.OpenSubKey(
+                using RegistryKey? oeffnenMit = Registry.CurrentUser.OpenSubKey(
                     $@"Software\Classes\{endung}\OpenWithProgids", true);
-                d?.DeleteValue(PlayerVerb + endung, false);
+                oeffnenMit?.DeleteValue(PlayerVerb + endung, false);
             }
             catch { }
         }
@@ -596,9 +596,9 @@ internal static class WindowsEinbindung
             catch { }
             try
             {
-                using RegistryKey? d = Registry.CurrentUser.OpenSubKey(
+                using RegistryKey? oeffnenMit = Registry.CurrentUser.OpenSubKey(
                     $@"Software\Classes\{endung}\OpenWithProgids", true);
-                d?.DeleteValue(Name + endung, false);
+                oeffnenMit?.DeleteValue(Name + endung, false);
             }
             catch { }
         }
@@ -608,15 +608,15 @@ internal static class WindowsEinbindung
         catch { }
         try
         {
-            using RegistryKey? pflegen = Registry.CurrentUser.OpenSubKey(
+            using RegistryKey? glxb = Registry.CurrentUser.OpenSubKey(
                 @"Software\Classes\.glxb", true);
             // The default of .glxb is cleared only when it still names TallaNex.glxb, so another
             // program's claim stays.
-            if (pflegen?.GetValue("") as string == "TallaNex.glxb")
-                pflegen.DeleteValue("", false);
+            if (glxb?.GetValue("") as string == "TallaNex.glxb")
+                glxb.DeleteValue("", false);
             // CreateSubKey recreates OpenWithProgids if it is missing so the delete cannot hit
             // null. As a side effect the key may be left behind empty.
-            using (RegistryKey? mit = pflegen?.CreateSubKey("OpenWithProgids")) mit?.DeleteValue("TallaNex.glxb", false);
+            using (RegistryKey? oeffnenMit = glxb?.CreateSubKey("OpenWithProgids")) oeffnenMit?.DeleteValue("TallaNex.glxb", false);
         }
         catch { }
         try { Registry.CurrentUser.DeleteSubKeyTree($@"Software\LANVEDOR Tools\TallaNex", false); }
