@@ -180,7 +180,7 @@ internal sealed partial class Hauptfenster : Form, IHost
                 // Reinserting images from the last session needs admin rights and can be switched
                 // off; otherwise the drive state is only reconciled.
                 if (admin && dienst.Schalter("wiederEinlegen", true))
-                    dienst.Laufwerke.Wiederherstellen(static (_, _, _) => { }, System.Threading.CancellationToken.None);
+                    dienst.Laufwerke.Wiederherstellen(static (_, _, _) => { }, CancellationToken.None);
                 else
                     dienst.Laufwerke.Abgleichen();
             }
@@ -189,7 +189,7 @@ internal sealed partial class Hauptfenster : Form, IHost
             {
                 // The context menu is rebuilt with the restored drives, and then the command runs
                 // on the UI thread, once the window has its handle (before that BeginInvoke throws).
-                System.Threading.SpinWait.SpinUntil(() => IsHandleCreated || IsDisposed);
+                SpinWait.SpinUntil(() => IsHandleCreated || IsDisposed);
                 BeginInvoke(() =>
                 {
                     Kontextmenue();
@@ -234,7 +234,7 @@ internal sealed partial class Hauptfenster : Form, IHost
             if (Start.Player)
             {
                 // das Symbol des installierten Players, damit Taskleiste und Alt-Tab es zeigen
-                if (Start.PlayerExe is { } pe1) return Icon.ExtractAssociatedIcon(pe1);
+                if (Start.PlayerExe is { } pe) return Icon.ExtractAssociatedIcon(pe);
                 using var p = typeof(Hauptfenster).Assembly.GetManifestResourceStream("player.ico");
                 if (p != null) return new Icon(p);
             }
@@ -245,7 +245,7 @@ internal sealed partial class Hauptfenster : Form, IHost
 
     private static Color Farbe(string hex)
     {
-        try { return System.Drawing.ColorTranslator.FromHtml(hex); }
+        try { return ColorTranslator.FromHtml(hex); }
         catch { return Color.FromArgb(7, 13, 22); }
     }
     private bool En => dienst.Einstellungen.Text("sprache", "de") == "en";
@@ -260,11 +260,11 @@ internal sealed partial class Hauptfenster : Form, IHost
             if (!File.Exists(pfad)) return;
             // The file is deleted once read, so one command runs only once even if Renamed and
             // Created both fire for it.
-            var zu = JsonNode.Parse(File.ReadAllText(pfad)) as JsonObject;
+            var auftrag = JsonNode.Parse(File.ReadAllText(pfad)) as JsonObject;
             File.Delete(pfad);
-            if (zu == null) return;
-            Aufruf((string?)zu["aktion"] ?? "", (string?)zu["datei"] ?? "",
-                (int?)zu["nr"] ?? 0, (bool?)zu["zeigen"] ?? true);
+            if (auftrag == null) return;
+            Aufruf((string?)auftrag["aktion"] ?? "", (string?)auftrag["datei"] ?? "",
+                (int?)auftrag["nr"] ?? 0, (bool?)auftrag["zeigen"] ?? true);
         }
         catch { }
     }
@@ -302,11 +302,11 @@ internal sealed partial class Hauptfenster : Form, IHost
         {
             // Vor der Bereitschaft der Seite wartet der Auftrag und geht mit der
             // Bereitmeldung an die Seite.
-            var zu = new JsonObject { ["aktion"] = aktion, ["datei"] = datei, ["nr"] = nr };
+            var auftrag = new JsonObject { ["aktion"] = aktion, ["datei"] = datei, ["nr"] = nr };
             // Until the page has reported "bereit", only one waiting command is kept; a later one
             // replaces it.
-            if (bereit) Senden(JsonSerializer.Serialize(new { e = "aufruf", d = zu }));
-            else ersterAufruf = zu;
+            if (bereit) Senden(JsonSerializer.Serialize(new { e = "aufruf", d = auftrag }));
+            else ersterAufruf = auftrag;
         }
     }
 
@@ -316,12 +316,12 @@ internal sealed partial class Hauptfenster : Form, IHost
         if (Start.Archiv)
         {
             // die Größe richtet sich nach dem Aufruf
-            var aufArt = (string?)Start.ArchivAufruf?["modus"] ?? "";
+            var modus = (string?)Start.ArchivAufruf?["modus"] ?? "";
             // Packing and unpacking open the small view; "konfig" and "neu" open the settings
             // assistant; anything else opens the large archive dialog.
-            var auf = aufArt is "packen" or "entpacken" ? "klein"
-                    : aufArt is "konfig" or "neu" ? "konfig" : "archiv";
-            ArchivGroesse(auf, false);
+            var ansicht = modus is "packen" or "entpacken" ? "klein"
+                    : modus is "konfig" or "neu" ? "konfig" : "archiv";
+            ArchivGroesse(ansicht, false);
             WindowState = FormWindowState.Normal;
             vorMin = FormWindowState.Normal;
             return;
@@ -405,11 +405,11 @@ internal sealed partial class Hauptfenster : Form, IHost
 
     private async Task WebStartenEinmal()
     {
-        string? ja = null;
+        string? version = null;
         // A null or empty version means no WebView2 runtime is installed; the window then stays
         // empty.
-        try { ja = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null); } catch { }
-        if (string.IsNullOrEmpty(ja))
+        try { version = CoreWebView2Environment.GetAvailableBrowserVersionString(null, null); } catch { }
+        if (string.IsNullOrEmpty(version))
         {
             if (MessageBox.Show(this,
                 En ? "TallaNex needs the Microsoft WebView2 runtime. It comes with Windows 11 and is free for Windows 10.\n\nOpen the download page now?"
@@ -419,7 +419,7 @@ internal sealed partial class Hauptfenster : Form, IHost
             return;
         }
         // eigener Datenordner je Programmteil, damit sie sich nicht sperren
-        var lokal = Path.Combine(Hilfen.Lokal,
+        var datenordner = Path.Combine(Hilfen.Lokal,
             Start.Player ? "WebView2-Player" : Start.Archiv ? "WebView2-Archiv" : "WebView2");
         // Up to four attempts. The waits after attempts 1 to 3 are 1.5, 3 and 4.5 seconds; the
         // fourth failure passes on to WebStarten.
@@ -427,7 +427,7 @@ internal sealed partial class Hauptfenster : Form, IHost
         {
             try
             {
-                var umgebung = await CoreWebView2Environment.CreateAsync(browserExecutableFolder: null, userDataFolder: lokal,
+                var umgebung = await CoreWebView2Environment.CreateAsync(browserExecutableFolder: null, userDataFolder: datenordner,
                     options: new CoreWebView2EnvironmentOptions("--accept-lang=de-DE,de,en-US,en --autoplay-policy=no-user-gesture-required " +
                         "--disable-features=LocalNetworkAccessChecks,BlockInsecurePrivateNetworkRequests,PrivateNetworkAccessSendPreflights,PrivateNetworkAccessRespectPreflightResults"));
                 await web.EnsureCoreWebView2Async(umgebung);
@@ -516,8 +516,8 @@ internal sealed partial class Hauptfenster : Form, IHost
         if (pfad.StartsWith("formate/"))
         {
             // Dateitypsymbole zurückliefern
-            var daten = FormatSymbole.Bytes(pfad);
-            if (daten == null)
+            var inhalt = FormatSymbole.Bytes(pfad);
+            if (inhalt == null)
             {
                 e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");
                 return;
@@ -526,13 +526,13 @@ internal sealed partial class Hauptfenster : Form, IHost
                    : pfad.EndsWith(".svg", StringComparison.OrdinalIgnoreCase) ? "image/svg+xml"
                    : "image/png";
             // Format icons may be cached for an hour; the other files are served with no-store.
-            e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(daten), 200, "OK", "Content-Type: " + typ + "\nCache-Control: max-age=3600");
+            e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(new MemoryStream(inhalt), 200, "OK", "Content-Type: " + typ + "\nCache-Control: max-age=3600");
             return;
         }
-        var versammlung = typeof(Hauptfenster).Assembly;
+        var programm = typeof(Hauptfenster).Assembly;
         // Resource names may use backslashes; they are compared with forward slashes, and the
         // match must be exact.
-        var name = versammlung.GetManifestResourceNames().FirstOrDefault(n => n.Replace('\\', '/') == "ui/" + pfad);
+        var name = programm.GetManifestResourceNames().FirstOrDefault(n => n.Replace('\\', '/') == "ui/" + pfad);
         if (name == null)
         {
             e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");
@@ -550,20 +550,20 @@ internal sealed partial class Hauptfenster : Form, IHost
         };
         // immer frisch: die Oberfläche liegt im Programm, nie im Zwischenspeicher
         e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(
-            versammlung.GetManifestResourceStream(name), 200, "OK",
+            programm.GetManifestResourceStream(name), 200, "OK",
             "Content-Type: " + art + "\nCache-Control: no-store");
     }
 
     private void Nachricht(object? s, CoreWebView2WebMessageReceivedEventArgs e)
     {
         // Hereingezogene Dateien kommen mit ihren Pfaden als Zusatzobjekte
-        var bonus = e.AdditionalObjects;
-        if (bonus != null && bonus.Count > 0)
+        var zusatz = e.AdditionalObjects;
+        if (zusatz != null && zusatz.Count > 0)
         {
             // While a drag out of the page is running, its own files come back as extra objects
             // and are ignored here.
             if (rausZiehen) return;   // das eigene Herausziehen nicht als Hereinziehen melden
-            var dateien = bonus.OfType<CoreWebView2File>().Select(f => f.Path).ToList();
+            var dateien = zusatz.OfType<CoreWebView2File>().Select(f => f.Path).ToList();
             string? ziel = null;
             // The drop target comes from the message text and stays null if the text is not JSON.
             try { ziel = (string?)JsonNode.Parse(e.TryGetWebMessageAsString())?["ziel"]; } catch { }
@@ -639,7 +639,7 @@ internal sealed partial class Hauptfenster : Form, IHost
                 BeginInvoke(() => { try { var d = new DataObject(DataFormats.FileDrop, pfade);
                     // "Preferred DropEffect" 1 means copy, so Explorer copies the files and never
                     // moves them.
-                    d.SetData("Preferred DropEffect", new System.IO.MemoryStream(BitConverter.GetBytes(1)));
+                    d.SetData("Preferred DropEffect", new MemoryStream(BitConverter.GetBytes(1)));
                     DoDragDrop(d, DragDropEffects.Copy); } catch { } finally { rausZiehen = false; } });
                 return true;
             }
@@ -866,16 +866,16 @@ internal sealed partial class Hauptfenster : Form, IHost
             MinimumSize = new Size(1, 1);
             WindowState = FormWindowState.Normal;
             // zuletzt verwendete Lage wiederherstellen
-            var zul = dienst.Einstellungen.Alle()["miniLage"] as JsonObject;
+            var zuletzt = dienst.Einstellungen.Alle()["miniLage"] as JsonObject;
             var arb = Screen.FromControl(this).WorkingArea;
             // The default is the lower right corner of the working area, 24 px in from the edges.
             var ziel = new Point(arb.Right - MiniGroesse.Width - S(24),
                                  arb.Bottom - MiniGroesse.Height - S(24));
             try
             {
-                if (zul != null)
+                if (zuletzt != null)
                 {
-                    var z = new Point((int)zul["x"]!, (int)zul["y"]!);
+                    var z = new Point((int)zuletzt["x"]!, (int)zuletzt["y"]!);
                     // A saved position is used only if a 60×30 piece at it lies fully in a working
                     // area.
                     if (Screen.AllScreens.Any(s => s.WorkingArea.Contains(new Rectangle(z, new Size(S(60), S(30)))))) ziel = z;
@@ -886,8 +886,8 @@ internal sealed partial class Hauptfenster : Form, IHost
             // Oben schwebt standardmäßig: so liegt der Mini-Player über anderen Fenstern.
             // Der Merker "miniOben" stellt es ab.
             TopMost = dienst.Schalter("miniOben", true);
-            if ((bool?)zul?["balken"] ?? false)
-                BalkenAn(Screen.FromPoint(new Point((int?)zul["bx"] ?? ziel.X, (int?)zul["by"] ?? ziel.Y)));
+            if ((bool?)zuletzt?["balken"] ?? false)
+                BalkenAn(Screen.FromPoint(new Point((int?)zuletzt["bx"] ?? ziel.X, (int?)zuletzt["by"] ?? ziel.Y)));
         }
         else
         {
@@ -1071,8 +1071,8 @@ internal sealed partial class Hauptfenster : Form, IHost
             if (titel.Length > 70) titel = titel[..69] + "…";
             menue.Items.Add(Menue.Eintrag((en ? "Now playing: " : "Spielt gerade: ") + titel,
                 (_, _) => Nachvorn(), true));
-            var spielt0 = (bool?)spielt["spielt"] == true;
-            menue.Items.Add(Menue.Eintrag(spielt0 ? (en ? "    Pause" : "    Pause") : (en ? "    Play" : "    Abspielen"),
+            var laeuft = (bool?)spielt["spielt"] == true;
+            menue.Items.Add(Menue.Eintrag(laeuft ? (en ? "    Pause" : "    Pause") : (en ? "    Play" : "    Abspielen"),
                 (_, _) => PlayerBefehl("play")));
             menue.Items.Add(Menue.Eintrag(en ? "    Previous track" : "    Zurück", (_, _) => PlayerBefehl("zurueck")));
             menue.Items.Add(Menue.Eintrag(en ? "    Next track" : "    Weiter", (_, _) => PlayerBefehl("weiter")));
@@ -1135,8 +1135,8 @@ internal sealed partial class Hauptfenster : Form, IHost
         // A 1 px extended frame keeps the DWM shadow and frame even though the window has no
         // non-client area.
         _ = DwmExtendFrameIntoClientArea(Handle, ref rand);
-        if (Start.Player && Start.PlayerExe is { } pe1)
-            Taskleiste.Player(Handle, "LANVEDORTools.LANVEDORPlayer", pe1);
+        if (Start.Player && Start.PlayerExe is { } pe)
+            Taskleiste.Player(Handle, "LANVEDORTools.LANVEDORPlayer", pe);
     }
 
     /// <summary>
@@ -1402,8 +1402,8 @@ internal sealed partial class Hauptfenster : Form, IHost
 
     private static string Filter()
     {
-        var versammlung = string.Join(";", Abbild.Einbindbar.Select(x => "*" + x));
-        return "Abbilder und Archive|" + versammlung + "|Alle Dateien|*.*";
+        var muster = string.Join(";", Abbild.Einbindbar.Select(x => "*" + x));
+        return "Abbilder und Archive|" + muster + "|Alle Dateien|*.*";
     }
 
     /// <summary>Eine Seite der Oberfläche vom Infobereich aus öffnen</summary>
