@@ -1330,10 +1330,9 @@ internal sealed partial class Hauptfenster : Form, IHost
             for (var k = 1; k <= 4; k++)
             {
                 var anzahlK = k;
-                var wahlK = Menue.Eintrag((anzahlK == dienst.Laufwerke.Anzahl ? "● " : "    ") + anzahlK
+                anzahl.DropDownItems.Add(Menue.Eintrag((anzahlK == dienst.Laufwerke.Anzahl ? "● " : "    ") + anzahlK
                     + (en ? (anzahlK == 1 ? " drive" : " drives") : (anzahlK == 1 ? " Laufwerk" : " Laufwerke")),
-                    (_, _) => _ = Task.Run(() => dienst.Laufwerke.AnzahlSetzen(anzahlK)));
-                anzahl.DropDownItems.Add(wahlK);
+                    (_, _) => _ = Task.Run(() => dienst.Laufwerke.AnzahlSetzen(anzahlK))));
             }
             menue.Items.Add(anzahl);
             if (laufwerke.OfType<JsonObject>().Any(x => (bool?)x["eingelegt"] == true))
@@ -1367,7 +1366,7 @@ internal sealed partial class Hauptfenster : Form, IHost
             // The menu is brought to the foreground first; otherwise a click outside would not
             // close it.
             SetForegroundWindow(menue.Handle);   // sonst schließt ein Klick außerhalb das Menü nicht
-            ((ToolStripDropDown)menue).Show(new Point(x, y));
+            menue.Show(new Point(x, y));
         };
         symbol.MouseClick += (_, e) =>
         {
